@@ -1,0 +1,30 @@
+using System.Text.Json;
+using BrameNex.Model;
+using BrameNex.Helper.Scan;
+
+namespace BrameNex.Services
+{
+    /// <summary>
+    /// Each array element becomes one entry, read from its CurrentUserName property. Any input that
+    /// is not an array gives an empty list.
+    /// </summary>
+    public class currentUserService
+    {
+        public List<CurrentUsers> ParsecurrentUser(JsonElement currentUsersElement)
+        {
+            var list = new List<CurrentUsers>();
+            if (currentUsersElement.ValueKind == JsonValueKind.Array)
+            {
+                foreach (var item in currentUsersElement.EnumerateArray())
+                {
+                    var setting = new CurrentUsers
+                    {
+                        CurrentUserValue = JsonHelper.GetValue<string>(item, "CurrentUserName")
+                    };
+                    list.Add(setting);
+                }
+            }
+            return list;
+        }
+    }
+}
