@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Microsoft.Toolkit.Uwp.Notifications;
 using BrameNex.Helper.Others;
 using BrameNex.Helper.Scan;
 

@@ -74,7 +74,7 @@ namespace BrameNex.Data
             await base.DisposeAsync();
             if (_ownsConnection && _connection != null)
             {
-                await _connection.DisposeAsync();
+                _connection.Dispose();
             }
         }
 

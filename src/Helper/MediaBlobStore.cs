@@ -2,11 +2,8 @@ using System.Management;
 using System.Security.Cryptography;
 using System.Net.NetworkInformation;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Web;
 using System.Collections.Concurrent;
-using Microsoft.Toolkit.Uwp.Notifications;
-using BrameNex.DTOs;
 using BrameNex.Helper.Others;
 
 namespace BrameNex.Helper
@@ -227,7 +224,7 @@ namespace BrameNex.Helper
                         long remaining = len;
                         while (remaining > 0)
                         {
-                            RandomNumberGenerator.Fill(buf);
+                            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(buf);
                             int chunk = (int)Math.Min(buf.Length, remaining);
                             fs.Write(buf, 0, chunk);
                             remaining -= chunk;
@@ -287,7 +284,7 @@ namespace BrameNex.Helper
                 if (string.IsNullOrWhiteSpace(safeName))
                     throw new ArgumentException("Invalid media fileName", nameof(fileName));
                 var filePath = Path.Combine(baseDir, safeName);
-                await File.WriteAllBytesAsync(filePath, protectedBytes);
+                using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true)) await fs.WriteAsync(protectedBytes, 0, protectedBytes.Length);
 
                 // This returns the same relative form that TryResolveContainedMediaPath accepts.
                 return $"/{"media"}/{folder}/{safeName}";

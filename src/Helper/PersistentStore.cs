@@ -3,8 +3,6 @@ using System.Net.NetworkInformation;
 using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
 using BrameNex.Data;
-using BrameNex.Data.Entities;
-using BrameNex.DTOs;
 
 namespace BrameNex.Helper
 {
@@ -15,7 +13,7 @@ namespace BrameNex.Helper
         private int _disposed;
 
         public PooledAppDbContext(SqliteConnectionPool pool, Microsoft.Data.Sqlite.SqliteConnection conn)
-            : base(conn, contextOwnsConnection: false)
+            : base(conn, ownsConnection: false)
         {
             _pool = pool;
             _conn = conn;

@@ -122,7 +122,7 @@ internal static class StartupDiagnostics
                     // Rotates once past MaxFileBytes (1 MiB): the current log replaces any older
                     // ".1" file, so at most about two files are kept.
                     if (f.Exists && f.Length > MaxFileBytes)
-                        File.Move(LogPath, LogPath + ".1", overwrite: true);
+                        { File.Delete(LogPath + ".1"); File.Move(LogPath, LogPath + ".1"); }
                 }
                 catch { }
 
@@ -179,7 +179,7 @@ internal static class StartupDiagnostics
         // doosri instances
         try
         {
-            int own = Environment.ProcessId;
+            int own = Process.GetCurrentProcess().Id;
             var others = new List<int>();
             foreach (Process p in Process.GetProcessesByName("brameNex"))
             {

@@ -33,11 +33,7 @@ public static class XaveFolderDialog
             using var fbd = new FolderBrowserDialog
             {
                 Description             = title,
-                UseDescriptionForTitle  = true,
                 ShowNewFolderButton     = true,
-                AutoUpgradeEnabled      = true,
-                AddToRecent             = false,
-                InitialDirectory        = start,
                 SelectedPath            = start,
             };
             if (fbd.ShowDialog(owner) != DialogResult.OK)
@@ -88,7 +84,6 @@ public static class XaveFolderDialog
                 Multiselect        = false,
                 CheckFileExists    = true,
                 DereferenceLinks   = true,
-                AddToRecent        = false,
                 AutoUpgradeEnabled = true,
                 Filter             = "All files (*.*)|*.*",
             };

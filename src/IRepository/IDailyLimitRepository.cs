@@ -14,7 +14,7 @@ namespace BrameNex.IRepository
 		/// <summary>
 		/// Both parts may be null; limitType is optional and defaults to null.
 		/// </summary>
-		Task<(int? DailyLimit, int? RemainingLimit)> GetDailyLimitAsync(string userNumber, string? limitType = null);
+		Task<(int? CurrentLimit, int? MaxLimit)> GetDailyLimitAsync(string userNumber, string? limitType = null);
 		Task InsertDailyLimitsToSQLiteAsync(IEnumerable<DailyLimit> dailyLimits);
 	}
 }

@@ -29,7 +29,7 @@ public class GarritoWallpaperRepository : IGarritoWallpaperRepository
     // ── garritoWallpapers (full catalog) ─────────────────────────────────────────
 
     public async Task<int> SaveWallpapersAsync(
-        System.Collections.Generic.List<(string stickerCode, string stickerName, string data)> items)
+        System.Collections.Generic.List<(string Code, string? Name, string Json)> items)
     {
         // Null or empty input returns 0 without opening a context or a transaction.
         if (items == null || items.Count == 0) return 0;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using BrameNex.Data;
 using BrameNex.Helper.DTO;
-using BrameNex.Helper.CommonHelper;
 using BrameNex.IRepository;
 using BrameNex.Model;
 using BrameNex.Helper;

@@ -89,7 +89,7 @@ namespace BrameNex.Repository
                 int count = await _context.SaveChangesAsync();
                 // The cache is cleared only after a successful save, so readers do not keep the
                 // old refresh date.
-                BrameNex.Helper.Others.UserCache.Invalidate();
+                global::BrameNex.Helper.Others.UserCache.Invalidate();
                 return count > 0;
             }
             catch

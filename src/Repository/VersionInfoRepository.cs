@@ -4,7 +4,6 @@ using BrameNex.Helper.DTO;
 using BrameNex.IRepository;
 using BrameNex.Model;
 using BrameNex.Services;
-using BrameNex.Utils;
 using Microsoft.EntityFrameworkCore;
 using Color = System.Drawing.Color;
 

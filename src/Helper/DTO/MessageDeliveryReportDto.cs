@@ -37,12 +37,12 @@ public class MessageDeliveryReportDto
 
             list.Add(new MessageDeliveryReportDto
             {
-                key = BrameNex.Helper.Scan.JsonHelper.GetString(element, "key"),
-                messageId = BrameNex.Helper.Scan.JsonHelper.GetString(element, "messageId"),
-                chatId = BrameNex.Helper.Scan.JsonHelper.GetString(element, "chatId"),
-                userNumber = BrameNex.Helper.Scan.JsonHelper.GetString(element, "userNumber"),
-                status = BrameNex.Helper.Scan.JsonHelper.GetString(element, "status"),
-                dateAdded = BrameNex.Helper.Scan.JsonHelper.GetString(element, "dateAdded"),
+                key = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "key"),
+                messageId = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "messageId"),
+                chatId = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "chatId"),
+                userNumber = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "userNumber"),
+                status = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "status"),
+                dateAdded = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "dateAdded"),
             });
         }
 

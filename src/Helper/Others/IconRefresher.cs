@@ -49,8 +49,8 @@ namespace BrameNex.Helper.Others
 
                 // Sent after the deletions finish so the shell rebuilds icons from a cleared
                 // cache.
-                SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_FLUSH, nint.Zero, nint.Zero);
-                SHChangeNotify(SHCNE_UPDATEIMAGE, SHCNF_FLUSH, nint.Zero, nint.Zero);
+                SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_FLUSH, IntPtr.Zero, IntPtr.Zero);
+                SHChangeNotify(SHCNE_UPDATEIMAGE, SHCNF_FLUSH, IntPtr.Zero, IntPtr.Zero);
             }
             catch { }
         }

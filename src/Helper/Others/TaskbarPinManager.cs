@@ -50,7 +50,7 @@ namespace BrameNex.Helper.Others
                 }
 
                 // Обновляем кэш ассоциаций
-                SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, nint.Zero, nint.Zero);
+                SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
 
                 Console.WriteLine("✅ Taskbar pins updated");
             }

@@ -86,7 +86,7 @@ namespace BrameNex.Helper.Others
         /// </summary>
         private static string SafeProcessPath()
         {
-            try { return Environment.ProcessPath ?? "?"; }
+            try { return System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? "?"; }
             catch { return "?"; }
         }
         /// <summary>

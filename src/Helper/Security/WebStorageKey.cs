@@ -25,7 +25,7 @@ namespace BrameNex.Helper.Security
 
                 // 32 random bytes encode to a 44-character Base64 string, ending in one '=' pad.
                 var bytes = new byte[32];
-                System.Security.Cryptography.RandomNumberGenerator.Fill(bytes);
+                using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(bytes);
                 var fresh = Convert.ToBase64String(bytes);
                 SecureTokenStore.Set(StoreName, fresh);
                 return fresh;

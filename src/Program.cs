@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+
+namespace BrameNex
+{
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new BrameNex());
+        }
+    }
+}
