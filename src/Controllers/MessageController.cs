@@ -176,7 +176,7 @@ namespace BrameNex.Controllers
             await messagessRepo.HandleBubbleMessageExpireAsync(id, convoId);
         }
 
-        public async Task<List<BrameNex.Helper.DTO.BubbleSweepItemDto>> GetBubbleMessagesForSweepAsync()
+        public async Task<List<global::BrameNex.Helper.DTO.BubbleSweepItemDto>> GetBubbleMessagesForSweepAsync()
         {
             return await messagessRepo.GetBubbleMessagesForSweepAsync();
         }
