@@ -173,7 +173,7 @@ public sealed class CallTitleBar : WinForms.Panel
             int w = WinForms.TextRenderer.MeasureText(e.Graphics, Text, Font,
                 System.Drawing.Size.Empty, WinForms.TextFormatFlags.SingleLine | WinForms.TextFormatFlags.NoPrefix).Width;
             // Shift the text rectangle by no more than the width covered by the caption buttons.
-            int shiftLeft = Math.Clamp(Width - w - 8, 0, obstruct);
+            int shiftLeft = Math.Min(Math.Max(Width - w - 8, 0), obstruct);
             // The rectangle starts at shiftLeft and keeps its right edge, so the centered text
             // moves left by half the shift.
             WinForms.TextRenderer.DrawText(e.Graphics, Text, Font, new System.Drawing.Rectangle(shiftLeft, 0, Width - shiftLeft, Height), ForeColor, TitleFlags);
