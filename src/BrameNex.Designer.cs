@@ -19,6 +19,7 @@ namespace BrameNex
         public BrameNex()
         {
             InitializeComponent();
+            HookCallWindowPrewarm();
 
             // The bridge's classes, in the order their constructors ask for them.
             var createDbTables = new CreateDbTables();
