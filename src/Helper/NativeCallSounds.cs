@@ -26,7 +26,7 @@ public static class NativeCallSounds
     {
         // The input is clamped to 0..100 first. For example, low with push 83 gives round(49.8) =
         // 50, which is 0.50; medium gives 0.83; high always gives 1.0.
-        pushVolume = Math.Clamp(pushVolume, 0, DefaultIncomingVolume);
+        pushVolume = Math.Min(Math.Max(pushVolume, 0), DefaultIncomingVolume);
         int effective = level switch
         {
             "high" => DefaultIncomingVolume,             // seedha 100%
@@ -123,7 +123,7 @@ public static class NativeCallSounds
             File.WriteAllText(tmp, JsonSerializer.Serialize(_prefs));
             // Writing to a .tmp file and then moving it over the target means a failed write
             // leaves the old settings file whole.
-            File.Move(tmp, PrefsPath, overwrite: true);
+            if (File.Exists(PrefsPath)) File.Replace(tmp, PrefsPath, null); else File.Move(tmp, PrefsPath);
         }
         catch (Exception ex)
         {
@@ -146,7 +146,7 @@ public static class NativeCallSounds
 
     public static int IncomingVolume
     {
-        get { lock (_lock) return Math.Clamp(LoadPrefsLocked().IncomingVolume ?? DefaultIncomingVolume, 0, DefaultIncomingVolume); }
+        get { lock (_lock) return Math.Min(Math.Max(LoadPrefsLocked().IncomingVolume ?? DefaultIncomingVolume, 0), DefaultIncomingVolume); }
     }
 
     public static void SetIncomingRingtone(string? id)
@@ -169,7 +169,7 @@ public static class NativeCallSounds
 
     public static void SetIncomingVolume(int percent)
     {
-        percent = Math.Clamp(percent, 0, DefaultIncomingVolume);
+        percent = Math.Min(Math.Max(percent, 0), DefaultIncomingVolume);
         List<Playing> followers;
         lock (_lock)
         {
@@ -193,7 +193,7 @@ public static class NativeCallSounds
     {
         // Any level other than "low" or "high", including null, is saved as "medium".
         level = level is "low" or "high" ? level : "medium";
-        var pv = Math.Clamp(volume ?? DefaultPushVolume, 0, DefaultIncomingVolume);
+        var pv = Math.Min(Math.Max(volume ?? DefaultPushVolume, 0), DefaultIncomingVolume);
         lock (_lock)
         {
             var p = LoadPrefsLocked();
@@ -224,7 +224,7 @@ public static class NativeCallSounds
             var p = LoadPrefsLocked();
             enabled = p.NotificationEnabled;
             level = p.NotificationLevel ?? "medium";
-            pushVolume = Math.Clamp(p.NotificationVolume ?? DefaultPushVolume, 0, DefaultIncomingVolume);
+            pushVolume = Math.Min(Math.Max(p.NotificationVolume ?? DefaultPushVolume, 0), DefaultIncomingVolume);
         }
         // Null means the user has never chosen. Returning false lets the caller play its own
         // sound.
@@ -248,7 +248,7 @@ public static class NativeCallSounds
             var p = LoadPrefsLocked();
             enabled = p.NotificationEnabled;
             level = p.NotificationLevel ?? "medium";
-            pushVolume = Math.Clamp(p.NotificationVolume ?? DefaultPushVolume, 0, DefaultIncomingVolume);
+            pushVolume = Math.Min(Math.Max(p.NotificationVolume ?? DefaultPushVolume, 0), DefaultIncomingVolume);
         }
         // abhi tak chuna hi nahi — tab bhi default level/volume se bajao
         if (enabled == false) return; // 'Off' ⇒ khamosh
@@ -354,13 +354,13 @@ public static class NativeCallSounds
         // Zero or negative means the 60 s default. Any other value is clamped to 500..160000 ms,
         // so a request for 100 becomes 500.
         if (maxMs <= 0) maxMs = DefaultMaxMs;
-        maxMs = Math.Clamp(maxMs, MinMaxMs, CapMaxMs);
+        maxMs = Math.Min(Math.Max(maxMs, MinMaxMs), CapMaxMs);
 
         // A missing volume means the saved incoming volume for ringtones and full volume for
         // everything else. For example, an IncomingVolume of 70 gives 0.70.
         var vol = volume ?? (isIncoming ? IncomingVolume / 100.0 : 1.0);
         // NaN or infinity falls back to 1.0, and anything else is clamped to 0..1.
-        vol = double.IsFinite(vol) ? Math.Clamp(vol, 0.0, 1.0) : 1.0;
+        vol = !double.IsNaN(vol) && !double.IsInfinity(vol) ? Math.Min(Math.Max(vol, 0.0), 1.0) : 1.0;
         if (string.IsNullOrEmpty(id)) id = Guid.NewGuid().ToString("N");
         // A ringtone with no explicit volume, and any preview, follow later SetIncomingVolume
         // calls. An explicit volume stays fixed.
@@ -485,7 +485,7 @@ public static class NativeCallSounds
     public static void SetVolume(string channel, double volume)
     {
         if (!IsChannel(channel)) return;
-        volume = double.IsFinite(volume) ? Math.Clamp(volume, 0.0, 1.0) : 1.0;
+        volume = !double.IsNaN(volume) && !double.IsInfinity(volume) ? Math.Min(Math.Max(volume, 0.0), 1.0) : 1.0;
         Playing? cur;
         lock (_lock) _channels.TryGetValue(channel, out cur);
         if (cur is null) return;
@@ -519,7 +519,7 @@ public static class NativeCallSounds
                 // appears inside the label is used, so a label that wraps the device name with
                 // extra text still matches.
                 o = all.FirstOrDefault(d => string.Equals(d.Name, label, StringComparison.OrdinalIgnoreCase))
-                    ?? all.FirstOrDefault(d => !string.IsNullOrEmpty(d.Name) && label!.Contains(d.Name, StringComparison.OrdinalIgnoreCase));
+                    ?? all.FirstOrDefault(d => !string.IsNullOrEmpty(d.Name) && label!.IndexOf(d.Name, StringComparison.OrdinalIgnoreCase) >= 0);
                 how = o is not null ? "label match" : $"label '{label}' nahi mila — Windows default";
             }
         }
@@ -652,7 +652,7 @@ public static class NativeCallSounds
             p = NewPlayer();
             var w = new Warm { Player = p };
             p.MediaOpened += (_, _) => w.Opened = true;
-            p.MediaFailed += (_, e) =>
+            p.MediaFailed += (s, e) =>
             {
                 bool mine;
                 lock (_lock)
