@@ -59,8 +59,8 @@ namespace Windows.Media.Core
         public static MediaSource CreateFromStream(IRandomAccessStream stream, string contentType)
         {
             var s = stream.AsStreamForRead();
-            var head = new byte[Math.Min(24, s.Length - s.Position)];
             var length = s.Length - s.Position;
+            var head = new byte[Math.Min(24, length)];
             s.Read(head, 0, head.Length);
             return new MediaSource(contentType, head, length);
         }
@@ -119,16 +119,14 @@ namespace Windows.Media.Playback
 
         public void Play()
         {
-            MediaSource? s;
-            int gen;
             lock (_gate)
             {
-                if ((s = _source) is null) return;
+                if (_source is not { } s) return;
                 CancelEnd();
-                gen = _gen;
+                Write("play", s);
+                var gen = _gen;
                 if (!IsLoopingEnabled) _end = new Timer(_ => Ended(gen), null, s.Length * 8 / 128, Timeout.Infinite);
             }
-            Write("play", s);
         }
 
         public void Pause()
