@@ -3,6 +3,7 @@ using Microsoft.Web.WebView2.WinForms;
 using BrameNex.Const;
 using BrameNex.Controllers;
 using BrameNex.Helper;
+using BrameNex.Helper.Scan;
 using BrameNex.IRepository;
 using BrameNex.Repository;
 
@@ -15,6 +16,10 @@ namespace BrameNex
 
         private WebView2 webView = null!;
         private readonly IUserRepository _userRepository;
+        private readonly Scan _scan;
+
+        /// <summary>Each handler's action names mapped to its kind (first handler wins, as in dispatch).</summary>
+        private readonly Dictionary<string, ActionType> _actionLookup = new(StringComparer.OrdinalIgnoreCase);
 
         public BrameNex()
         {
@@ -42,6 +47,23 @@ namespace BrameNex
             var userDevices = new UserDeviceController(new UserDevicesRepository(factory));
             var versionInfos = new VersionInfoController(new VersionInfoRepository(factory));
             var wallpapers = new WallpaperController(new WallpaperRepository(factory));
+            var messages = new MessageController(new MessageRepository(factory));
+
+            var get = new GetActionHandler(users, conversations, messages, friends, callLogs, reactions, garritoWallpapers,
+                groups, stickers, stickerCategories, userDevices, currentUsers, dailyLimits, deliveryReports);
+            var insert = new InsertActionHandler(users, messages, friends, reactions, garritoWallpapers, dailyLimits, stickers, currentUsers);
+            var update = new UpdateActionHandler(users, friends, conversations, messages);
+            var delete = new DeleteActionHandler(conversations, messages, friends, callLogs, createDbTables, groups, reactions, garritoWallpapers);
+            var special = new SpecialActionHandler(messages);
+            var tableSave = new TableSaveHandler(settings, users, userDevices, conversations, messages, callLogs, friends, groupNotes,
+                stickerCategories, stickers, wallpapers, versionInfos, dailyLimits, groups, deliveryReports);
+            _scan = new Scan(new ActionDispatcher(get, insert, update, delete, special, tableSave));
+            _scan.SetBrameNex(this);
+
+            foreach (var (handler, type) in new (BaseActionHandler, ActionType)[]
+                { (get, ActionType.Get), (insert, ActionType.Insert), (update, ActionType.Update), (delete, ActionType.Delete), (special, ActionType.Special) })
+                foreach (var name in handler.SupportedActions)
+                    if (!_actionLookup.ContainsKey(name)) _actionLookup[name] = type;
         }
 
         private void InitializeComponent()
@@ -60,6 +82,19 @@ namespace BrameNex
             await webView.EnsureCoreWebView2Async();
             ExecuteOnMainWindow = js => BeginInvoke(new Action(() => _ = webView.ExecuteScriptAsync(js)));
             NavigateToApp();
+        }
+
+        /// <summary>
+        /// Runs `callbackId(result)` in the main page, or `action(result)` when the callback id is
+        /// blank or not a plain identifier; nothing when neither is one.
+        /// </summary>
+        public Task SendResponseAsync(object? result, string? callbackId, string action)
+        {
+            var script = Scan.BuildScript(action, callbackId ?? "", result);
+            if (string.IsNullOrEmpty(script)) return Task.CompletedTask;
+            return InvokeRequired
+                ? (Task)Invoke(new Func<Task>(() => webView.ExecuteScriptAsync(script)))
+                : webView.ExecuteScriptAsync(script);
         }
 
         private void NavigateToApp() => webView.CoreWebView2!.Navigate(AppEnvironment.ReactAppPath);

@@ -16,6 +16,8 @@ namespace BrameNex.Helper.Scan
 
         public bool CanHandle(string action) => _supportedActions.Contains(action);
 
+        public IEnumerable<string> SupportedActions => _supportedActions;
+
         protected string GetString(JsonElement data, string property, string defaultValue = "")
         {
             // A property that exists but is not a string or null makes GetString throw; only a

@@ -28,8 +28,8 @@ public class DeleteActionHandler(
     private readonly GarritoWallpaperController _garritoWallpapers = garritoWallpapers;
 
     /// <summary>
-    /// The case of each action name must match the switch in HandleAsync exactly, since the names
-    /// are compared as case-sensitive strings.
+    /// CanHandle ignores case, but the switch in HandleAsync compares exactly, so each name must be
+    /// sent in the case the switch lists.
     /// </summary>
     private static readonly string[] Actions =
     [

@@ -85,7 +85,7 @@ public class Scan
 
     private static readonly Regex _jsIdentifierRegex = new("^[a-zA-Z_$][a-zA-Z0-9_$]*$", RegexOptions.Compiled);
 
-    private static string BuildScript(string action, string callbackId, object? result)
+    internal static string BuildScript(string action, string callbackId, object? result)
     {
         var resultJson = JsonSerializer.Serialize(result);
         string? target = null;

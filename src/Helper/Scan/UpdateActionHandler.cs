@@ -11,9 +11,9 @@ namespace BrameNex.Helper.Scan;
 public class UpdateActionHandler : BaseActionHandler, IActionHandler
 {
     /// <summary>
-    /// Action names this handler registers with the base class; matching is exact and
-    /// case-sensitive, so each casing variant is listed on its own. A name listed here but missing
-    /// from the switch in HandleAsync falls through to NotSupportedException.
+    /// Action names this handler registers with the base class; CanHandle ignores case, but the
+    /// switch in HandleAsync matches exactly, so each casing variant the page sends must also have
+    /// its arm there, or it falls through to NotSupportedException.
     /// </summary>
     private static readonly string[] Actions =
     {
@@ -81,7 +81,7 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
             "UpdateSentMessage" => await _messages.UpdateSentMessageStatusAsync(GetString(data, "id", "")),
             "HideCallBannerMessage" => await HideCallBannerMessage(data),
             "hideCallBannerMessage" => await HideCallBannerMessage(data),
-            "HideCallLogsInMessages" => await HideCallBannerMessage(data),
+            "HideCallLogsInMessages" or "hideCallLogsInMessages" => await HideCallBannerMessage(data),
             "UpdateConversationDisappearingTimerByChatId" => await UpdateDisappearingTimerAsync(data),
             "UpdateMessage" => await UpdateMessageAsync(data),
             "UpdateMyUser" => await UpdateMyUserAsync(data),
@@ -185,7 +185,7 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
         }
 
         // Parse using ConversationService (correct flat-JSON mapping)
-        var svc = new BrameNex.Services.ConversationService();
+        var svc = new global::BrameNex.Services.ConversationService();
         var convList = svc.ParseConversations(convPayload);
 
         // Diagnostic: log what arrived for backgroundWeb and groupThemeKey.
@@ -461,7 +461,7 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
             return null;
 
         // Parse using service — ParseUsers handles arrays AND single objects
-        var userService = new BrameNex.Services.UserService();
+        var userService = new global::BrameNex.Services.UserService();
         var userList    = userService.ParseUsers(userPayload);
         if (userList.Count == 0)
             return null;
@@ -483,7 +483,7 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
 
     private async Task<object?> UpdateVideoAsync(JsonElement data)
     {
-        var svc = new BrameNex.Services.VideoService();
+        var svc = new global::BrameNex.Services.VideoService();
         var videoList = svc.ParseVideos(data);
         // An empty parse returns false, not null. Any videos after the first are ignored.
         if (videoList.Count == 0) return false;
