@@ -84,10 +84,7 @@ namespace BrameNex.Helper
             using var dialog = new FolderBrowserDialog
             {
                 Description = title,
-                UseDescriptionForTitle = true,
                 ShowNewFolderButton = true,
-                AutoUpgradeEnabled = true,
-                InitialDirectory = start,
                 SelectedPath = start
             };
             return dialog.ShowDialog(owner) == DialogResult.OK ? dialog.SelectedPath : null;

@@ -114,7 +114,8 @@ namespace BrameNex.Helper
 
         /// <summary>
         /// A file counts as owned only when it sits directly in one of OwnedSubfolders under the
-        /// media root and begins with the DPAPI blob header; any exception gives false.
+        /// media root and begins with the DPAPI blob header (under Mono: opens with the media key);
+        /// any exception gives false.
         /// </summary>
         internal static bool IsGarritoOwnedMediaFile(string fullPath, string mediaRoot)
         {
@@ -132,8 +133,16 @@ namespace BrameNex.Helper
                     return false;
                 if (!OwnedSubfolders.Contains(Path.GetFileName(parent), StringComparer.OrdinalIgnoreCase))
                     return false;
-                return StartsWithDpapiHeader(full);
+                // Mono's ProtectedData writes no DPAPI header; there a file is ours when the media
+                // key opens it.
+                return StartsWithDpapiHeader(full) || OpensWithMediaKey(full);
             }
+            catch { return false; }
+        }
+
+        private static bool OpensWithMediaKey(string path)
+        {
+            try { SecureConfigService.UnprotectMediaFile(path, File.ReadAllBytes(path)); return true; }
             catch { return false; }
         }
 

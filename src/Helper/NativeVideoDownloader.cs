@@ -35,6 +35,57 @@ namespace BrameNex.Helper
         }
 
         /// <summary>
+        /// AES-GCM decrypt without AAD (AES-ECB + GHASH + CTR): cipherAndTag is the ciphertext
+        /// followed by the 16-byte tag. Null when the tag doesn't match.
+        /// </summary>
+        public static byte[]? Decrypt(byte[] key, ReadOnlySpan<byte> iv, ReadOnlySpan<byte> cipherAndTag)
+        {
+            if (cipherAndTag.Length < TagSize || iv.Length == 0) return null;
+            using var aes = System.Security.Cryptography.Aes.Create();
+            aes.Mode = System.Security.Cryptography.CipherMode.ECB;
+            aes.Padding = System.Security.Cryptography.PaddingMode.None;
+            aes.Key = key;
+            using var ecb = aes.CreateEncryptor();
+            byte[] h = new byte[TagSize], j0 = new byte[TagSize], lens = new byte[TagSize];
+            ecb.TransformBlock(h, 0, TagSize, h, 0);
+            var gh = new GHash(h);
+            if (iv.Length == 12) { iv.CopyTo(j0); j0[15] = 1; }
+            else
+            {
+                gh.Update(iv); gh.PadToBlock();
+                BinaryPrimitives.WriteUInt64BigEndian(lens.AsSpan(8), (ulong)iv.Length * 8);
+                gh.UpdateBlock(lens); gh.Final(j0); gh.Reset();
+            }
+            int n = cipherAndTag.Length - TagSize;
+            var cipher = cipherAndTag.Slice(0, n);
+            gh.Update(cipher); gh.PadToBlock();
+            BinaryPrimitives.WriteUInt64BigEndian(lens.AsSpan(0), 0);
+            BinaryPrimitives.WriteUInt64BigEndian(lens.AsSpan(8), (ulong)n * 8);
+            gh.UpdateBlock(lens);
+            byte[] s = new byte[TagSize], ek = new byte[TagSize];
+            gh.Final(s);
+            ecb.TransformBlock(j0, 0, TagSize, ek, 0);
+            // Constant-time compare of the computed tag E(K, J0) ^ S with the received one.
+            int diff = 0;
+            for (int i = 0; i < TagSize; i++) diff |= ek[i] ^ s[i] ^ cipherAndTag[n + i];
+            if (diff != 0) return null;
+
+            // CTR from inc32(J0), a batch of counter blocks encrypted per call.
+            var plain = new byte[n];
+            var ctr = (byte[])j0.Clone();
+            var blocks = new byte[4096];
+            var stream = new byte[blocks.Length];
+            for (int off = 0; off < n; off += blocks.Length)
+            {
+                int len = Math.Min(blocks.Length, n - off), count = (len + TagSize - 1) / TagSize;
+                for (int b = 0; b < count; b++) { Inc32(ctr); Buffer.BlockCopy(ctr, 0, blocks, b * TagSize, TagSize); }
+                ecb.TransformBlock(blocks, 0, count * TagSize, stream, 0);
+                for (int i = 0; i < len; i++) plain[off + i] = (byte)(cipher[off + i] ^ stream[i]);
+            }
+            return plain;
+        }
+
+        /// <summary>
         /// GCM ka GHASH — Shoup 4-bit nibble table har GHASH instance ke liye. Per-block x*H mult
         /// bit-by-bit (128 iter) ke bajaye 16 precomputed entries se hota hai. Instance stateful hai
         /// (stream-safe).
@@ -92,7 +143,7 @@ namespace BrameNex.Helper
             {
                 // Must be called before hashing a new message; otherwise the old Y and any
                 // leftover partial bytes carry over into it.
-                Array.Clear(_y);
+                Array.Clear(_y, 0, _y.Length);
                 _partialLen = 0;
             }
 
@@ -195,11 +246,10 @@ namespace BrameNex.Helper
         public const long MaxBytes = 1024L * 1024 * 1024;
 
         /// <summary>
-        /// Connections are recycled every 5 minutes so a long-lived client picks up DNS changes.
         /// The 20-minute timeout covers the whole body, because the body is read through this
         /// client.
         /// </summary>
-        private static readonly HttpClient Http = new HttpClient(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(5) })
+        private static readonly HttpClient Http = new HttpClient()
         {
             Timeout = TimeSpan.FromMinutes(20)
         };
@@ -315,7 +365,7 @@ namespace BrameNex.Helper
             // A declared length over the cap fails before any body bytes are read.
             if (total > MaxBytes) throw new TooLargeException();
 
-            using Stream s = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using Stream s = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false);
             // With a known length, exactly that many bytes are allocated. Without one, the buffer
             // starts at 4 MiB and doubles, capped at MaxBytes: 4, 8, 16 MiB and so on.
             byte[] buffer = total > 0 ? new byte[total] : new byte[4 * 1024 * 1024];
@@ -324,7 +374,7 @@ namespace BrameNex.Helper
             byte[] chunk = new byte[256 * 1024];
             while (true)
             {
-                int n = await s.ReadAsync(chunk.AsMemory(0, chunk.Length), ct).ConfigureAwait(false);
+                int n = await s.ReadAsync(chunk, 0, chunk.Length, ct).ConfigureAwait(false);
                 if (n <= 0) break;
                 if (received + n > buffer.Length)
                 {
@@ -396,7 +446,7 @@ namespace BrameNex.Helper
             if (hex.Length % 2 != 0) return null;
             try
             {
-                byte[] key = Convert.FromHexString(hex);
+                byte[] key = Enumerable.Range(0, hex.Length / 2).Select(i => byte.Parse(hex.Substring(i * 2, 2), System.Globalization.NumberStyles.AllowHexSpecifier)).ToArray();
                 return key.Length is 16 or 24 or 32 ? key : null;
             }
             catch

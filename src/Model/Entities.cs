@@ -613,6 +613,9 @@ namespace BrameNex.Model
         [Column("VideoFilePath")]
         [MaxLength(500)]
         public string VideoFilePath { get; set; }
+
+        [Column("MimeType")]
+        public string MimeType { get; set; }
     }
 
     /// <summary>

@@ -328,5 +328,39 @@ namespace BrameNex.Model
 
         [Column("viewOnceOpenedByFriend")]
         public bool ViewOnceOpenedByFriend { get; set; }
+
+        /// <summary>
+        /// View-once and bubble state: who has opened the media, whether the sender's timer runs,
+        /// whether it is closed, and the bubble's time to live (-5 once expired).
+        /// </summary>
+        [Column("isMediaOpen")]
+        public bool? IsMediaOpen { get; set; }
+
+        [Column("isMediaOpenFriend")]
+        public bool? IsMediaOpenFriend { get; set; }
+
+        [Column("senderTimer")]
+        public bool? SenderTimer { get; set; }
+
+        [Column("isMediaClosed")]
+        public bool? IsMediaClosed { get; set; }
+
+        [Column("isResponseRcved")]
+        public bool? IsResponseRcved { get; set; }
+
+        [Column("bubbleMessageTtl")]
+        public int? BubbleMessageTtl { get; set; }
+
+        [Column("recDuration")]
+        public string RecDuration { get; set; }
+
+        [Column("playStatus")]
+        public bool? PlayStatus { get; set; }
+
+        /// <summary>
+        /// Call-log messages show in the call list until hidden for their conversation.
+        /// </summary>
+        [Column("isVisibleInCallLogs")]
+        public bool IsVisibleInCallLogs { get; set; } = true;
     }
 }

@@ -6,11 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using BrameNex.Data;
 using BrameNex.Helper;
-using BrameNex.Helper.Decryption;
-using BrameNex.Helper.FileSystems;
-using BrameNex.Helper.GlobalNotifierLogger;
 using BrameNex.Helper.Others;
-using BrameNex.Helper.TaskManager;
 using BrameNex.IRepository;
 using BrameNex.Model;
 
@@ -268,16 +264,7 @@ namespace BrameNex.Repository
                 if (prefix.Length + base64Len > 1073741823)
                     return false;
 
-                var videoBytes = video;
-                // The data URL is written straight into one string buffer of exact length, so no
-                // separate base64 string and no concatenated copy are built for a large video.
-                string content = string.Create(prefix.Length + (int)base64Len, (prefix, videoBytes), static (span, st) =>
-                {
-                    st.prefix.AsSpan().CopyTo(span);
-                    // The span after the prefix is exactly base64Len chars, which is the size the
-                    // conversion needs, so the result is not checked.
-                    Convert.TryToBase64Chars(st.videoBytes, span.Slice(st.prefix.Length), out _);
-                });
+                string content = prefix + Convert.ToBase64String(video);
 
                 using var ctx = await _factory.CreateContextAsync();
 
@@ -285,7 +272,7 @@ namespace BrameNex.Repository
 
                 if (row == null)
                 {
-                    row = new BrameNex.Model.Video
+                    row = new global::BrameNex.Model.Video
                     {
                         MsgCreated = msgCreated,
                         VideoFilePath = remoteUrl ?? ""

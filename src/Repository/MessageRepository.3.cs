@@ -1,23 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using BrameNex.Controllers;
-using BrameNex.Controllers.SerilogHandler;
-using BrameNex.DataBaseLogic.DBSingleton;
-using BrameNex.Handling.HelperClasses;
-using BrameNex.Helpers;
-using BrameNex.Helpers.ChatLogsLogic;
-using BrameNex.Helpers.Encryption;
-using BrameNex.Helpers.GeneralLogic.HelperClass;
-using BrameNex.Helpers.GeneralLogic.HelperClasses.Repository;
-using BrameNex.Helpers.GeneralLogic.Shared_Repository;
-using BrameNex.Helpers.Others;
-using BrameNex.Helpers.RestApi;
-using BrameNex.Helpers.Stickers;
-using BrameNex.HelperServices;
-using BrameNex.Interaction;
 using BrameNex.IRepository;
-using static BrameNex.Helpers.ImagesHandler.KeheManager;
-using BrameNex.Helpers.GeneralLogic.Controller.Controller;
 using System.Security.Cryptography;
 using BrameNex.Helper.DTO;
 using System.Linq;
@@ -28,7 +12,7 @@ using Video = BrameNex.Model.Video;
 
 namespace BrameNex.Repository
 {
-    public class MessageRepository : IMessageRepository
+    public partial class MessageRepository : IMessageRepository
     {
         /// <summary>
         /// Updates the properties of an existing message with the values from an updated message.
@@ -327,17 +311,7 @@ namespace BrameNex.Repository
                 // bytes.
                 string mimeType = GetMimeType(fullPath, fileType);
                 string prefix = "data:" + mimeType + ";base64,";
-                // Padded base64 turns every 3 bytes, with the last group rounded up, into 4 chars.
-                // For example, 10 bytes gives (10+2)/3 = 4 groups, which is 16 chars. The string
-                // is sized to exactly prefix plus this length.
-                int maxLength = ((decrypted.Length + 2) / 3) * 4; // upper bound for padded base64
-                // string.Create writes the prefix and the base64 straight into the final string.
-                // This avoids first building a separate base64 string and then concatenating it.
-                string result = string.Create(prefix.Length + maxLength, (prefix, decrypted), (span, state) =>
-                {
-                    state.prefix.AsSpan().CopyTo(span);
-                    Convert.TryToBase64Chars(state.decrypted, span.Slice(state.prefix.Length), out _);
-                });
+                string result = prefix + Convert.ToBase64String(decrypted);
                 MediaDiagLogger.Write("READ", $"type={fileType} path={filePath} → KAAMYAB ✅ decrypt={decrypted.Length} bytes mime={mimeType} base64Len={result.Length} | {(MediaDiagLogger.Magic(decrypted))}");
                 return result;
             }

@@ -100,7 +100,7 @@ namespace BrameNex.Repository
                     throw new ArgumentException("Invalid media fileName", nameof(fileName));
 
                 // An existing file with the same name is overwritten.
-                await File.WriteAllBytesAsync(Path.Combine(directory, safeFileName), protectedBytes);
+                using (var fs = new FileStream(Path.Combine(directory, safeFileName), FileMode.Create, FileAccess.Write, FileShare.None, 4096, true)) await fs.WriteAsync(protectedBytes, 0, protectedBytes.Length);
 
                 string relativePath = $"/media/{folder}/{safeFileName}";
                 Helper.MediaDiagLogger.Write("SAVE", $"type={type} name={Helper.MediaDiagLogger.Short(fileName)} → KAAMYAB ✅ in={inputLength} chars prefix='{prefix}' decoded={fileBytes.Length} bytes | {Helper.MediaDiagLogger.Magic(fileBytes)} → {relativePath}");

@@ -18,9 +18,9 @@ namespace BrameNex.Repository
         // ── helpers ───────────────────────────────────────────────────────
 
         private static Task<List<string>> CollectMediaPathsAsync(IQueryable<Model.Message> rows)
-            => rows.Select(m => m.ImageBlob + "|" + m.ThumbnailBlob + "|" +
-                                m.AudioBlob + "|" + m.DocBlob + "|" +
-                                m.VideoFilePath + "|" + m.VoiceFilePath)
+            => rows.Select(m => (m.ImageBlob ?? "") + "|" + (m.ThumbnailBlob ?? "") + "|" +
+                                (m.AudioBlob ?? "") + "|" + (m.DocBlob ?? "") + "|" +
+                                (m.VideoFilePath ?? "") + "|" + (m.VoiceFilePath ?? ""))
                    .AsNoTracking().ToListAsync()
                    .ContinueWith(t =>
                    {
@@ -295,7 +295,7 @@ namespace BrameNex.Repository
             message.IsResponseRcved        = false;
             message.BubbleMessageTtl       = 0;
             // Resets every view-once flag so the bubble can run its timer again from the start.
-            message.BubbleMessageAddedTime = 3;
+            message.BubbleMessageAddedTime = "3";
             await _context.SaveChangesAsync();
             return true;
         }
@@ -517,17 +517,18 @@ namespace BrameNex.Repository
                 return (null, null);
             // Drops the 7-character ";base64" suffix, leaving only the declared MIME type.
             var mime = header.Substring(0, header.Length - 7);
-            var b64 = s.AsSpan(commaIdx + 1);                    // zero-copy base64 slice
+            var b64 = s.AsSpan(commaIdx + 1);                    // base64 slice
             var len = b64.Length;
             if (len == 0 || (len % 4) != 0) return (null, null);
             // Base64 length is a multiple of 4 here, so the decoded size is three bytes per four
             // characters minus one per trailing '='. Example: "QUJD" is 4 chars with no padding,
             // giving 3 bytes; "QUI=" gives 2 bytes.
             int pad = (b64[len - 1] == '=' ? 1 : 0) + (b64[len - 2] == '=' ? 1 : 0);
-            var bytes = new byte[(len / 4) * 3 - pad];
+            byte[] bytes;
             // Rejects invalid characters and any padding that does not match the computed buffer
             // size exactly, so a partly decoded buffer is never returned.
-            if (!Convert.TryFromBase64Chars(b64, bytes, out int written) || written != bytes.Length)
+            try { bytes = Convert.FromBase64String(b64.ToString()); } catch (FormatException) { return (null, null); }
+            if (bytes.Length != (len / 4) * 3 - pad)
                 return (null, null);
             if (!mime.StartsWith("video/", StringComparison.OrdinalIgnoreCase))
             {
