@@ -32,6 +32,7 @@ namespace BrameNex
             var garritoWallpapers = new GarritoWallpaperController(new GarritoWallpaperRepository(factory));
             var groups = new GroupController(new GroupRepository(factory));
             var groupNotes = new GroupNoteController(new GroupNotesRepository(factory));
+            var messages = new MessageController(new MessageRepository(factory));
             var deliveryReports = new MessageDeliveryReportController(new MessageDeliveryReportRepository(factory));
             var reactions = new ReactionController(new ReactionRepository(factory));
             var settings = new SettingController(new SettingRepository(factory));
