@@ -4,6 +4,7 @@ using BrameNex.Const;
 using BrameNex.Controllers;
 using BrameNex.Helper;
 using BrameNex.Helper.Scan;
+using BrameNex.Helper.Security;
 using BrameNex.IRepository;
 using BrameNex.Repository;
 
@@ -80,7 +81,16 @@ namespace BrameNex
         private async Task InitializeWebViewAsync()
         {
             await webView.EnsureCoreWebView2Async();
+            var core = webView.CoreWebView2!;
+            core.WebMessageReceived += async (_, e) => await ProcessWebMessageAsync(e.WebMessageAsJson);
+            DevToolsGate.Attach(core, "main");
+            DevToolsGate.HookShortcutKeys(webView);
+            await core.AddScriptToExecuteOnDocumentCreatedAsync(NativeCallSounds.FlagScript);
+            await core.AddScriptToExecuteOnDocumentCreatedAsync(WebStorageKey.InjectScript());
+            if (DiagnosticCapture.Enabled()) await core.AddScriptToExecuteOnDocumentCreatedAsync(DiagnosticCapture.ForwarderScript);
             ExecuteOnMainWindow = js => BeginInvoke(new Action(() => _ = webView.ExecuteScriptAsync(js)));
+            DownloadFolderPicker.ShowOnMainWindow = (title, start) =>
+                Task.FromResult((string)Invoke(new Func<string>(() => DownloadFolderPicker.ShowDialog(this, title, start))));
             NavigateToApp();
         }
 
