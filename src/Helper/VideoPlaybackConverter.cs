@@ -37,7 +37,7 @@ namespace BrameNex.Helper
         public static async Task<ThumbnailResult> ExtractThumbnailJpegAsync(byte[] source, string tag, int maxSize)
         {
             var (output, error) = await RunFfmpegAsync(source, "thumb.jpg",
-                $"-frames:v 1 -vf scale=w='min({maxSize},iw)':h='min({maxSize},ih)':force_original_aspect_ratio=decrease -q:v 3", tag);
+                $"-frames:v 1 -vf \"scale=w=min({maxSize}\\,iw):h=min({maxSize}\\,ih):force_original_aspect_ratio=decrease\" -q:v 3", tag);
             return new ThumbnailResult { Success = output != null, Error = error, Jpeg = output };
         }
 
