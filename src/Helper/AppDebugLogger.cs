@@ -72,8 +72,24 @@ namespace BrameNex.Helper
             }
         }
 
+        /// <summary>
+        /// Appends one redacted line to app-debug.log while the server allows debug logging; the
+        /// file is rotated to ".1" past MAX_BYTES and a new file starts with the app version.
+        /// </summary>
         public static void Write(string level, string source, string message)
         {
+            try
+            {
+                if (!IsEnabled) return;
+                lock (_lock)
+                {
+                    var file = new FileInfo(FilePath);
+                    if (file.Exists && file.Length > MAX_BYTES) { File.Delete(FilePath + ".1"); File.Move(FilePath, FilePath + ".1"); }
+                    string header = File.Exists(FilePath) ? "" : $"=== brameNex {GetVersionSafe()} ==={Environment.NewLine}";
+                    File.AppendAllText(FilePath, header + $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] [{source}] {Redact(message)}{Environment.NewLine}");
+                }
+            }
+            catch { }
         }
 
         /// <summary>
