@@ -15,7 +15,7 @@ namespace BrameNex
         /// <summary>Runs a script in the main page; set once the web view is ready.</summary>
         public static Action<string>? ExecuteOnMainWindow;
 
-        private WebView2 webView = null!;
+        internal WebView2 webView = null!;
         private readonly IUserRepository _userRepository;
         private readonly Scan _scan;
 
