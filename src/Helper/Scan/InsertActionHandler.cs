@@ -99,9 +99,9 @@ public class InsertActionHandler(
         try
         {
             return await messages.SaveMediaToDownloadsAsync(GetLong(data, "messageId"), created, GetString(data, "type"), GetString(data, "fileName"),
-                (percent, stage, received, total) => global::BrameNex.BrameNex.ExecuteOnMainWindow?.Invoke(
+                (percent, path, received, total) => global::BrameNex.BrameNex.ExecuteOnMainWindow?.Invoke(
                     "window.__garritoForwardEvent && window.__garritoForwardEvent('garritoSaveToDownloadsProgress', "
-                    + JsonSerializer.Serialize(new { created, percent, stage, received, total }) + ")"),
+                    + JsonSerializer.Serialize(new { created, percent, path, received, total }) + ")"),
                 cts.Token, folder);
         }
         finally
