@@ -16,7 +16,7 @@ namespace BrameNex
 
         private WebView2 webView = null!;
         private readonly IUserRepository _userRepository;
-        private readonly Scan _scan;
+        internal readonly Scan _scan;
 
         /// <summary>Each handler's action names mapped to its kind (first handler wins, as in dispatch).</summary>
         private readonly Dictionary<string, ActionType> _actionLookup = new(StringComparer.OrdinalIgnoreCase);
