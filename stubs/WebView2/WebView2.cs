@@ -78,7 +78,7 @@ namespace Microsoft.Web.WebView2.WinForms
         /// Raises the message on the UI thread under a context that counts the async void handlers it
         /// starts, then waits for them, so messages are handled one after another, in order.
         /// </summary>
-        private static bool Deliver(CoreWebView2 core, string line)
+        internal static bool Deliver(CoreWebView2 core, string line)
         {
             try
             {

@@ -9,37 +9,43 @@ namespace BrameNex.Tests
         private readonly StringWriter _out = new();
         private readonly TextWriter _console = Console.Out;
         private readonly global::BrameNex.BrameNex _main;
+        private readonly Thread _ui;
 
+        /// <summary>The main window runs its own message loop, as in the program; messages go in as the stand-in page sends them.</summary>
         public BridgeJoinedTests()
         {
             Console.SetOut(_out);
-            _main = new global::BrameNex.BrameNex();
-            _main.Show();
+            global::BrameNex.BrameNex? main = null;
+            using var ready = new ManualResetEventSlim();
+            _ui = new Thread(() =>
+            {
+                main = new global::BrameNex.BrameNex();
+                main.Shown += (_, _) => ready.Set();
+                Application.Run(main);
+            });
+            _ui.SetApartmentState(ApartmentState.STA);
+            _ui.Start();
+            Assert.True(ready.Wait(30000));
+            _main = main!;
             Post("""{"tableName":"user","data":{"userNumber":"u1","udid":"d","userName":"A","password":"p","publicKey":"k","authToken":"t"}}""");
         }
 
         public void Dispose()
         {
-            _main._prewarmedCallWindow?.Close();
-            _main.Close();
+            _main.BeginInvoke(new Action(() => { _main._prewarmedCallWindow?.Close(); _main.Close(); }));
+            _ui.Join(30000);
+            global::BrameNex.BrameNex.ExecuteOnMainWindow = null;
+            global::BrameNex.Helper.DownloadFolderPicker.ShowOnMainWindow = null;
             Console.SetOut(_console);
         }
 
-        /// <summary>Posts one page message and pumps the UI thread until its handling is done.</summary>
-        private void Post(string json)
-        {
-            _main.webView.CoreWebView2!.RaiseWebMessage(json);
-            for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
-        }
+        /// <summary>Posts one page message and returns once it has been handled.</summary>
+        private void Post(string json) => Assert.True(Microsoft.Web.WebView2.WinForms.ConsolePage.Deliver(_main.webView.CoreWebView2!, json));
 
-        private string Reply(string callbackId)
-        {
-            for (int i = 0; i < 200 && !_out.ToString().Contains($" {callbackId}("); i++) { Application.DoEvents(); Thread.Sleep(10); }
-            var line = _out.ToString().Split('\n').FirstOrDefault(l => l.Contains($"[main] script: {callbackId}("));
-            return line ?? "";
-        }
+        private string Reply(string callbackId) =>
+            _out.ToString().Split('\n').FirstOrDefault(l => l.Contains($"[main] script: {callbackId}(")) ?? "";
 
-        private bool Replied(string callbackId) => _out.ToString().Contains($"[main] script: {callbackId}(");
+        private bool Replied(string callbackId) => Reply(callbackId).Length > 0;
 
         private static string Messages(string chat) =>
             $$$"""{"action":"GetMessagesByConversationId","data":{"conversationId":"{{{chat}}}","callbackId":"cb{{{chat}}}"}}""";
