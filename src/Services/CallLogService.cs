@@ -10,26 +10,8 @@ namespace BrameNex.Services
         /// Accepts one call log object or an array of them. Any other kind gives an empty list, and
         /// non-object array items are skipped.
         /// </summary>
-        public List<CallLog> ParseCallLogs(JsonElement callLogsElement)
-        {
-            IEnumerable<JsonElement> enumerable = callLogsElement.ValueKind switch
-            {
-                JsonValueKind.Object => new[] { callLogsElement },
-                JsonValueKind.Array => callLogsElement.EnumerateArray(),
-                _ => Array.Empty<JsonElement>()
-            };
-
-            var list = new List<CallLog>();
-            foreach (var item in enumerable)
-            {
-                if (item.ValueKind != JsonValueKind.Object)
-                    continue;
-
-                list.Add(CreateCallLogFromJson(item));
-            }
-
-            return list;
-        }
+        public List<CallLog> ParseCallLogs(JsonElement callLogsElement) =>
+            JsonHelper.Rows(callLogsElement).Select(CreateCallLogFromJson).ToList();
 
         private CallLog CreateCallLogFromJson(JsonElement item)
         {

@@ -10,26 +10,8 @@ namespace BrameNex.Services
         /// Accepts one setting object or an array of them. Any other kind gives an empty list, and
         /// non-object array items are skipped.
         /// </summary>
-        public List<Setting> ParseSettings(JsonElement settingsElement)
-        {
-            IEnumerable<JsonElement> enumerable = settingsElement.ValueKind switch
-            {
-                JsonValueKind.Object => new[] { settingsElement },
-                JsonValueKind.Array => settingsElement.EnumerateArray(),
-                _ => Array.Empty<JsonElement>()
-            };
-
-            var list = new List<Setting>();
-            foreach (var item in enumerable)
-            {
-                if (item.ValueKind != JsonValueKind.Object)
-                    continue;
-
-                list.Add(CreateSettingFromJson(item));
-            }
-
-            return list;
-        }
+        public List<Setting> ParseSettings(JsonElement settingsElement) =>
+            JsonHelper.Rows(settingsElement).Select(CreateSettingFromJson).ToList();
 
         private Setting CreateSettingFromJson(JsonElement item)
         {

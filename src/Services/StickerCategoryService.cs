@@ -10,26 +10,8 @@ namespace BrameNex.Services
         /// Accepts one category object or an array of them. Any other kind gives an empty list, and
         /// non-object array items are skipped.
         /// </summary>
-        public List<StickerCategory> ParseStickerCategories(JsonElement stickerCategoriesElement)
-        {
-            IEnumerable<JsonElement> enumerable = stickerCategoriesElement.ValueKind switch
-            {
-                JsonValueKind.Object => new[] { stickerCategoriesElement },
-                JsonValueKind.Array => stickerCategoriesElement.EnumerateArray(),
-                _ => Array.Empty<JsonElement>()
-            };
-
-            var list = new List<StickerCategory>();
-            foreach (var item in enumerable)
-            {
-                if (item.ValueKind != JsonValueKind.Object)
-                    continue;
-
-                list.Add(CreateStickerCategoryFromJson(item));
-            }
-
-            return list;
-        }
+        public List<StickerCategory> ParseStickerCategories(JsonElement stickerCategoriesElement) =>
+            JsonHelper.Rows(stickerCategoriesElement).Select(CreateStickerCategoryFromJson).ToList();
 
         private StickerCategory CreateStickerCategoryFromJson(JsonElement item)
         {

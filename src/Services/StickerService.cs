@@ -10,26 +10,8 @@ namespace BrameNex.Services
         /// Accepts one sticker object or an array of them. Any other kind gives an empty list, and
         /// non-object array items are skipped.
         /// </summary>
-        public List<Sticker> ParseStickers(JsonElement stickersElement)
-        {
-            IEnumerable<JsonElement> enumerable = stickersElement.ValueKind switch
-            {
-                JsonValueKind.Object => new[] { stickersElement },
-                JsonValueKind.Array => stickersElement.EnumerateArray(),
-                _ => Array.Empty<JsonElement>()
-            };
-
-            var list = new List<Sticker>();
-            foreach (var item in enumerable)
-            {
-                if (item.ValueKind != JsonValueKind.Object)
-                    continue;
-
-                list.Add(CreateStickerFromJson(item));
-            }
-
-            return list;
-        }
+        public List<Sticker> ParseStickers(JsonElement stickersElement) =>
+            JsonHelper.Rows(stickersElement).Select(CreateStickerFromJson).ToList();
 
         private Sticker CreateStickerFromJson(JsonElement item)
         {

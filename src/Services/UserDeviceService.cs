@@ -10,26 +10,8 @@ namespace BrameNex.Services
         /// Accepts one device object or an array of them. Any other kind gives an empty list, and
         /// non-object array items are skipped.
         /// </summary>
-        public List<UserDevice> ParseUserDevices(JsonElement userDevicesElement)
-        {
-            IEnumerable<JsonElement> enumerable = userDevicesElement.ValueKind switch
-            {
-                JsonValueKind.Object => new[] { userDevicesElement },
-                JsonValueKind.Array => userDevicesElement.EnumerateArray(),
-                _ => Array.Empty<JsonElement>()
-            };
-
-            var list = new List<UserDevice>();
-            foreach (var item in enumerable)
-            {
-                if (item.ValueKind != JsonValueKind.Object)
-                    continue;
-
-                list.Add(CreateUserDeviceFromJson(item));
-            }
-
-            return list;
-        }
+        public List<UserDevice> ParseUserDevices(JsonElement userDevicesElement) =>
+            JsonHelper.Rows(userDevicesElement).Select(CreateUserDeviceFromJson).ToList();
 
         private UserDevice CreateUserDeviceFromJson(JsonElement item)
         {

@@ -10,26 +10,8 @@ namespace BrameNex.Services
         /// Accepts one user object or an array of them. Any other kind gives an empty list, and
         /// non-object array items are skipped.
         /// </summary>
-        public List<User> ParseUsers(JsonElement usersElement)
-        {
-            IEnumerable<JsonElement> enumerable = usersElement.ValueKind switch
-            {
-                JsonValueKind.Object => new[] { usersElement },
-                JsonValueKind.Array => usersElement.EnumerateArray(),
-                _ => Array.Empty<JsonElement>()
-            };
-
-            var list = new List<User>();
-            foreach (var item in enumerable)
-            {
-                if (item.ValueKind != JsonValueKind.Object)
-                    continue;
-
-                list.Add(CreateUserFromJson(item));
-            }
-
-            return list;
-        }
+        public List<User> ParseUsers(JsonElement usersElement) =>
+            JsonHelper.Rows(usersElement).Select(CreateUserFromJson).ToList();
 
         /// <summary>
         /// Missing fields never throw. Strings stay null, plain ints and bools fall back to 0 and

@@ -13,19 +13,9 @@ namespace BrameNex.Services
         /// </summary>
         public List<VersionInfo> VersionInfoParsing(JsonElement versionInfoElement)
         {
-            IEnumerable<JsonElement> enumerable = versionInfoElement.ValueKind switch
-            {
-                JsonValueKind.Object => new[] { versionInfoElement },
-                JsonValueKind.Array => versionInfoElement.EnumerateArray(),
-                _ => Array.Empty<JsonElement>()
-            };
-
             var list = new List<VersionInfo>();
-            foreach (var item in enumerable)
+            foreach (var item in JsonHelper.Rows(versionInfoElement))
             {
-                if (item.ValueKind != JsonValueKind.Object)
-                    continue;
-
                 var version = JsonHelper.GetNullableInt(item, "version");
 
                 // Skip rows without a version

@@ -8,6 +8,17 @@ namespace BrameNex.Helper.Scan;
 public static class JsonHelper
 {
     /// <summary>
+    /// The rows of a table payload: one object, or the objects of an array; any other kind gives
+    /// none, and non-object array items are skipped.
+    /// </summary>
+    public static IEnumerable<JsonElement> Rows(JsonElement element) => element.ValueKind switch
+    {
+        JsonValueKind.Object => new[] { element },
+        JsonValueKind.Array => element.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.Object),
+        _ => Array.Empty<JsonElement>()
+    };
+
+    /// <summary>
     /// Returns the first listed property that is present and not null, so earlier names take
     /// priority; a present but null property falls through to the next name.
     /// </summary>
