@@ -17,6 +17,7 @@ namespace BrameNex
 
         internal WebView2 webView = null!;
         private readonly IUserRepository _userRepository;
+        private readonly UserController _users;
         internal readonly Scan _scan;
 
         /// <summary>Each handler's action names mapped to its kind (first handler wins, as in dispatch).</summary>
@@ -44,7 +45,7 @@ namespace BrameNex
             var settings = new SettingController(new SettingRepository(factory));
             var stickerCategories = new StickerCategoryController(new StickerCategoryRepository(factory));
             var stickers = new StickerController(new StickerRepository(factory));
-            var users = new UserController(_userRepository);
+            var users = _users = new UserController(_userRepository);
             var userDevices = new UserDeviceController(new UserDevicesRepository(factory));
             var versionInfos = new VersionInfoController(new VersionInfoRepository(factory));
             var wallpapers = new WallpaperController(new WallpaperRepository(factory));

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using BrameNex.Const;
-using BrameNex.Controllers;
 using BrameNex.Helper;
 using BrameNex.Helper.Others;
 
@@ -62,7 +61,7 @@ namespace BrameNex
                         catch (Exception ex) { AppDebugLogger.Write("WARN", "SignalR", $"purana connection band nahi hua: {ex.Message}"); }
                     }
 
-                    var authToken = (await new UserController(_userRepository).GetUser().ConfigureAwait(false))?.authToken;
+                    var authToken = (await _users.GetUser().ConfigureAwait(false))?.authToken;
                     if (string.IsNullOrEmpty(authToken))
                     {
                         AppDebugLogger.Write("WARN", "SignalR", "DB me auth token nahi — connect nahi kiya");
@@ -111,7 +110,7 @@ namespace BrameNex
                 await Task.Yield();
                 var token = Guid.NewGuid().ToString("N");
                 lock (_deviceTokenLock) SecureTokenStore.Set(DeviceTokenName, token);
-                bool inRow = await new UserController(_userRepository).UpdateUdidInUserTableAsync(token).ConfigureAwait(false);
+                bool inRow = await _users.UpdateUdidInUserTableAsync(token).ConfigureAwait(false);
                 AppDebugLogger.Write("INFO", "DeviceToken", $"naya device token (user row: {inRow})");
             }
             catch (Exception ex)

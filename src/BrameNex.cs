@@ -315,20 +315,7 @@ namespace BrameNex
                         // Downloads ke andar di gayi file ho to explorer.exe /select se dikhao,
                         // warna user ka Downloads folder khol do.
                         {
-                            string? downloadsPath = null;
-                            try
-                            {
-                                var shellFolder = Microsoft.Win32.Registry.GetValue(
-                                    @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders",
-                                    "{374DE290-123F-4565-9164-39C4925E467B}", null) as string;
-                                // The registry value is used only if it names an existing folder.
-                                // Otherwise the path falls back to the Downloads folder under the
-                                // user profile.
-                                downloadsPath = !string.IsNullOrWhiteSpace(shellFolder) && Directory.Exists(shellFolder)
-                                    ? shellFolder
-                                    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-                            }
-                            catch { downloadsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"); }
+                            string? downloadsPath = global::BrameNex.Repository.MessageRepository.GetDownloadsFolder();
 
                             string? selectFile = null;
                             if (root.TryGetProperty("data", out var odData)

@@ -13,7 +13,7 @@ namespace BrameNex.Helper
         /// </summary>
         public static (byte[]? Data, string? Mime)? GetBytesIfExists(string? path)
         {
-            if (string.IsNullOrEmpty(path) || (!path.StartsWith("/media/") && !path.StartsWith("\\media\\"))) return null;
+            if (string.IsNullOrEmpty(path) || (!path.StartsWith(Const.AppEnvironment.MediaPathPrefix) && !path.StartsWith(Const.AppEnvironment.MediaPathPrefixBackslash))) return null;
             if (!MediaBlobStore.TryResolveContainedMediaPath(path, out var full) || !File.Exists(full)) return null;
             var data = SecureConfigService.UnprotectMediaFile(full, File.ReadAllBytes(full));
             return (data, NativeVideoDownloader.DetectMime(data));
