@@ -60,9 +60,7 @@ namespace BrameNex
                                     // number, counts as not allowed.
                                     bool allowed = dlA.ValueKind == JsonValueKind.True
                                         || (dlA.ValueKind == JsonValueKind.String && string.Equals(dlA.GetString(), "true", StringComparison.OrdinalIgnoreCase));
-                                    // The apply call is started without being awaited. Its
-                                    // exceptions are not caught by the surrounding try.
-                                    _ = Helper.SingleRingKeeper.Instance.ApplyServerDebugAsync(allowed);
+                                    await Helper.SingleRingKeeper.Instance.ApplyServerDebugAsync(allowed);
                                 }
                                 // The xID is stored whenever it is a string, even when "allowed"
                                 // is absent.

@@ -52,6 +52,8 @@ namespace BrameNex
         {
             await _webView.EnsureCoreWebView2Async();
             _webView.CoreWebView2!.NavigationCompleted += (_, _) => { _pageLoaded = true; PostCallData(); };
+            Helper.DevToolsGate.Attach(_webView.CoreWebView2, "call");
+            Helper.DevToolsGate.HookShortcutKeys(_webView);
             _webView.CoreWebView2.Navigate(AppEnvironment.ReactAppPath);
         }
 

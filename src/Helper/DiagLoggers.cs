@@ -62,7 +62,11 @@ namespace BrameNex.Helper
 
         internal bool ServerDebugAllowed => SecureTokenStore.Get(StoreName) == "true";
 
-        internal Task ApplyServerDebugAsync(bool allowed) =>
-            Task.Run(() => SecureTokenStore.Set(StoreName, allowed ? "true" : null));
+        /// <summary>Stores the permission before returning, so it is in force for the next message.</summary>
+        internal Task ApplyServerDebugAsync(bool allowed)
+        {
+            SecureTokenStore.Set(StoreName, allowed ? "true" : null);
+            return Task.CompletedTask;
+        }
     }
 }

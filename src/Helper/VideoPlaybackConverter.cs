@@ -49,10 +49,11 @@ namespace BrameNex.Helper
                 Directory.CreateDirectory(dir);
                 string input = Path.Combine(dir, "in.bin"), output = Path.Combine(dir, outName);
                 File.WriteAllBytes(input, source);
-                var psi = new ProcessStartInfo("ffmpeg", $"-y -hide_banner -loglevel error -i \"{input}\" {args} \"{output}\"")
+                var psi = new ProcessStartInfo("ffmpeg", $"-nostdin -y -hide_banner -loglevel error -i \"{input}\" {args} \"{output}\"")
                 {
                     UseShellExecute = false,
                     RedirectStandardError = true,
+                    RedirectStandardInput = true,
                     CreateNoWindow = true
                 };
                 using var p = Process.Start(psi)!;

@@ -1,3 +1,4 @@
+#nullable disable
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
@@ -15,8 +16,7 @@ public class Conversation
     public int Id { get; set; }
 
     /// <summary>
-    /// Not marked Required, yet non-nullable in C#, so EF treats it as required unless configured
-    /// otherwise.
+    /// Not marked Required, so EF lets it stay null like the other unmarked text columns.
     /// </summary>
     [Column("chatContainIDs")]
     public string ChatContainIDs { get; set; } = null!;
@@ -122,8 +122,7 @@ public class Conversation
     public int BubbleMessageTimer { get; set; }
 
     /// <summary>
-    /// Non-nullable strings like MutedAt are required by EF even though the initializer is null!;
-    /// callers must set them before saving.
+    /// Unmarked text columns like MutedAt may stay null; a new row need not set them.
     /// </summary>
     [Column("mutedAt")]
     [MaxLength(50)]

@@ -35,7 +35,7 @@ namespace BrameNex.Repository
             try
             {
                 // The table is treated as holding a single row: whichever row comes back first
-                // gets overwritten, and a new row is added only when the table is empty.
+                // gets replaced, and a new row is added only when the table is empty.
                 var existing = await _context.Set<CurrentUsers>().FirstOrDefaultAsync();
                 bool changed = false;
 
@@ -48,7 +48,9 @@ namespace BrameNex.Repository
                 {
                     if (existing.CurrentUserValue != incoming.CurrentUserValue)
                     {
-                        existing.CurrentUserValue = incoming.CurrentUserValue;
+                        // The value is the row's key, so the row is replaced rather than edited.
+                        _context.Set<CurrentUsers>().Remove(existing);
+                        await _context.Set<CurrentUsers>().AddAsync(incoming);
                         changed = true;
                     }
                 }

@@ -446,7 +446,7 @@ namespace BrameNex.Repository
                         if (string.IsNullOrEmpty(r.ImageBlobId))
                             r.ImageBlobId = r.Id.ToString();
                     }
-                    global::BrameNex.Helper.Others.BlobCache.Invalidate(r.Id);
+                    global::BrameNex.Helper.Others.BlobCache.Invalidate(r);
                 }
                 // Saved once for all rows; if no rows match, the file stays on disk and the call
                 // still succeeds.

@@ -115,8 +115,9 @@ namespace BrameNex.Repository
                         {
                             AddIfMediaPath(replaced, row.ImageBlob); AddIfMediaPath(replaced, row.ThumbnailBlob);
                             AddIfMediaPath(replaced, row.AudioBlob); AddIfMediaPath(replaced, row.DocBlob);
+                            BlobCache.Invalidate(row);
                             UpdateMessageProperties(row, msg);
-                            if (row.Id != 0) BlobCache.Invalidate(row.Id);
+                            BlobCache.Invalidate(row);
                         }
                         else
                         {
@@ -159,9 +160,10 @@ namespace BrameNex.Repository
             await using var _context = await _factory.CreateContextAsync();
             var row = await _context.Messages.FirstOrDefaultAsync(m => m.Created == created && (anyChat || m.ConversationId == conversationId));
             if (row == null) return null;
+            BlobCache.Invalidate(row);
             change(row);
             await _context.SaveChangesAsync();
-            BlobCache.Invalidate(row.Id);
+            BlobCache.Invalidate(row);
             return row;
         }
 

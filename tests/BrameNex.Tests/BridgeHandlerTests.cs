@@ -100,6 +100,8 @@ namespace BrameNex.Tests
             "{\"userNumber\":\"f-del\"}", "SELECT count(*) FROM friends WHERE userNumber='f-del'", "0")]
         [InlineData("messages", "{\"conversationId\":\"c-sp\",\"created\":\"1700000000301\",\"user\":\"u1\"}", "HandleBubbleMessageExpire",
             "{\"id\":\"1700000000301\",\"convoId\":\"c-sp\"}", "SELECT bubbleMessageTtl FROM messages WHERE created='1700000000301'", "-5")]
+        [InlineData("messages", "{\"conversationId\":\"c-ed\",\"created\":\"1700000000311\",\"content\":\"old\",\"user\":\"u1\"}", "UpdateExistingMessage",
+            "{\"id\":\"1700000000311\",\"conversationId\":\"c-ed\",\"newMsg\":{\"edited\":true,\"content\":\"new\"}}", "SELECT content || edited FROM messages WHERE created='1700000000311'", "new1")]
         public async Task A_write_of_each_handler_kind_changes_the_store(string table, string row, string action, string data, string sql, string expected)
         {
             await Bridge.Save(table, row);
@@ -121,6 +123,24 @@ namespace BrameNex.Tests
             Assert.StartsWith("data:image/png;base64,", (string)shared!);
             Assert.Same(shared, await second);
             Assert.NotSame(shared, await Bridge.Scan.QueryAsync("FetchBlobInternal", data));
+        }
+
+        [Fact]
+        public async Task A_blob_read_by_created_serves_the_new_image_after_the_media_changes()
+        {
+            var read = "{\"messageId\":1700000000411}";
+            await Bridge.SaveImageMessage("1700000000411", Bridge.Png(1000).DataUrl);
+            Assert.Equal(Bridge.Png(1000).DataUrl, (await Bridge.Act("GetBlobFromMessageStore", read)).GetString());
+            await Bridge.SaveImageMessage("1700000000411", Bridge.Png(1001).DataUrl);
+            Assert.Equal(Bridge.Png(1001).DataUrl, (await Bridge.Act("GetBlobFromMessageStore", read)).GetString());
+        }
+
+        [Fact]
+        public async Task A_second_current_user_replaces_the_first()
+        {
+            await Bridge.Act("SaveConversationToSQLite", "{\"currentUsers\":[{\"CurrentUserName\":\"ann\"}]}");
+            await Bridge.Act("SaveConversationToSQLite", "{\"currentUsers\":[{\"CurrentUserName\":\"bob\"}]}");
+            Assert.Equal("bob", (await Bridge.Act("GetCurrentUser")).GetString());
         }
 
         [Fact]

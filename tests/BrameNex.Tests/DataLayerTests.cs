@@ -6,12 +6,12 @@ namespace BrameNex.Tests
     /// <summary>The page's table saves through the form's Scan, read back from the SQLite file.</summary>
     public class DataLayerTests
     {
-        // Each row is saved with {0} = first, then again with {0} = second: one row holding second must remain.
+        // Each row is saved with {0} = first (the conversation without its optional columns), then again with {0} = second: one row holding second must remain.
         [Theory]
         [InlineData("settings", "{{\"settingName\":\"theme\",\"settingFor\":\"u1\",\"settingValue\":\"{0}\"}}", "SELECT settingValue FROM settings WHERE settingName='theme'", "dark", "light")]
         [InlineData("user", "{{\"userNumber\":\"u-dl\",\"udid\":\"d\",\"userName\":\"{0}\",\"password\":\"p\",\"publicKey\":\"k\"}}", "SELECT userName FROM user WHERE userNumber='u-dl'", "ann", "bob")]
         [InlineData("userDevices", "{{\"id\":3,\"deviceUdid\":\"dev-1\",\"deviceName\":\"{0}\"}}", "SELECT deviceName FROM userDevices WHERE deviceUdid='dev-1'", "pc", "laptop")]
-        [InlineData("conversations", "{{\"chatId\":\"c-dl\",\"isChatFor\":\"u1\",\"chatContainIDs\":\"u1,u2\",\"creator\":\"u1\",\"created\":\"1\",\"updated\":\"1\",\"mutedAt\":\"\",\"chatPinTime\":\"\",\"groupName\":\"{0}\"}}", "SELECT groupName FROM conversations WHERE chatId='c-dl'", "g1", "g2")]
+        [InlineData("conversations", "{{\"chatId\":\"c-dl\",\"isChatFor\":\"u1\",\"updated\":\"1\",\"groupName\":\"{0}\"}}", "SELECT groupName FROM conversations WHERE chatId='c-dl'", "g1", "g2")]
         [InlineData("messages", "{{\"conversationId\":\"c-dl\",\"created\":\"1700000000001\",\"user\":\"u1\",\"content\":\"{0}\"}}", "SELECT content FROM messages WHERE created='1700000000001'", "hi", "hey")]
         [InlineData("callLogs", "{{\"logId\":7,\"caller\":\"u2\",\"status\":\"{0}\"}}", "SELECT status FROM callLogs WHERE logId=7", "missed", "answered")]
         [InlineData("friends", "{{\"userNumber\":\"f-dl\",\"friendOf\":\"u1\",\"userName\":\"{0}\"}}", "SELECT userName FROM friends WHERE userNumber='f-dl'", "cy", "dee")]

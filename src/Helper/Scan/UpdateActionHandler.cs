@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BrameNex.Controllers;
 using BrameNex.Helper.DTO;
 using BrameNex.Helper.Others;
@@ -283,8 +284,11 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
         if (!edited)
             return null;
 
-        // This throws JsonException if newMsg does not match MessageUpdateModel.
-        var update = JsonSerializer.Deserialize<MessageUpdateModel>(newMsgPayload.GetRawText());
+        // The model holds "edited" as a number, so a true passed the check above as 1. This
+        // throws JsonException if the rest of newMsg does not match MessageUpdateModel.
+        var newMsg = JsonNode.Parse(newMsgPayload.GetRawText())!.AsObject();
+        newMsg["edited"] = 1;
+        var update = newMsg.Deserialize<MessageUpdateModel>();
         if (update == null)
             return null;
 
