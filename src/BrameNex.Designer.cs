@@ -76,7 +76,7 @@ namespace BrameNex
             ClientSize = new System.Drawing.Size(1200, 800);
             Text = AppEnvironment.DisplayName;
             Load += async (_, _) => await InitializeWebViewAsync();
-            Shown += (_, _) => { NativeCallSounds.Prewarm(); MediaBlobStore.StartLegacyEntropySweepOnce(TimeSpan.FromSeconds(10)); };
+            Shown += (_, _) => { _ = Task.Run(NativeCallSounds.Prewarm); MediaBlobStore.StartLegacyEntropySweepOnce(TimeSpan.FromSeconds(10)); };
             FormClosed += (_, _) => { MediaBlobStore.StopLegacyEntropySweep(); NativeCallSounds.StopAll("app band"); };
             ResumeLayout(false);
         }
