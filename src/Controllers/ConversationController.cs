@@ -42,6 +42,7 @@ namespace BrameNex.Controllers
             // Clears every key, including page entries, since a write may change any page.
             foreach (var k in _cache.Keys) _cache.TryRemove(k, out _);
         }
+        private static T Invalidated<T>(T result) { InvalidateConvoCache(); return result; }
         public ConversationController(IConversationRepository conversationRepo) { this.conversationRepo = conversationRepo; }
         public async Task SaveConversationToSQLiteAsync(List<Conversation> conversations)
         {
@@ -66,25 +67,30 @@ namespace BrameNex.Controllers
         public async Task<string> GetConvoPushIdByConvoIdAsync(string conversationId)
             => await conversationRepo.GetConvoPushIdByConvoIdAsync(conversationId);
 
+        // Each write below clears the cache after the change, as the saves do, so a list read
+        // straight after it goes back to the repository.
         public async Task<int> UpdateConversationPushIdAsync(string conversationId, string pushId)
-          => await conversationRepo.UpdateConversationPushIdAsync(conversationId, pushId);
+          => Invalidated(await conversationRepo.UpdateConversationPushIdAsync(conversationId, pushId));
 
         public async Task DeleteConversationByChatIdAsync(string chatId)
-            => await conversationRepo.DeleteConversationByChatIdAsync(chatId);
+        {
+            await conversationRepo.DeleteConversationByChatIdAsync(chatId);
+            InvalidateConvoCache();
+        }
 
         public async Task<Conversation> DeleteConversationByIdAsync(int id)
-            => await conversationRepo.DeleteConversationByIdAsync(id);
+            => Invalidated(await conversationRepo.DeleteConversationByIdAsync(id));
         public async Task<Conversation> UpdateConversationByChatIdAsync(string chatId, string updatedTime)
-          => await conversationRepo.UpdateConversationByChatIdAsync(chatId, updatedTime);
+          => Invalidated(await conversationRepo.UpdateConversationByChatIdAsync(chatId, updatedTime));
         public async Task<bool> MuteConversationByChatIdAsync(string chatId)
-          => await conversationRepo.MuteConversationByChatIdAsync(chatId);
+          => Invalidated(await conversationRepo.MuteConversationByChatIdAsync(chatId));
 
         public async Task<bool> UnmuteConversationByChatIdAsync(string chatId)
-          => await conversationRepo.UnmuteConversationByChatIdAsync(chatId);
+          => Invalidated(await conversationRepo.UnmuteConversationByChatIdAsync(chatId));
 
         public async Task<int> UpdateConversationDisappearingTimerByChatIdAsync(string chatId, int timer)
         {
-            return await conversationRepo.UpdateConversationDisappearingTimerByChatIdAsync(chatId, timer);
+            return Invalidated(await conversationRepo.UpdateConversationDisappearingTimerByChatIdAsync(chatId, timer));
         }
 
         public async Task UpdateConversationInSQLiteAsync(List<Conversation> conversations)
@@ -104,7 +110,7 @@ namespace BrameNex.Controllers
 
         public async Task<int> UpdateIsPinnedAsync(string chatId, bool isPinned)
         {
-            return await conversationRepo.UpdateIsPinnedAsync(chatId, isPinned);
+            return Invalidated(await conversationRepo.UpdateIsPinnedAsync(chatId, isPinned));
         }
 
         /// <summary>
@@ -117,7 +123,10 @@ namespace BrameNex.Controllers
             return r;
         }
         public async Task UpdateGroupThemeKeyByChatId(string ChatId, string conversations)
-          => await conversationRepo.UpdateGroupThemeKeyByChatId(ChatId, conversations);
+        {
+            await conversationRepo.UpdateGroupThemeKeyByChatId(ChatId, conversations);
+            InvalidateConvoCache();
+        }
 
         public async Task<List<ConversationDto>> GetGroupConversationsAsync()
         { return await conversationRepo.GetGroupConversationsAsync(); }

@@ -314,22 +314,22 @@ namespace BrameNex.Repository
             {
                 // Prefetch existing conversations in a single query instead of individual lookups
                 var chatIds = validConversations.Select(c => c.ChatId).ToList();
-                // Grouping by ChatId keeps the first stored row when several share one ChatId, so
-                // the dictionary build cannot throw on duplicates and only that row is updated.
+                // Rows are keyed by ChatId and IsChatFor, the table's unique pair, so each user's
+                // row takes only that user's incoming conversation.
                 var existingConversationsDict = (await _context.Conversations
                     .Where(c => chatIds.Contains(c.ChatId))
                     .ToListAsync() ?? new List<Conversation>())
                     .Where(c => c != null && !string.IsNullOrEmpty(c.ChatId))
-                    .GroupBy(c => c.ChatId)
+                    .GroupBy(c => (c.ChatId, c.IsChatFor))
                     .ToDictionary(g => g.Key, g => g.FirstOrDefault());
                 var conversationsToAdd = new List<Conversation>();
 
                 // Process updates in memory, then save once
                 foreach (var conversation in validConversations)
                 {
-                    // Two incoming items with the same ChatId that is not yet stored are both
-                    // queued for insert, producing two rows for that ChatId.
-                    if (existingConversationsDict.TryGetValue(conversation.ChatId, out var existingConversation) && existingConversation != null)
+                    // A second incoming item for a pair not yet stored merges into the first
+                    // one queued for insert.
+                    if (existingConversationsDict.TryGetValue((conversation.ChatId, conversation.IsChatFor), out var existingConversation) && existingConversation != null)
                     {
                         // The prefetched entities are tracked, so setting their properties is
                         // enough for SaveChangesAsync to write them.
@@ -339,6 +339,7 @@ namespace BrameNex.Repository
                     else
                     {
                         conversationsToAdd.Add(conversation);
+                        existingConversationsDict[(conversation.ChatId, conversation.IsChatFor)] = conversation;
                     }
                 }
 
@@ -832,7 +833,9 @@ catch (OperationCanceledException)
      existing.IsInFriendsSpam = updated.IsInFriendsSpam ?? existing.IsInFriendsSpam;
         existing.UpdatedCount = updated.UpdatedCount ?? existing.UpdatedCount;
    // Unlike the string fields above, these value fields are overwritten unconditionally, so an
-   // incoming 0 clears an existing timer or duration.
+   // incoming 0 clears an existing timer or duration. The stored duration is kept for the unmute
+   // check below.
+   int mutedDuration = existing.MutedDuration;
    existing.BubbleMessageTimer = updated.BubbleMessageTimer;
    existing.MutedDuration = updated.MutedDuration;
 
@@ -843,7 +846,6 @@ catch (OperationCanceledException)
   // A missing or unparsable MutedAt leaves the timestamp at 0, which fails the "still muted" test,
   // so the unmute goes through.
   long.TryParse(existing.MutedAt, out long mutedAtTimestamp);
-   int mutedDuration = existing.MutedDuration;
      long currentTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
           // A mute is kept while MutedAt parses to a positive value and the mute is either
@@ -854,6 +856,10 @@ catch (OperationCanceledException)
     {
       existing.IsMuted = updated.IsMuted;
                }
+          else
+          {
+              existing.MutedDuration = mutedDuration;
+          }
    }
    else
     {

@@ -383,9 +383,9 @@ namespace BrameNex.Repository
                     .FirstOrDefaultAsync(c => c.ChatId == chatId && c.Users.Contains(user));
                 if (conversation != null)
                     _context.Conversations.Remove(conversation);
-                // The deletion helper opens its own context, so messages are removed even though
-                // the Conversation removal above is never saved here.
-                await DeleteMessagesByConversationIdAsync(chatId);
+                await _context.SaveChangesAsync();
+                // The deletion helper opens its own context and removes only this user's messages.
+                await DeleteMessagesByConversationAndUserAsync(chatId, user);
             }
             catch (Exception) { }
         }
@@ -493,11 +493,12 @@ namespace BrameNex.Repository
                 var parsed = VideoDataUrlToBytes((v.Content ?? "").Trim());
                 if (parsed.Data != null) return parsed;
                 var mt = v.MimeType ?? "";
-                // Returns a MIME type with null data, so callers must handle a known type without
-                // bytes.
-                if (mt.StartsWith("video/", StringComparison.OrdinalIgnoreCase))
+                var native = await NativeVideoCacheService.TryGetVideoAsync((v.Content ?? "").Trim(), msgCreated: msgCreated);
+                // When the native cache has no bytes either, a known video type comes back with null
+                // data, so callers must handle a known type without bytes.
+                if (native.Data == null && mt.StartsWith("video/", StringComparison.OrdinalIgnoreCase))
                     return new(null, mt);
-                return await NativeVideoCacheService.TryGetVideoAsync((v.Content ?? "").Trim(), msgCreated: msgCreated);
+                return native;
             }
             catch (Exception) { return (null, null); }
         }

@@ -169,14 +169,17 @@ namespace BrameNex.Repository
                 foreach (var sticker in stickers)
                 {
                     // The existing row's key is copied onto the incoming object, and it is then
-                    // attached as Modified. That writes every mapped column from the incoming
-                    // data, including IsDownloaded, StickerPath, SentCount and LastSent. Whatever
-                    // the caller did not set overwrites the stored values rather than keeping
-                    // them.
+                    // attached as Modified. What the incoming data lacks (a null string, no
+                    // download, no sends) keeps the stored value, so a catalogue refresh leaves
+                    // the local download, path and usage columns as they are.
                     if (existingMap.TryGetValue(sticker.StickerCode, out int id))
                     {
                         sticker.StickerId = id;
-                        _context.Entry(sticker).State = EntityState.Modified;
+                        var entry = _context.Entry(sticker);
+                        entry.State = EntityState.Modified;
+                        foreach (var p in entry.Properties.Where(p => p.CurrentValue == null)) p.IsModified = false;
+                        if (!sticker.IsDownloaded) entry.Property(s => s.IsDownloaded).IsModified = false;
+                        if (sticker.SentCount == 0) entry.Property(s => s.SentCount).IsModified = false;
                     }
                     else
                     {
@@ -361,8 +364,8 @@ namespace BrameNex.Repository
                 var packCodes = stickerspack.Select(p => p.PackCode).ToList();
                 // This query is tracked, so the existing packs are loaded into the context. The
                 // incoming values are then copied onto them, and the incoming objects themselves
-                // are never attached for updates. A pack code that appears twice in the input is
-                // not collapsed: if it is new, both copies are added.
+                // are never attached for updates. A new pack code that appears twice in the input is
+                // added once, and its second copy is merged into the first.
                 var existingMap = await _context.StickerPacks
                                        .Where(p => packCodes.Contains(p.PackCode))
                                        .ToDictionaryAsync(p => p.PackCode);
@@ -375,12 +378,14 @@ namespace BrameNex.Repository
                         // Update properties
                         UpdateStickerPackProperties(existing, pack);
                         // Update marks every property of the tracked pack as modified, not just
-                        // the ones that changed.
-                        _context.StickerPacks.Update(existing);
+                        // the ones that changed; a pack added earlier in this list stays Added.
+                        if (_context.Entry(existing).State != EntityState.Added)
+                            _context.StickerPacks.Update(existing);
                     }
                     else
                     {
                         await _context.StickerPacks.AddAsync(pack);
+                        existingMap[pack.PackCode] = pack;
                     }
                 }
 

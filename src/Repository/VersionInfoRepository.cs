@@ -55,12 +55,15 @@ namespace BrameNex.Repository
                     {
                         // Update existing entry
                         UpdateVersionInfoProperties(existing, versionInfo);
-                        _context.Versions.Update(existing);
+                        // A row added earlier in this list stays Added.
+                        if (_context.Entry(existing).State != EntityState.Added)
+                            _context.Versions.Update(existing);
                     }
                     else
                     {
-                        // Create new entry
+                        // Create new entry; a repeat of its version later in the list finds it here
                         await _context.Versions.AddAsync(versionInfo);
+                        existingMap[versionInfo.Version ?? int.MinValue] = versionInfo;
                     }
                 }
 

@@ -189,6 +189,20 @@ namespace BrameNex.Tests
         }
 
         [Fact]
+        public async Task SaveToDownloads_of_a_remote_video_row_serves_the_native_cache_bytes()
+        {
+            await Bridge.Act("SaveVideos", "{\"videos\":[{\"msgCreated\":\"1700000000511\",\"content\":\"{\\\"url\\\":\\\"https://example.org/v\\\",\\\"key\\\":\\\"00\\\"}\"}]}");
+            Bridge.Sql("UPDATE videos SET MimeType='video/mp4' WHERE MsgCreated='1700000000511'");
+            var bytes = Bridge.Png(4000).Bytes;
+            NativeVideoStream.Put("1700000000511", bytes, "video/mp4");
+            var name = Guid.NewGuid().ToString("N") + ".mp4";
+            var path = (await Bridge.Act("saveToDownloads",
+                $"{{\"messageId\":1700000000511,\"created\":\"1700000000511\",\"type\":\"video\",\"fileName\":\"{name}\"}}")).GetString();
+            try { Assert.Equal(bytes, File.ReadAllBytes(path)); }
+            finally { if (path != null) File.Delete(path); }
+        }
+
+        [Fact]
         public async Task CancelSave_stops_a_save_in_progress_and_removes_the_partial_file()
         {
             await Bridge.SaveImageMessage("1700000000601", Bridge.Png(1 << 20).DataUrl);

@@ -32,6 +32,51 @@ namespace BrameNex.Tests
             Assert.Equal(new[] { second }, Bridge.Sql(sql));
         }
 
+        [Fact]
+        public async Task A_conversation_save_updates_only_its_user_row_and_an_unmute_lifts_only_an_expired_mute()
+        {
+            await Bridge.Save("conversations", "[{\"chatId\":\"c-two\",\"isChatFor\":\"u1\",\"updated\":\"1\",\"groupName\":\"g1\"},{\"chatId\":\"c-two\",\"isChatFor\":\"u2\",\"updated\":\"1\",\"groupName\":\"g2\"}]");
+            await Bridge.Save("conversations", "{\"chatId\":\"c-two\",\"isChatFor\":\"u2\",\"updated\":\"2\",\"groupName\":\"g3\"}");
+            Assert.Equal(new[] { "u1g1", "u2g3" }, Bridge.Sql("SELECT isChatFor || groupName FROM conversations WHERE chatId='c-two' ORDER BY isChatFor"));
+
+            var hourAgo = DateTimeOffset.UtcNow.AddHours(-1).ToUnixTimeMilliseconds();
+            foreach (var (chatId, duration) in new[] { ("c-expired", 60000), ("c-muted", 7200000) })
+            {
+                await Bridge.Save("conversations", $"{{\"chatId\":\"{chatId}\",\"isChatFor\":\"u1\",\"updated\":\"1\",\"isMuted\":true,\"mutedAt\":\"{hourAgo}\",\"mutedDuration\":{duration}}}");
+                await Bridge.Save("conversations", $"{{\"chatId\":\"{chatId}\",\"isChatFor\":\"u1\",\"updated\":\"2\",\"isMuted\":false,\"mutedDuration\":0}}");
+            }
+            Assert.Equal(new[] { "c-expired 0 0", "c-muted 1 7200000" },
+                Bridge.Sql("SELECT chatId || ' ' || isMuted || ' ' || mutedDuration FROM conversations WHERE chatId IN ('c-expired','c-muted') ORDER BY chatId"));
+        }
+
+        [Fact]
+        public async Task A_batch_repeating_a_new_key_stores_one_row()
+        {
+            await Bridge.Save("versionIfo", "[{\"version\":21},{\"version\":21}]");
+            await Bridge.Save("conversations", "[{\"chatId\":\"c-dup\",\"isChatFor\":\"u1\",\"updated\":\"1\"},{\"chatId\":\"c-dup\",\"isChatFor\":\"u1\",\"updated\":\"2\"}]");
+            Assert.Equal(new[] { "1" }, Bridge.Sql("SELECT count(*) FROM versionInfo WHERE version=21"));
+            Assert.Equal(new[] { "2" }, Bridge.Sql("SELECT updated FROM conversations WHERE chatId='c-dup'"));
+        }
+
+        [Fact]
+        public async Task A_catalogue_refresh_keeps_a_stickers_download_path_and_use()
+        {
+            await Bridge.Save("sticker", "{\"stickerCode\":\"st-loc\",\"stickerName\":\"a\",\"stickerPath\":\"/s/a.webp\",\"isDownloaded\":true,\"sentCount\":3,\"lastSent\":\"5\"}");
+            await Bridge.Save("sticker", "{\"stickerCode\":\"st-loc\",\"stickerName\":\"b\"}");
+            Assert.Equal(new[] { "b /s/a.webp 1 3 5" },
+                Bridge.Sql("SELECT stickerName || ' ' || stickerPath || ' ' || isDownloaded || ' ' || sentCount || ' ' || lastSent FROM stickers WHERE stickerCode='st-loc'"));
+        }
+
+        [Fact]
+        public async Task DeleteParticipantMessages_removes_that_users_messages_and_the_conversation()
+        {
+            await Bridge.Save("conversations", "{\"chatId\":\"c-grp\",\"isChatFor\":\"u1\",\"updated\":\"1\",\"users\":\"u1,u2\"}");
+            await Bridge.Save("messages", "[{\"conversationId\":\"c-grp\",\"created\":\"1700000000701\",\"user\":\"u1\"},{\"conversationId\":\"c-grp\",\"created\":\"1700000000702\",\"user\":\"u2\"}]");
+            await Bridge.Act("deleteParticipantMessages", "{\"user\":\"u2\",\"chatId\":\"c-grp\"}");
+            Assert.Equal(new[] { "u1" }, Bridge.Sql("SELECT user FROM messages WHERE conversationId='c-grp'"));
+            Assert.Equal(new[] { "0" }, Bridge.Sql("SELECT count(*) FROM conversations WHERE chatId='c-grp'"));
+        }
+
         [Theory]
         [InlineData("ClearAllTables")]
         [InlineData("wipeUserData")]
