@@ -58,7 +58,7 @@ namespace BrameNex
             var delete = new DeleteActionHandler(conversations, messages, friends, callLogs, createDbTables, groups, reactions, garritoWallpapers);
             var special = new SpecialActionHandler(messages);
             var tableSave = new TableSaveHandler(settings, users, userDevices, conversations, messages, callLogs, friends, groupNotes,
-                stickerCategories, stickers, wallpapers, versionInfos, dailyLimits, groups, deliveryReports);
+                stickerCategories, stickers, wallpapers, versionInfos, dailyLimits, groups, deliveryReports, currentUsers);
             _scan = new Scan(new ActionDispatcher(get, insert, update, delete, special, tableSave));
             _scan.SetBrameNex(this);
 

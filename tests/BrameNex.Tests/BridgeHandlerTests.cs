@@ -126,6 +126,15 @@ namespace BrameNex.Tests
         }
 
         [Fact]
+        public async Task A_read_after_a_change_outside_the_bridge_serves_the_new_row()
+        {
+            await Bridge.Save("friends", "{\"userNumber\":\"f-fresh\",\"friendOf\":\"u1\",\"userName\":\"old\"}");
+            Assert.Contains("\"old\"", (await Bridge.Act("GetFriend")).GetRawText());
+            Bridge.Sql("UPDATE friends SET userName='new' WHERE userNumber='f-fresh'");
+            Assert.Contains("\"new\"", (await Bridge.Act("GetFriend")).GetRawText());
+        }
+
+        [Fact]
         public async Task A_blob_read_by_created_serves_the_new_image_after_the_media_changes()
         {
             var read = "{\"messageId\":1700000000411}";
@@ -154,7 +163,7 @@ namespace BrameNex.Tests
             try
             {
                 var reply = await Bridge.Act("getMyUser");
-                Assert.True(reply.GetProperty("Success").GetBoolean());
+                Assert.False(reply.GetProperty("Success").GetBoolean());
                 Assert.Equal("getMyUser", reply.GetProperty("action").GetString());
                 Assert.False(string.IsNullOrEmpty(reply.GetProperty("error").GetString()));
             }

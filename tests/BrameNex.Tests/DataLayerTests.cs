@@ -1,4 +1,5 @@
 using BrameNex.Helper;
+using System.Text.Json;
 using Xunit;
 
 namespace BrameNex.Tests
@@ -19,6 +20,7 @@ namespace BrameNex.Tests
         [InlineData("stickerCategory", "{{\"categoryCode\":\"cat-dl\",\"categoryName\":\"{0}\"}}", "SELECT categoryName FROM stickerCategories WHERE categoryCode='cat-dl'", "fun", "sad")]
         [InlineData("sticker", "{{\"stickerCode\":\"st-dl\",\"categoryCode\":\"cat-dl\",\"stickerName\":\"{0}\"}}", "SELECT stickerName FROM stickers WHERE stickerCode='st-dl'", "cat", "dog")]
         [InlineData("wallpaper", "{{\"id\":9,\"chatId\":\"c-dl\",\"isWallpaperFor\":\"u1\",\"fileName\":\"{0}\"}}", "SELECT fileName FROM wallpapers WHERE chatId='c-dl'", "a.png", "b.png")]
+        [InlineData("currentUser", "{{\"CurrentUserName\":\"{0}\"}}", "SELECT currentUser FROM currentUsers", "ann", "bob")]
         [InlineData("versionIfo", "{{\"version\":{0}}}", "SELECT version FROM versionInfo", "12", "12")]
         [InlineData("dailyLimit", "{{\"userNumber\":\"u-dl\",\"limitType\":\"chat\",\"date\":\"2024-01-01\",\"maxLimit\":{0}}}", "SELECT maxLimit FROM dailyLimits WHERE userNumber='u-dl'", "10", "20")]
         [InlineData("groupKeys", "[{{\"created\":\"k-dl\",\"groupId\":\"g-dl\",\"secretKey\":\"{0}\"}}]", "SELECT secretKey FROM groupKeys WHERE groupId='g-dl'", "s1", "s2")]
@@ -84,6 +86,8 @@ namespace BrameNex.Tests
         {
             await Bridge.Save("friends", "{\"userNumber\":\"f-clear\",\"friendOf\":\"u1\"}");
             await Bridge.SaveImageMessage("1700000000901", Bridge.Png(2000).DataUrl);
+            await Bridge.Save("user", "{\"userNumber\":\"u-wipe\",\"udid\":\"d\",\"userName\":\"n\",\"password\":\"p\",\"publicKey\":\"k\"}");
+            Assert.Equal("u-wipe", (await Bridge.Act("getMyUser")).GetProperty("userNumber").GetString());
             var images = Path.Combine(MediaBlobStore.MediaRoot, "Images");
             Assert.NotEmpty(Directory.GetFiles(images));
 
@@ -92,6 +96,7 @@ namespace BrameNex.Tests
             var tables = Bridge.Sql("SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%'");
             Assert.Contains("garritoWallpapers", tables);
             Assert.All(tables, t => Assert.Equal("0", Bridge.Sql($"SELECT count(*) FROM \"{t}\"").Single()));
+            Assert.Equal(JsonValueKind.Null, (await Bridge.Act("getMyUser")).ValueKind);
             if (action == "ClearAllTables")
                 Assert.True(reply.GetBoolean());
             else

@@ -50,8 +50,13 @@ namespace BrameNex.Helper.Scan
                 var key = BuildDedupKey(action, data);
                 // Callers with the same key while a read is running get the same task, so they all
                 // receive one result.
-                return _inflightReads.GetOrAdd(key, _ => RunAndCleanupAsync(
+                var read = _inflightReads.GetOrAdd(key, _ => RunAndCleanupAsync(
                     key, _getHandler, action, data, callbackId));
+                // A read that completed at once ran its cleanup before GetOrAdd stored it, so its
+                // entry is removed here (only if it is still this task).
+                if (read.IsCompleted)
+                    ((ICollection<KeyValuePair<string, Task<object?>>>)_inflightReads).Remove(new KeyValuePair<string, Task<object?>>(key, read));
+                return read;
             }
 
             // Writes clear the whole in-flight map once they finish, so later reads start a new
@@ -115,8 +120,9 @@ namespace BrameNex.Helper.Scan
 
         private static string ExtractCallbackId(JsonElement data)
         {
-            // A callbackId that is not a JSON string makes GetString throw.
-            return data.TryGetProperty("callbackId", out var cb)
+            // Only a string callbackId of an object payload counts; any other gives "".
+            return data.ValueKind == JsonValueKind.Object && data.TryGetProperty("callbackId", out var cb)
+                && cb.ValueKind == JsonValueKind.String
                 ? cb.GetString() ?? ""
                 : "";
         }

@@ -207,8 +207,9 @@ public class DeleteActionHandler(
         // The wipe result is mapped field by field into an anonymous object, so the caller
         // receives a summary rather than the DB layer's own type.
         var r = await _createDbTables.WipeUserDataAsync();
-        // Cached blobs and native video streams are cleared after the wipe returns, whether or not
-        // every table was cleared.
+        // The cached user, blobs and native video streams are cleared after the wipe returns,
+        // whether or not every table was cleared.
+        UserCache.Invalidate();
         BlobCache.Clear();
         NativeVideoStream.Clear();
         return new

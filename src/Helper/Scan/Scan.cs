@@ -74,11 +74,11 @@ public class Scan
 
     private static object? BuildErrorResult(string action, Exception ex)
     {
-        // Only getMyUser reports the failure, and it does so with Success true; every other action
-        // gets a null result.
+        // Only getMyUser reports the failure, with Success false; every other action gets a null
+        // result.
         if (string.Equals(action, "getMyUser", StringComparison.OrdinalIgnoreCase))
         {
-            return new { Success = true, action, error = ex.Message };
+            return new { Success = false, action, error = ex.Message };
         }
         return null;
     }
@@ -107,9 +107,9 @@ public class Scan
 
     private static string ExtractCallbackId(JsonElement data)
     {
-        // A callbackId that is not a JSON string makes GetString throw, and this happens before
-        // the safe dispatch.
-        if (data.TryGetProperty("callbackId", out var callbackProp))
+        // Only a string callbackId of an object payload counts; any other gives "".
+        if (data.ValueKind == JsonValueKind.Object && data.TryGetProperty("callbackId", out var callbackProp)
+            && callbackProp.ValueKind == JsonValueKind.String)
             return callbackProp.GetString() ?? "";
 
         return "";

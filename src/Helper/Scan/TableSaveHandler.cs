@@ -27,6 +27,7 @@ namespace BrameNex.Helper.Scan
         private readonly VersionInfoController _versionInfos;
         private readonly DailyLimitController _dailyLimit;
         private readonly MessageDeliveryReportController _deliveryReports;
+        private readonly CurrentUserController _currentUsers;
 
         // Kaun si table names handle hoti hain.
         private static readonly HashSet<string> _supportedTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -54,7 +55,8 @@ namespace BrameNex.Helper.Scan
             VersionInfoController versionInfos,
             DailyLimitController dailyLimit,
             GroupController groups,
-            MessageDeliveryReportController deliveryReports)
+            MessageDeliveryReportController deliveryReports,
+            CurrentUserController currentUsers)
         {
             _settings = settings;
             _users = users;
@@ -71,6 +73,7 @@ namespace BrameNex.Helper.Scan
             _dailyLimit = dailyLimit;
             _groups = groups;
             _deliveryReports = deliveryReports;
+            _currentUsers = currentUsers;
         }
 
         public bool CanHandle(string tableName)
@@ -290,6 +293,12 @@ namespace BrameNex.Helper.Scan
                         await _wallpapers.SaveWallpaperToSQLiteAsync(wallpaperList);
                     break;
 
+                case "currentuser":
+                    var currentUserList = new currentUserService().ParsecurrentUser(arr);
+                    if (currentUserList.Count > 0)
+                        await _currentUsers.SaveConversationToSQLiteAsync(currentUserList);
+                    break;
+
                 case "versionifo":
                     var versionInfoService = new VersionInfoServices();
                     var versionInfoList = versionInfoService.VersionInfoParsing(arr);
@@ -337,10 +346,9 @@ namespace BrameNex.Helper.Scan
             if (data.ValueKind == JsonValueKind.Array)
                 return data;
 
-            if (data.ValueKind == JsonValueKind.Object)
-                return JsonDocument.Parse("[" + data.GetRawText() + "]").RootElement;
-
-            return JsonDocument.Parse("[]").RootElement; // undefined/null ka safe fallback
+            // The clone outlives its document, which is disposed here.
+            using var doc = JsonDocument.Parse(data.ValueKind == JsonValueKind.Object ? "[" + data.GetRawText() + "]" : "[]"); // undefined/null ka safe fallback
+            return doc.RootElement.Clone();
         }
     }
 }

@@ -150,10 +150,10 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
 
         string userNumber = GetString(payload, "userNumber", "");
         string token = GetString(payload, "token", "");
-        // The cache is invalidated before the write, so the next read reloads the user row.
+        var result = await _users.UpdateAuthTokenInUserTable(userNumber, token);
+        // The cache is invalidated after the write, so the next read reloads the new user row.
         UserCache.Invalidate();
-
-        return await _users.UpdateAuthTokenInUserTable(userNumber, token);
+        return result;
     }
 
     private async Task<object?> UpdateUnreadCountAsync(JsonElement data)
