@@ -199,7 +199,9 @@ internal static class StartupDiagnostics
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "brameNex", "WebView2Data");
             L.Add("webview2 folder   : " + (Directory.Exists(wv) ? "mojood" : "NAHI hai"));
-            L.Add($"msedgewebview2    : {Process.GetProcessesByName("msedgewebview2").Length} process");
+            var webViewProcesses = Process.GetProcessesByName("msedgewebview2");
+            L.Add($"msedgewebview2    : {webViewProcesses.Length} process");
+            foreach (Process p in webViewProcesses) p.Dispose();
         }
         catch { }
 

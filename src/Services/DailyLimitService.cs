@@ -6,18 +6,18 @@ namespace BrameNex.Services
 {
     /// <summary>
     /// These helpers call TryGetProperty without checking the kind first. That method throws
-    /// InvalidOperationException on a non-object, so every element passed in must be a JSON object.
+    /// InvalidOperationException on a non-object, so only JSON objects are passed in.
     /// </summary>
     public class DailyLimitService
     {
         public List<DailyLimit> ParseDailyLimits(JsonElement dailyLimitsElement)
         {
             // A lone object is wrapped as a single entry, and any other kind gives an empty list.
-            // Array elements are not filtered by kind.
+            // Non-object array elements are skipped.
             IEnumerable<JsonElement> enumerable = dailyLimitsElement.ValueKind switch
             {
                 JsonValueKind.Object => new[] { dailyLimitsElement },
-                JsonValueKind.Array => dailyLimitsElement.EnumerateArray(),
+                JsonValueKind.Array => dailyLimitsElement.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.Object),
                 _ => Array.Empty<JsonElement>()
             };
 

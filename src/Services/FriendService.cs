@@ -35,11 +35,10 @@ namespace BrameNex.Services
                 return friends;
             }
 
-            // Array items are not checked to be objects. A non-object item still produces a
-            // Friend, with every field at its default.
+            // A non-object item still produces a Friend, with every field at its default.
             foreach (var item in friendElements)
             {
-                var friend = CreateFriendFromJson(item);
+                var friend = CreateFriendFromJson(item.ValueKind == JsonValueKind.Object ? item : Helper.Scan.JsonHelper.EmptyObject);
                 friends.Add(friend);
             }
 

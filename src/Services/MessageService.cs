@@ -225,7 +225,7 @@ namespace BrameNex.Services
             return prop.ValueKind switch
             {
                 JsonValueKind.String => prop.GetString() ?? defaultValue,
-                JsonValueKind.Number => prop.GetInt32().ToString(),
+                JsonValueKind.Number => prop.GetRawText(),
                 _ => defaultValue
             };
         }

@@ -107,8 +107,10 @@ namespace BrameNex.Services
 
         private Video CreateVideoFromJson(JsonElement item)
         {
-            // Unwraps one level so both a bare video and a {videoObj: ...} wrapper map the same
-            // way.
+            // A non-object item (a bare or malformed string) maps as an empty object, so every field
+            // takes its default. Unwraps one level so both a bare video and a {videoObj: ...}
+            // wrapper map the same way.
+            if (item.ValueKind != JsonValueKind.Object) item = Helper.Scan.JsonHelper.EmptyObject;
             if (item.TryGetProperty("videoObj", out var videoObj))
             {
                 item = videoObj;

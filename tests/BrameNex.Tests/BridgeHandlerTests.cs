@@ -134,6 +134,15 @@ namespace BrameNex.Tests
             Assert.Contains("\"new\"", (await Bridge.Act("GetFriend")).GetRawText());
         }
 
+        [Theory]
+        [InlineData("plain")]
+        [InlineData("{bad")]
+        public async Task SaveVideos_of_a_plain_or_malformed_string_stores_one_default_video(string videos)
+        {
+            Assert.True((await Bridge.Act("SaveVideos", $"{{\"videos\":\"{videos}\"}}")).GetBoolean());
+            Assert.Equal(new[] { "1" }, Bridge.Sql("SELECT count(*) FROM videos WHERE MsgCreated=''"));
+        }
+
         [Fact]
         public async Task A_blob_read_by_created_serves_the_new_image_after_the_media_changes()
         {

@@ -34,6 +34,16 @@ namespace BrameNex.Tests
             Assert.Equal(new[] { second }, Bridge.Sql(sql));
         }
 
+        [Theory]
+        [InlineData("dailyLimit", "[null,3,\"x\",{\"userNumber\":\"u-odd\",\"limitType\":\"chat\",\"date\":\"2024-01-02\",\"maxLimit\":5}]", "SELECT maxLimit FROM dailyLimits WHERE userNumber='u-odd'", "5")]
+        [InlineData("friends", "[7,{\"userNumber\":\"f-odd\",\"friendOf\":\"u1\",\"userName\":\"odd\"}]", "SELECT userName FROM friends WHERE userNumber='f-odd'", "odd")]
+        [InlineData("messages", "{\"conversationId\":\"c-odd\",\"created\":\"1700000000801\",\"user\":\"u1\",\"duration\":12.5}", "SELECT duration FROM messages WHERE created='1700000000801'", "12.5")]
+        public async Task A_payload_with_a_non_object_item_or_a_fractional_duration_still_saves_its_rows(string table, string json, string sql, string expected)
+        {
+            await Bridge.Save(table, json);
+            Assert.Equal(new[] { expected }, Bridge.Sql(sql));
+        }
+
         [Fact]
         public async Task A_conversation_save_updates_only_its_user_row_and_an_unmute_lifts_only_an_expired_mute()
         {

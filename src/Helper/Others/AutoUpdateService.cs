@@ -231,7 +231,7 @@ namespace BrameNex.Helper.Others
 
                 return new UpdateCheckResult
                 {
-                    IsUpdateAvailable = latest > current && !(current.ToString() == "1.2.0" && latest.ToString() == "9.1.0"),
+                    IsUpdateAvailable = latest > current,
                     CurrentVersion = current.ToString(),
                     LatestVersion = latest.ToString(),
                     DownloadUrl = info.downloadUrl,

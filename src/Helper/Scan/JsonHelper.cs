@@ -18,6 +18,9 @@ public static class JsonHelper
         _ => Array.Empty<JsonElement>()
     };
 
+    /// <summary>An empty object, read in place of a non-object item so every field takes its default.</summary>
+    public static readonly JsonElement EmptyObject = JsonDocument.Parse("{}").RootElement;
+
     /// <summary>
     /// Returns the first listed property that is present and not null, so earlier names take
     /// priority; a present but null property falls through to the next name.
