@@ -12,14 +12,9 @@ namespace BrameNex.Services
     {
         public List<DailyLimit> ParseDailyLimits(JsonElement dailyLimitsElement)
         {
-            // A lone object is wrapped as a single entry, and any other kind gives an empty list.
-            // Non-object array elements are skipped.
-            IEnumerable<JsonElement> enumerable = dailyLimitsElement.ValueKind switch
-            {
-                JsonValueKind.Object => new[] { dailyLimitsElement },
-                JsonValueKind.Array => dailyLimitsElement.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.Object),
-                _ => Array.Empty<JsonElement>()
-            };
+            // A lone object is a single entry, any other kind gives an empty list, and non-object
+            // array elements are skipped.
+            IEnumerable<JsonElement> enumerable = JsonHelper.Rows(dailyLimitsElement);
 
             var list = new List<DailyLimit>();
             foreach (var item in enumerable)

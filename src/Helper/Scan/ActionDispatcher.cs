@@ -118,7 +118,7 @@ namespace BrameNex.Helper.Scan
             }
         }
 
-        private static string ExtractCallbackId(JsonElement data)
+        internal static string ExtractCallbackId(JsonElement data)
         {
             // Only a string callbackId of an object payload counts; any other gives "".
             return data.ValueKind == JsonValueKind.Object && data.TryGetProperty("callbackId", out var cb)

@@ -105,13 +105,5 @@ public class Scan
         return $"{target}({resultJson});";
     }
 
-    private static string ExtractCallbackId(JsonElement data)
-    {
-        // Only a string callbackId of an object payload counts; any other gives "".
-        if (data.ValueKind == JsonValueKind.Object && data.TryGetProperty("callbackId", out var callbackProp)
-            && callbackProp.ValueKind == JsonValueKind.String)
-            return callbackProp.GetString() ?? "";
-
-        return "";
-    }
+    private static string ExtractCallbackId(JsonElement data) => ActionDispatcher.ExtractCallbackId(data);
 }
