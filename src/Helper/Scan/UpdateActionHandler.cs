@@ -70,8 +70,8 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
             "UpdateExistingMessage" => await UpdateExistingMessageAsync(data),
             "updatePinDisabled" => await UpdatePinDisabledAsync(data),
             "setSecurityFlags" => await SetSecurityFlagsAsync(data),
-            "updateWrongPinTime" => await updateWrongPinTime(data),
-            "updateWrongPinCount" => await updateWrongPinCount(data),
+            "updateWrongPinTime" => await UpdateWrongPinTimeAsync(data),
+            "updateWrongPinCount" => await UpdateWrongPinCountAsync(data),
             "isScreenLocked" => await UpdateScreenLockAsync(data),
             "UpdateFriendInDb" => await UpdateFriendInDbAsync(data),
             "UpdateFriendByUserNumber" => await UpdateFriendByUserNumberAsync(data),
@@ -131,15 +131,13 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
     {
         string id = GetString(data, "conversationId", "");
         string type = GetString(data, "type", "");
-        var result = await _messages.HideCallLogsInMessagesAsync(id, type);
-        return result;
+        return await _messages.HideCallLogsInMessagesAsync(id, type);
     }
 
     private async Task<object?> HideCallBannerSingleMessage(JsonElement data)
     {
         string id = GetString(data, "msgID", "");
-        var result = await _messages.HideCallBannerSingleMessageAsync(id);
-        return result;
+        return await _messages.HideCallBannerSingleMessageAsync(id);
     }
     private async Task<object?> UpdateAuthTokenAsync(JsonElement data)
     {
@@ -186,26 +184,26 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
         }
 
         // Parse using ConversationService (correct flat-JSON mapping)
-        var svc = new global::BrameNex.Services.ConversationService();
+        var svc = new ConversationService();
         var convList = svc.ParseConversations(convPayload);
 
         // Diagnostic: log what arrived for backgroundWeb and groupThemeKey.
         {
             // Logs only the length of backgroundWeb, not its content.
-            string bgInfo = convPayload.TryGetProperty("backgroundWeb", out var bjb)
-                ? (bjb.ValueKind == System.Text.Json.JsonValueKind.Null ? "null" : $"HAI ({bjb.ToString().Length} chars)")
+            string bgInfo = convPayload.TryGetProperty("backgroundWeb", out var bgProp)
+                ? (bgProp.ValueKind == JsonValueKind.Null ? "null" : $"HAI ({bgProp.ToString().Length} chars)")
                 : "FIELD HI NAHI";
-            string gkInfo = convPayload.TryGetProperty("groupThemeKey", out var gjk)
-                ? gjk.ToString() : "-";
+            string gkInfo = convPayload.TryGetProperty("groupThemeKey", out var gkProp)
+                ? gkProp.ToString() : "-";
             AppDebugLogger.Write("INFO", "ConvUpdate",
                 $"id={id} | parsed={convList.Count} | payload me backgroundWeb={bgInfo} | groupThemeKey={gkInfo}");
         }
 
         // An empty backgroundWeb string means the wallpaper was removed;
         // clear the column explicitly after the update.
-        bool clearBackground = convPayload.TryGetProperty("backgroundWeb", out var bwEl)
-            && bwEl.ValueKind == System.Text.Json.JsonValueKind.String
-            && bwEl.GetString() == "";
+        bool clearBackground = convPayload.TryGetProperty("backgroundWeb", out var bgEl)
+            && bgEl.ValueKind == JsonValueKind.String
+            && bgEl.GetString() == "";
 
         // Ids starting with "chat_room_" write the whole parsed list at once. Other ids update a
         // single row from the first parsed entry.
@@ -292,8 +290,7 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
         if (update == null)
             return null;
 
-        var message = await _messages.UpdateExistingMessageByIdAsync(id, update, conversationId);
-        return message;
+        return await _messages.UpdateExistingMessageByIdAsync(id, update, conversationId);
     }
 
     private async Task<object?> UpdatePinDisabledAsync(JsonElement data)
@@ -356,14 +353,14 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
     /// <summary>
     /// A missing wrongCount is written as 0.
     /// </summary>
-    private async Task<object?> updateWrongPinCount(JsonElement data)
+    private async Task<object?> UpdateWrongPinCountAsync(JsonElement data)
     {
         await _users.UpdateWrongPinCountAsync(GetString(data, "userNumber", ""), GetInt(data, "wrongCount", 0));
         UserCache.Invalidate();
         return true;
     }
 
-    private async Task<object?> updateWrongPinTime(JsonElement data)
+    private async Task<object?> UpdateWrongPinTimeAsync(JsonElement data)
     {
         await _users.UpdateWrongPinTimeAsync(GetString(data, "userNumber", ""), GetString(data, "time", ""));
         UserCache.Invalidate();
@@ -383,8 +380,7 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
     {
         string userNumber = GetString(data, "userNumber", "");
         string newUserName = GetString(data, "newUserName", "");
-        var result = await _friends.UpdateFriendInDbAsync(userNumber, newUserName);
-        return result;
+        return await _friends.UpdateFriendInDbAsync(userNumber, newUserName);
     }
 
     private async Task<object?> UpdateFriendByUserNumberAsync(JsonElement data)
@@ -394,8 +390,7 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
         if (!data.TryGetProperty("details", out var detailsPayload))
             return 0;
 
-        var result = await _friends.UpdateFriendByUserNumberAsync(userNumber, detailsPayload);
-        return result;
+        return await _friends.UpdateFriendByUserNumberAsync(userNumber, detailsPayload);
     }
 
     private async Task<object?> UpdateFriendBlockStatusAsync(JsonElement data, bool block)
@@ -427,8 +422,7 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
         string id = GetString(data, "chatId", "");
         int timer = GetInt(data, "timer", 0);
         // Returns the count produced by the store.
-        var messageCount = await _conversations.UpdateConversationDisappearingTimerByChatIdAsync(id, timer);
-        return messageCount;
+        return await _conversations.UpdateConversationDisappearingTimerByChatIdAsync(id, timer);
     }
 
     private async Task<object?> UpdateMessageAsync(JsonElement data)
@@ -465,7 +459,7 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
             return null;
 
         // Parse using service — ParseUsers handles arrays AND single objects
-        var userService = new global::BrameNex.Services.UserService();
+        var userService = new UserService();
         var userList    = userService.ParseUsers(userPayload);
         if (userList.Count == 0)
             return null;
@@ -487,13 +481,12 @@ public class UpdateActionHandler : BaseActionHandler, IActionHandler
 
     private async Task<object?> UpdateVideoAsync(JsonElement data)
     {
-        var svc = new global::BrameNex.Services.VideoService();
+        var svc = new VideoService();
         var videoList = svc.ParseVideos(data);
         // An empty parse returns false, not null. Any videos after the first are ignored.
         if (videoList.Count == 0) return false;
         var video = videoList[0];
-        var result = await _messages.UpdateVideoAsync(video.MsgCreated, video);
-        return result;
+        return await _messages.UpdateVideoAsync(video.MsgCreated, video);
     }
 
     private async Task<object?> ConvertVideoForPlaybackAsync(JsonElement data)
