@@ -25,7 +25,7 @@ namespace BrameNex.Helper.Scan
         private readonly StickerController _stickers;
         private readonly WallpaperController _wallpapers;
         private readonly VersionInfoController _versionInfos;
-        private readonly DailyLimitController _dailyLimit;
+        private readonly DailyLimitController _dailyLimits;
         private readonly MessageDeliveryReportController _deliveryReports;
         private readonly CurrentUserController _currentUsers;
 
@@ -53,7 +53,7 @@ namespace BrameNex.Helper.Scan
             StickerController stickers,
             WallpaperController wallpapers,
             VersionInfoController versionInfos,
-            DailyLimitController dailyLimit,
+            DailyLimitController dailyLimits,
             GroupController groups,
             MessageDeliveryReportController deliveryReports,
             CurrentUserController currentUsers)
@@ -70,7 +70,7 @@ namespace BrameNex.Helper.Scan
             _stickers = stickers;
             _wallpapers = wallpapers;
             _versionInfos = versionInfos;
-            _dailyLimit = dailyLimit;
+            _dailyLimits = dailyLimits;
             _groups = groups;
             _deliveryReports = deliveryReports;
             _currentUsers = currentUsers;
@@ -148,13 +148,13 @@ namespace BrameNex.Helper.Scan
                                 // Serializing gives a quoted, escaped JSON string literal, so a
                                 // number holding quotes or backslashes cannot break the script
                                 // text.
-                                var nArg = System.Text.Json.JsonSerializer.Serialize(newNumber);
-                                var execUr = BrameNex.ExecuteOnMainWindow;
+                                var numberJson = JsonSerializer.Serialize(newNumber);
+                                var execute = BrameNex.ExecuteOnMainWindow;
                                 // If no main-window executor is registered, the change is silently
                                 // not reported. The window.__garritoForwardEvent && guard makes
                                 // the script a no-op when the page has not defined the forwarder.
-                                if (execUr != null)
-                                    execUr($"window.__garritoForwardEvent && window.__garritoForwardEvent('garritoUserRecordReplaced', {nArg})");
+                                if (execute != null)
+                                    execute($"window.__garritoForwardEvent && window.__garritoForwardEvent('garritoUserRecordReplaced', {numberJson})");
                             }
                             catch { }
                         }
@@ -176,7 +176,7 @@ namespace BrameNex.Helper.Scan
                     // Only the first five conversations are listed, so the log line stays short on
                     // large syncs.
                     AppDebugLogger.Write("INFO", "ConvSave",
-                        $"parsed={convList.Count} | " + string.Join(", ", System.Linq.Enumerable.Take(convList, 5)
+                        $"parsed={convList.Count} | " + string.Join(", ", convList.Take(5)
                             .Select(c => $"chatId={c.ChatId} isChatFor='{c.IsChatFor}' isGroup={c.IsGroup} isDeleted={c.IsDeleted}")));
                     if (convList.Count > 0)
                     {
@@ -189,11 +189,11 @@ namespace BrameNex.Helper.Scan
                             // happened and must not be reported as failed.
                             try
                             {
-                                var storedConvs = new System.Collections.Generic.List<ConversationDto>();
+                                var storedConvs = new List<ConversationDto>();
                                 // Empty ChatIds are skipped and duplicates are read once. For
                                 // example, ids a, a, "", b give two lookups.
-                                foreach (var id in System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(
-                                    System.Linq.Enumerable.Select(convList, c => c.ChatId), id => !string.IsNullOrEmpty(id))))
+                                foreach (var id in convList.Select(c => c.ChatId)
+                                    .Where(id => !string.IsNullOrEmpty(id)).Distinct())
                                 {
                                     var dto = await _conversations.GetConversationByIdAsync(id);
                                     if (dto != null) storedConvs.Add(dto);
@@ -216,7 +216,7 @@ namespace BrameNex.Helper.Scan
                     // Only the first five messages are described, to keep the log line bounded.
                     AppDebugLogger.Write("INFO", "MsgSave",
                         $"PARSE hua → {msgList.Count} message(s). " +
-                        string.Join(", ", System.Linq.Enumerable.Take(msgList, 5)
+                        string.Join(", ", msgList.Take(5)
                             .Select(m => $"[convId='{m.ConversationId}' created='{m.Created}' type='{m.Type}' msgType='{m.MessageType}' isMine={m.IsMine}]")));
                     if (msgList.Count > 0)
                     {
@@ -251,10 +251,10 @@ namespace BrameNex.Helper.Scan
                             {
                                 // Friends without a UserNumber cannot be matched back and are left
                                 // out of the stored log.
-                                var savedNumbers = new System.Collections.Generic.HashSet<string>(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(friendList, f => f.UserNumber), u => !string.IsNullOrEmpty(u)));
+                                var savedNumbers = new HashSet<string>(friendList.Select(f => f.UserNumber).Where(u => !string.IsNullOrEmpty(u)));
                                 // This loads every stored friend and filters in memory by the
                                 // numbers just saved.
-                                var stored = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(await _friends.GetFriend(), f => savedNumbers.Contains(f.userNumber)));
+                                var stored = (await _friends.GetFriend()).Where(f => savedNumbers.Contains(f.userNumber)).ToList();
                                 ScanFieldLog.LogStored("friends", stored, friendList.Count);
                             }
                             catch (Exception probeEx)
@@ -310,7 +310,7 @@ namespace BrameNex.Helper.Scan
                     var dailyLimitService = new DailyLimitService();
                     var dailyLimitList = dailyLimitService.ParseDailyLimits(arr);
                     if (dailyLimitList.Count > 0)
-                        await _dailyLimit.SaveDailyLimitToSQLiteAsync(dailyLimitList);
+                        await _dailyLimits.SaveDailyLimitToSQLiteAsync(dailyLimitList);
                     break;
 
                 // Group-key envelopes
