@@ -1,4 +1,5 @@
 using System.Text.Json;
+using BrameNex.Helper.Scan;
 
 namespace BrameNex.Helper.DTO;
 
@@ -37,12 +38,12 @@ public class MessageDeliveryReportDto
 
             list.Add(new MessageDeliveryReportDto
             {
-                key = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "key"),
-                messageId = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "messageId"),
-                chatId = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "chatId"),
-                userNumber = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "userNumber"),
-                status = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "status"),
-                dateAdded = global::BrameNex.Helper.Scan.JsonHelper.GetString(element, "dateAdded"),
+                key = JsonHelper.GetString(element, "key"),
+                messageId = JsonHelper.GetString(element, "messageId"),
+                chatId = JsonHelper.GetString(element, "chatId"),
+                userNumber = JsonHelper.GetString(element, "userNumber"),
+                status = JsonHelper.GetString(element, "status"),
+                dateAdded = JsonHelper.GetString(element, "dateAdded"),
             });
         }
 
