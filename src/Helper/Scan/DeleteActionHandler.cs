@@ -206,7 +206,7 @@ public class DeleteActionHandler(
     {
         // The wipe result is mapped field by field into an anonymous object, so the caller
         // receives a summary rather than the DB layer's own type.
-        var r = await _createDbTables.WipeUserDataAsync();
+        var wipe = await _createDbTables.WipeUserDataAsync();
         // The cached user, blobs and native video streams are cleared after the wipe returns,
         // whether or not every table was cleared.
         UserCache.Invalidate();
@@ -214,12 +214,12 @@ public class DeleteActionHandler(
         NativeVideoStream.Clear();
         return new
         {
-            success = r.Ok,
-            tablesCleared = r.TablesCleared,
-            tablesFailed = r.TablesFailed,
-            checkpointed = r.Checkpointed,
-            filesDeleted = r.FilesDeleted,
-            filesLeft = r.FilesLeft,
+            success = wipe.Ok,
+            tablesCleared = wipe.TablesCleared,
+            tablesFailed = wipe.TablesFailed,
+            checkpointed = wipe.Checkpointed,
+            filesDeleted = wipe.FilesDeleted,
+            filesLeft = wipe.FilesLeft,
         };
     }
 

@@ -57,7 +57,7 @@ public class GetActionHandler(
             "getWebPinTime" => await MyUserAsync() is { } web
                 ? new { web.webPinTime, web.webPinDisabled, web.webPinDisabledTime }
                 : null,
-            "getScreenLockState" => await MyUserAsync() is { } lk ? new { lk.isScreenLocked } : null,
+            "getScreenLockState" => await MyUserAsync() is { } screen ? new { screen.isScreenLocked } : null,
             "GetConversation" => await conversations.GetConversation(),
             "GetConversationsPaginated" => await conversations.GetConversationsPaginatedAsync(GetInt(data, "offset"), GetInt(data, "limit")),
             "GetConvoPushIdByConvoId" => await conversations.GetConvoPushIdByConvoIdAsync(GetString(data, "conversationId")),

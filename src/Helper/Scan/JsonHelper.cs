@@ -86,7 +86,7 @@ public static class JsonHelper
         return prop.ValueKind switch
         {
             JsonValueKind.Number => prop.TryGetInt64(out var longVal) ? longVal : defaultValue,
-            JsonValueKind.String => long.TryParse(prop.GetString(), out var str) ? str : defaultValue,
+            JsonValueKind.String => long.TryParse(prop.GetString(), out var parsed) ? parsed : defaultValue,
             _ => defaultValue
         };
     }
@@ -104,7 +104,7 @@ public static class JsonHelper
             return prop.ValueKind switch
             {
                 JsonValueKind.Number => prop.TryGetInt64(out var longVal) ? longVal : null,
-                JsonValueKind.String => long.TryParse(prop.GetString(), out var str) ? str : null,
+                JsonValueKind.String => long.TryParse(prop.GetString(), out var parsed) ? parsed : null,
                 _ => null
             };
         }
@@ -118,7 +118,7 @@ public static class JsonHelper
         return prop.ValueKind switch
         {
             JsonValueKind.Number => prop.TryGetDecimal(out var dec) ? dec : defaultValue,
-            JsonValueKind.String => decimal.TryParse(prop.GetString(), out var str) ? str : defaultValue,
+            JsonValueKind.String => decimal.TryParse(prop.GetString(), out var parsed) ? parsed : defaultValue,
             _ => defaultValue
         };
     }
@@ -130,7 +130,7 @@ public static class JsonHelper
         return prop.ValueKind switch
         {
             JsonValueKind.Number => prop.TryGetDecimal(out var dec) ? dec : null,
-            JsonValueKind.String => decimal.TryParse(prop.GetString(), out var str) ? str : null,
+            JsonValueKind.String => decimal.TryParse(prop.GetString(), out var parsed) ? parsed : null,
             _ => null
         };
     }
