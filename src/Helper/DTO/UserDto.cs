@@ -67,10 +67,9 @@ namespace BrameNex.Helper.DTO
         public bool askPassKey { get; set; }
         public double? fontSize { get; set; }
         /// <summary>
-        /// The null-forgiving operator has no effect on a bool constant; the default is plain
-        /// false.
+        /// The default is plain false.
         /// </summary>
-        public bool isReversePinTriggered { get; set; } = false!;
+        public bool isReversePinTriggered { get; set; } = false;
         public string? logoutTime { get; set; }
         public string? blurredAt { get; set; }
     }
