@@ -29,7 +29,7 @@ public class GarritoWallpaperRepository : IGarritoWallpaperRepository
     // ── garritoWallpapers (full catalog) ─────────────────────────────────────────
 
     public async Task<int> SaveWallpapersAsync(
-        System.Collections.Generic.List<(string Code, string? Name, string Json)> items)
+        List<(string Code, string? Name, string Json)> items)
     {
         // Null or empty input returns 0 without opening a context or a transaction.
         if (items == null || items.Count == 0) return 0;
@@ -51,7 +51,7 @@ public class GarritoWallpaperRepository : IGarritoWallpaperRepository
         return items.Count;
     }
 
-    public async Task<System.Collections.Generic.List<JsonElement>> GetWallpapersAsync()
+    public async Task<List<JsonElement>> GetWallpapersAsync()
     {
         using var context = await _factory.CreateContextAsync();
         var rows = await context.GarritoWallpapers
@@ -99,7 +99,7 @@ public class GarritoWallpaperRepository : IGarritoWallpaperRepository
         return affected > 0;
     }
 
-    public async Task<System.Collections.Generic.List<JsonElement>> GetSelectedWallpapersAsync()
+    public async Task<List<JsonElement>> GetSelectedWallpapersAsync()
     {
         using var context = await _factory.CreateContextAsync();
         var rows = await context.SelectedWallpapers
@@ -113,10 +113,10 @@ public class GarritoWallpaperRepository : IGarritoWallpaperRepository
 
     // ── Helpers ───────────────────────────────────────────────────────────────
 
-    private static System.Collections.Generic.List<JsonElement> ParseAll(System.Collections.Generic.List<string> rows)
+    private static List<JsonElement> ParseAll(List<string> rows)
     {
         // Sized to the row count as an upper bound, since skipped rows only shrink it.
-        var list = new System.Collections.Generic.List<JsonElement>(rows.Count);
+        var list = new List<JsonElement>(rows.Count);
         foreach (var row in rows)
         {
             if (string.IsNullOrEmpty(row)) continue;

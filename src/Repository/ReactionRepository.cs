@@ -3,8 +3,6 @@ using BrameNex.Model;
 using System.Globalization;
 using BrameNex.Data;
 using BrameNex.Helper;
-using SystemEnvironment = System.Environment;
-using SystemTuple = System.Tuple;
 using ReactionDto = BrameNex.Helper.DTO.ReactionDto;
 using BrameNex.IRepository;
 
@@ -130,7 +128,7 @@ namespace BrameNex.Repository
                 return true;
             }
             result = 0;
-            return double.TryParse(value.Trim(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out result);
+            return double.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out result);
         }
 
         private static ReactionDto MapToDto(Reaction x) => new()

@@ -4,8 +4,6 @@ using BrameNex.Helper;
 using BrameNex.Helper.DTO;
 using BrameNex.IRepository;
 using BrameNex.Model;
-using SystemEnvironment = System.Environment;
-using SystemTuple = System.Tuple;
 
 namespace BrameNex.Repository
 {

@@ -5,7 +5,6 @@ using BrameNex.IRepository;
 using BrameNex.Model;
 using BrameNex.Services;
 using Microsoft.EntityFrameworkCore;
-using Color = System.Drawing.Color;
 
 namespace BrameNex.Repository
 {
