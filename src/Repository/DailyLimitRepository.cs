@@ -81,7 +81,7 @@ namespace BrameNex.Repository
                 await _context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // rollback
                 await transaction.RollbackAsync();
@@ -187,7 +187,7 @@ namespace BrameNex.Repository
                 await _context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // rollback
                 await transaction.RollbackAsync();

@@ -37,7 +37,7 @@ namespace BrameNex.Repository
 
                 return lstFriends.Select(MapToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // A failure returns an empty list, which a caller cannot tell apart from having no
                 // contacts.
@@ -58,7 +58,7 @@ namespace BrameNex.Repository
                 // instead, so there a caller cannot tell "no contacts" from a failure.
                 return friend != null ? MapToDto(friend) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -77,7 +77,7 @@ namespace BrameNex.Repository
                       .AsNoTracking()
                     .FirstOrDefaultAsync(f => f.UserNumber == userNumber);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -96,7 +96,7 @@ namespace BrameNex.Repository
 
                 return lstContacts.Select(MapToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<FriendDto>();
             }
@@ -117,7 +117,7 @@ namespace BrameNex.Repository
 
                 return lastMsg != null ? MapMessageToDto(lastMsg) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // A failure returns null, just as a chat with no messages does.
                 return null;
@@ -169,7 +169,7 @@ namespace BrameNex.Repository
                 await _context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // The rollback runs before the rethrow, so no contact from the batch is kept when
                 // any one of them fails.
@@ -225,7 +225,7 @@ namespace BrameNex.Repository
                 await transaction.CommitAsync();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Failures are reported only as false; the exception is not passed on.
                 await transaction.RollbackAsync();

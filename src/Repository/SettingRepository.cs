@@ -165,9 +165,8 @@ namespace BrameNex.Repository
                 await _context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await transaction.RollbackAsync();
                 throw;
             }
@@ -208,7 +207,7 @@ namespace BrameNex.Repository
                 // rows.
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -273,7 +272,7 @@ namespace BrameNex.Repository
                 
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -322,7 +321,7 @@ namespace BrameNex.Repository
                 _context.Settings.Remove(setting);
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }

@@ -30,7 +30,7 @@ namespace BrameNex.Repository
                                .ToListAsync();
                 return stickers.Select(MapStickerToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Read failures return an empty list rather than null or an exception. Callers
                 // therefore cannot tell an empty catalogue apart from a failed query.
@@ -48,7 +48,7 @@ namespace BrameNex.Repository
                 var sticker = await _context.Stickers.FindAsync(stickerId);
                 return sticker != null ? MapStickerToDto(sticker) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -64,7 +64,7 @@ namespace BrameNex.Repository
                     .FirstOrDefaultAsync(s => s.StickerCode == stickerCode);
                 return sticker != null ? MapStickerToDto(sticker) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -82,7 +82,7 @@ namespace BrameNex.Repository
 
                 return stickers.Select(MapStickerToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StickerDto> { };
             }
@@ -101,7 +101,7 @@ namespace BrameNex.Repository
                               .ToListAsync();
                 return stickers.Select(MapStickerToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StickerDto> { };
             }
@@ -126,7 +126,7 @@ namespace BrameNex.Repository
                                    .ToListAsync();
                 return stickers.Select(MapStickerToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StickerDto> { };
             }
@@ -195,7 +195,7 @@ namespace BrameNex.Repository
 
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // The rollback undoes the single SaveChanges. The exception is then rethrown, so
                 // callers must handle it, unlike the bool-returning methods below.
@@ -221,7 +221,7 @@ namespace BrameNex.Repository
                 // not propagated.
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -240,7 +240,7 @@ namespace BrameNex.Repository
                 sticker.LastSent = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -256,7 +256,7 @@ namespace BrameNex.Repository
                 _context.Stickers.Remove(sticker);
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -274,7 +274,7 @@ namespace BrameNex.Repository
                   .Where(s => s.CategoryCode == categoryCode)
                   .ExecuteDeleteAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -292,7 +292,7 @@ namespace BrameNex.Repository
                                     .ToListAsync();
                 return Packs.Select(MapStickerPackToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StickerPackDto> { };
             }
@@ -306,7 +306,7 @@ namespace BrameNex.Repository
                 var Pack = await _context.StickerPacks.FindAsync(packId);
                 return Pack != null ? MapStickerPackToDto(Pack) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -322,7 +322,7 @@ namespace BrameNex.Repository
                     .FirstOrDefaultAsync(p => p.PackCode == packCode);
                 return Pack != null ? MapStickerPackToDto(Pack) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -341,7 +341,7 @@ namespace BrameNex.Repository
 
                 return Packs.Select(MapStickerPackToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StickerPackDto> { };
             }
@@ -394,7 +394,7 @@ namespace BrameNex.Repository
 
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 await transaction.RollbackAsync();
                 throw;
@@ -411,7 +411,7 @@ namespace BrameNex.Repository
                 _context.StickerPacks.Remove(Pack);
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -434,7 +434,7 @@ namespace BrameNex.Repository
                     await _context.SaveChangesAsync();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

@@ -32,10 +32,9 @@ namespace BrameNex.Repository
 
                 return device != null ? MapToDto(device) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any error yields null, the same result as an empty table.
-                _ = ex;
                 return null;
             }
         }
@@ -51,10 +50,9 @@ namespace BrameNex.Repository
                     .ToListAsync();
                 return devices.Select(MapToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Errors return an empty list, indistinguishable from having no devices.
-                _ = ex;
                 return new List<UserDeviceDto>();
             }
         }
@@ -70,9 +68,8 @@ namespace BrameNex.Repository
                 var device = await _context.UserDevices.FindAsync(id);
                 return device != null ? MapToDto(device) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 throw;
             }
         }
@@ -89,9 +86,8 @@ namespace BrameNex.Repository
                     .FirstOrDefaultAsync(d => d.DeviceUdid == deviceUdid);
                 return device != null ? MapToDto(device) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 throw;
             }
         }
@@ -108,9 +104,8 @@ namespace BrameNex.Repository
                     .ToListAsync();
                 return devices.Select(MapToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return new List<UserDeviceDto>();
             }
         }
@@ -127,9 +122,8 @@ namespace BrameNex.Repository
                     .FirstOrDefaultAsync(d => d.DeviceFor == deviceFor && d.IsPrimary == true);
                 return device != null ? MapToDto(device) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return null;
             }
         }
@@ -182,9 +176,8 @@ namespace BrameNex.Repository
                 await _context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await transaction.RollbackAsync();
                 // Unlike most methods here, batch failures reach the caller after the rollback.
                 throw;
@@ -221,9 +214,8 @@ namespace BrameNex.Repository
                 // count as one row, because Update marks every property as modified.
                 return result > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -244,9 +236,8 @@ namespace BrameNex.Repository
                 // failure; callers can't tell the two apart.
                 return await _context.SaveChangesAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return 0;
             }
         }
@@ -272,9 +263,8 @@ namespace BrameNex.Repository
                 var result = await _context.SaveChangesAsync();
                 return result > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -294,9 +284,8 @@ namespace BrameNex.Repository
                 var result = await _context.SaveChangesAsync();
                 return result > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -314,9 +303,8 @@ namespace BrameNex.Repository
                 var result = await _context.SaveChangesAsync();
                 return result > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -338,9 +326,8 @@ namespace BrameNex.Repository
                 var result = await _context.SaveChangesAsync();
                 return result > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -361,9 +348,8 @@ namespace BrameNex.Repository
                     await _context.SaveChangesAsync();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 // Failures here propagate, unlike the single-device deletes, which return false.
                 throw;
             }

@@ -389,7 +389,7 @@ namespace BrameNex.Repository
 
                 return result > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }

@@ -71,7 +71,7 @@ namespace BrameNex.Repository
                 // the whole batch.
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 await transaction.RollbackAsync();
                 throw;

@@ -29,7 +29,7 @@ namespace BrameNex.Repository
                 var wallpapers = await _context.Wallpapers.OrderByDescending(w => w.DateAdded).ToListAsync();
                 return wallpapers.Select(MapToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Read failures yield an empty list rather than an exception, so callers cannot
                 // tell a failure from no wallpapers.
@@ -45,7 +45,7 @@ namespace BrameNex.Repository
                 var wallpaper = await _context.Wallpapers.FindAsync(id);
                 return wallpaper != null ? MapToDto(wallpaper) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Unlike the list queries, single lookups by id or chat rethrow errors.
                 throw;
@@ -61,7 +61,7 @@ namespace BrameNex.Repository
                 var wallpaper = await _context.Wallpapers.FirstOrDefaultAsync(w => w.ChatId == chatId);
                 return wallpaper != null ? MapToDto(wallpaper) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -78,7 +78,7 @@ namespace BrameNex.Repository
                     .ToListAsync();
                 return wallpapers.Select(MapToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<WallpaperDto>();
             }
@@ -95,7 +95,7 @@ namespace BrameNex.Repository
                     .ToListAsync();
                 return wallpapers.Select(MapToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<WallpaperDto>();
             }
@@ -110,7 +110,7 @@ namespace BrameNex.Repository
                     .FirstOrDefaultAsync(w => w.IsGlobal && w.IsWallpaperFor == isWallpaperFor);
                 return wallpaper != null ? MapToDto(wallpaper) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // A failed lookup is reported the same as no global wallpaper.
                 return null;
@@ -123,7 +123,7 @@ namespace BrameNex.Repository
             {
                 return await _context.Wallpapers.AnyAsync(w => w.ChatId == chatId);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -175,7 +175,7 @@ namespace BrameNex.Repository
                 await _context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 await transaction.RollbackAsync();
                 throw;
@@ -221,7 +221,7 @@ namespace BrameNex.Repository
                 // values may write nothing and return false.
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Errors, including constraint failures, come back as false rather than thrown.
                 return false;
@@ -244,7 +244,7 @@ namespace BrameNex.Repository
                 _context.Wallpapers.Update(existing);
                 return await _context.SaveChangesAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return 0;
             }
@@ -262,7 +262,7 @@ namespace BrameNex.Repository
                 wallpaper.Opacity = opacity;
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -282,7 +282,7 @@ namespace BrameNex.Repository
                 wallpaper.DateAdded = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -323,7 +323,7 @@ namespace BrameNex.Repository
                 await transaction.CommitAsync();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 await transaction.RollbackAsync();
                 // Any error rolls back and returns false; the exception is not propagated.
@@ -341,7 +341,7 @@ namespace BrameNex.Repository
                 _context.Wallpapers.Remove(wallpaper);
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -360,7 +360,7 @@ namespace BrameNex.Repository
                 _context.Wallpapers.Remove(wallpaper);
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -378,7 +378,7 @@ namespace BrameNex.Repository
                 _context.Wallpapers.Remove(wallpaper);
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -400,7 +400,7 @@ namespace BrameNex.Repository
                     await _context.SaveChangesAsync();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Unlike the single deletes, failures here propagate to the caller.
                 throw;
