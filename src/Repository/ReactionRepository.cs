@@ -79,12 +79,10 @@ namespace BrameNex.Repository
             // stored times are strings that must be parsed first. A row is kept when its time is
             // newer than sinceTime or when its text cannot be parsed; Time falls back to Created
             // when null. Blank text parses as 0, so blank rows pass only for a negative sinceTime.
-            var list = (await query.ToListAsync())
+            return (await query.ToListAsync())
                 .Where(x => !TryParseJsNumber(x.Time ?? x.Created, out var time) || time > sinceTime)
                 .Select(MapToDto)
                 .ToList();
-
-            return list;
         }
 
         public async Task<bool> DeleteReactionAsync(string messageId, string conversationId, string sender, string reactionFor)
@@ -127,7 +125,6 @@ namespace BrameNex.Repository
                 result = 0;
                 return true;
             }
-            result = 0;
             return double.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out result);
         }
 

@@ -209,10 +209,9 @@ namespace BrameNex.Repository
                     await _context.UserDevices.AddAsync(device);
                 }
 
-                var result = await _context.SaveChangesAsync();
                 // SaveChanges counts the rows written. An update that changes no value can still
                 // count as one row, because Update marks every property as modified.
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
             {
@@ -260,8 +259,7 @@ namespace BrameNex.Repository
                 // order equals time order, e.g. "2024-01-02 03:04:05".
                 device.DateUpdated = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
 
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
             {
@@ -281,8 +279,7 @@ namespace BrameNex.Repository
                 device.LoginTime = loginTime;
                 device.DateUpdated = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
 
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
             {
@@ -300,8 +297,7 @@ namespace BrameNex.Repository
                     return false;
 
                 _context.UserDevices.Remove(device);
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
             {
@@ -323,8 +319,7 @@ namespace BrameNex.Repository
                     return false;
 
                 _context.UserDevices.Remove(device);
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
             {

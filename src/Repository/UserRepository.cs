@@ -188,8 +188,7 @@ namespace BrameNex.Repository
             try
             {
                 await _context.Users.AddAsync(user);
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
             {
@@ -269,10 +268,9 @@ namespace BrameNex.Repository
                         "7 Days" => 24 * 7,
                         _ => 12,
                     };
-                    double durationInHours = hours;
 
                     DateTimeOffset now = DateTimeOffset.Now;
-                    DateTimeOffset futureTime = now.AddHours(durationInHours);
+                    DateTimeOffset futureTime = now.AddHours(hours);
                     DateTimeOffset epoch = new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
 
                     // Subtracting a UTC epoch from a local DateTimeOffset yields UTC Unix
@@ -295,8 +293,7 @@ namespace BrameNex.Repository
                     $"duration='{user.WebPinTime}' | until={user.WebPinDisabledTime?.ToString() ?? "-"}");
 
                 _context.Users.Update(user);
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
             {
@@ -385,9 +382,7 @@ namespace BrameNex.Repository
 
                 user.Udid = newUdid;
                 _context.Users.Update(user);
-                var result = await _context.SaveChangesAsync();
-
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
             {
@@ -707,7 +702,7 @@ namespace BrameNex.Repository
                 existing.IsReversePinTriggered = updated.IsReversePinTriggered || existing.IsReversePinTriggered;
 
             // Accept both "blurredAt" and "logoutTime" key shapes when a raw payload is present.
-            if (sourceJson is { } determinedJson && JsonHasField(sourceJson, "blurredAt", "BlurredAt", "logoutTime", "LogoutTime"))
+            if (sourceJson is { } && JsonHasField(sourceJson, "blurredAt", "BlurredAt", "logoutTime", "LogoutTime"))
             {
                 // The early return skips the non-empty fallback below. When the payload carries
                 // any of the four key shapes, LogoutTime takes the incoming value even if that
@@ -778,8 +773,7 @@ namespace BrameNex.Repository
 
                 user.IsScreenLocked = isScreenLocked;
                 _context.Users.Update(user);
-                int result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
             {
@@ -798,8 +792,7 @@ namespace BrameNex.Repository
                     return false;
 
                 _context.Users.Remove(user);
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
             {
