@@ -40,7 +40,7 @@ namespace BrameNex.Repository
                 var limitsList = dailyLimits.ToList();
 
                 // Normalize dates (set to today if null)
-                foreach (var dl in limitsList.Where(dl => dl.Date == null || dl.Date == null))
+                foreach (var dl in limitsList.Where(dl => dl.Date == null))
                 {
                     // Dates are UTC days. For example, 00:30 local time at UTC+2 is 22:30 UTC on
                     // the previous day, so the row gets the previous date.
@@ -50,11 +50,11 @@ namespace BrameNex.Repository
                 // input can load too. Lookup by the full key ignores them. ToDictionaryAsync
                 // throws if two stored rows share one key.
                 var userNumbers = limitsList.Select(d => d.UserNumber).Distinct().ToList();
-                var today = limitsList.Select(d => d.Date).Distinct().ToList();
+                var dates = limitsList.Select(d => d.Date).Distinct().ToList();
                 
                 // Detect existing by composite key (UserNumber + LimitType + Date)
                 var existingMap = await _context.DailyLimits
-                    .Where(d => userNumbers.Contains(d.UserNumber) && today.Contains(d.Date))
+                    .Where(d => userNumbers.Contains(d.UserNumber) && dates.Contains(d.Date))
                      .ToDictionaryAsync(d => (d.UserNumber, d.LimitType, d.Date));
                       
                 // Incoming items with the same key are not deduplicated. If the key is already
@@ -144,7 +144,7 @@ namespace BrameNex.Repository
                 var limitsList = dailyLimits.ToList();
 
                 // Normalize dates
-                foreach (var dl in limitsList.Where(dl => dl.Date == null || dl.Date == null))
+                foreach (var dl in limitsList.Where(dl => dl.Date == null))
                 {
                     dl.Date = today;
                 }
