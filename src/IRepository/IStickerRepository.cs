@@ -18,7 +18,7 @@ namespace BrameNex.IRepository
 		/// <summary>
 		/// Packs are saved separately from single stickers.
 		/// </summary>
-		Task SaveStickerpackToSQLiteAsync(List<StickerPack> stickerspack);
+		Task SaveStickerpackToSQLiteAsync(List<StickerPack> stickerPacks);
 		Task<List<StickerPackDto>> GetStickersPack();
 	}
 }

@@ -25,7 +25,6 @@ namespace BrameNex.Repository
                 // sequence values still list in a stable order.
                 var stickers = await _context.Stickers
                                .AsNoTracking()
-                               .AsQueryable()
                                .OrderBy(s => s.StickerSequence).ThenBy(s => s.StickerName)
                                .ToListAsync();
                 return stickers.Select(MapStickerToDto).ToList();
@@ -95,7 +94,6 @@ namespace BrameNex.Repository
             {
                 var stickers = await _context.Stickers
                               .AsNoTracking()
-                              .AsQueryable()
                               .Where(s => s.IsDownloaded)
                               .OrderBy(s => s.StickerSequence)
                               .ToListAsync();
@@ -119,7 +117,6 @@ namespace BrameNex.Repository
                 // appear.
                 var stickers = await _context.Stickers
                                    .AsNoTracking()
-                                   .AsQueryable()
                                    .Where(s => s.LastSent != null && s.LastSent != "")
                                    .OrderByDescending(s => s.LastSent)
                                    .Take(limit)
@@ -285,12 +282,11 @@ namespace BrameNex.Repository
             using var _context = await _factory.CreateContextAsync();
             try
             {
-                var Packs = await _context.StickerPacks
+                var packs = await _context.StickerPacks
                                     .AsNoTracking()
-                                    .AsQueryable()
                                     .OrderBy(p => p.PackSequence).ThenBy(p => p.PackName)
                                     .ToListAsync();
-                return Packs.Select(MapStickerPackToDto).ToList();
+                return packs.Select(MapStickerPackToDto).ToList();
             }
             catch (Exception)
             {
@@ -303,8 +299,8 @@ namespace BrameNex.Repository
             using var _context = await _factory.CreateContextAsync();
             try
             {
-                var Pack = await _context.StickerPacks.FindAsync(packId);
-                return Pack != null ? MapStickerPackToDto(Pack) : null;
+                var pack = await _context.StickerPacks.FindAsync(packId);
+                return pack != null ? MapStickerPackToDto(pack) : null;
             }
             catch (Exception)
             {
@@ -317,10 +313,10 @@ namespace BrameNex.Repository
             using var _context = await _factory.CreateContextAsync();
             try
             {
-                var Pack = await _context.StickerPacks
+                var pack = await _context.StickerPacks
                     .AsNoTracking()
                     .FirstOrDefaultAsync(p => p.PackCode == packCode);
-                return Pack != null ? MapStickerPackToDto(Pack) : null;
+                return pack != null ? MapStickerPackToDto(pack) : null;
             }
             catch (Exception)
             {
@@ -333,13 +329,13 @@ namespace BrameNex.Repository
             using var _context = await _factory.CreateContextAsync();
             try
             {
-                var Packs = await _context.StickerPacks
+                var packs = await _context.StickerPacks
                     .AsNoTracking()
                                   .Where(s => s.CategoryCode == categoryCode)
                                   .OrderBy(s => s.PackSequence)
                                   .ToListAsync();
 
-                return Packs.Select(MapStickerPackToDto).ToList();
+                return packs.Select(MapStickerPackToDto).ToList();
             }
             catch (Exception)
             {
@@ -347,13 +343,13 @@ namespace BrameNex.Repository
             }
         }
 
-        public async Task SaveStickerpackToSQLiteAsync(List<StickerPack> stickerspack)
+        public async Task SaveStickerpackToSQLiteAsync(List<StickerPack> stickerPacks)
         {
             using var _context = await _factory.CreateContextAsync();
 
             // Unlike the sticker save, there is no duplicate-code collapse and no change-tracker
             // clear here.
-            if (stickerspack == null || !stickerspack.Any())
+            if (stickerPacks == null || !stickerPacks.Any())
                 return;
 
             using var transaction = await _context.Database.BeginTransactionAsync();
@@ -361,7 +357,7 @@ namespace BrameNex.Repository
             try
             {
                 // 1. Fetch only codes we actually need first
-                var packCodes = stickerspack.Select(p => p.PackCode).ToList();
+                var packCodes = stickerPacks.Select(p => p.PackCode).ToList();
                 // This query is tracked, so the existing packs are loaded into the context. The
                 // incoming values are then copied onto them, and the incoming objects themselves
                 // are never attached for updates. A new pack code that appears twice in the input is
@@ -371,7 +367,7 @@ namespace BrameNex.Repository
                                        .ToDictionaryAsync(p => p.PackCode);
 
                 // 2. Update existing, add new
-                foreach (var pack in stickerspack)
+                foreach (var pack in stickerPacks)
                 {
                     if (existingMap.TryGetValue(pack.PackCode, out var existing))
                     {
@@ -406,9 +402,9 @@ namespace BrameNex.Repository
             using var _context = await _factory.CreateContextAsync();
             try
             {
-                var Pack = await _context.StickerPacks.FindAsync(packId);
-                if (Pack == null) return false;
-                _context.StickerPacks.Remove(Pack);
+                var pack = await _context.StickerPacks.FindAsync(packId);
+                if (pack == null) return false;
+                _context.StickerPacks.Remove(pack);
                 return await _context.SaveChangesAsync() > 0;
             }
             catch (Exception)
@@ -424,13 +420,13 @@ namespace BrameNex.Repository
             {
                 // Packs are loaded and then removed through the change tracker, so the delete goes
                 // through EF's own delete handling. An empty match skips SaveChanges entirely.
-                var PackList = await _context.StickerPacks
+                var packList = await _context.StickerPacks
                                   .Where(p => p.CategoryCode == categoryCode)
                                   .ToListAsync();
 
-                if (PackList.Any())
+                if (packList.Any())
                 {
-                    _context.StickerPacks.RemoveRange(PackList);
+                    _context.StickerPacks.RemoveRange(packList);
                     await _context.SaveChangesAsync();
                 }
             }
