@@ -22,7 +22,7 @@ namespace BrameNex.IRepository
 		Task<bool> SaveUsersAsync(List<User> users);
 		Task<bool> AddAsync(User user);
 		Task<object> UpdateAuthTokenAsync(string userNumber, string createdToken);
-		Task<bool> UpdatePinDisabledAsync(string userNumber, bool isDisabled, string PinTimeDuration);
+		Task<bool> UpdatePinDisabledAsync(string userNumber, bool isDisabled, string pinTimeDuration);
 		/// <summary>
 		/// Null flags are passed as null, so each flag may be set on its own.
 		/// </summary>

@@ -137,10 +137,10 @@ namespace BrameNex.Repository
                 // sorts this out. For example, input (a,u1) and (b,u2) also loads an existing
                 // (a,u2), but it is never looked up.
                 var names = settings.Select(s => s.SettingName).Distinct().ToList();
-                var fors = settings.Select(s => s.SettingFor).Distinct().ToList();
+                var owners = settings.Select(s => s.SettingFor).Distinct().ToList();
 
                 var existing = _context.Settings
-                    .Where(s => names.Contains(s.SettingName) && fors.Contains(s.SettingFor));
+                    .Where(s => names.Contains(s.SettingName) && owners.Contains(s.SettingFor));
 
                 // ToDictionaryAsync throws if the database holds two rows with the same name and
                 // owner. Duplicate pairs inside the input list are both inserted, because the map

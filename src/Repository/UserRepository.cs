@@ -244,7 +244,7 @@ namespace BrameNex.Repository
             }
         }
 
-        public async Task<bool> UpdatePinDisabledAsync(string userNumber, bool isDisabled, string PinTimeDuration)
+        public async Task<bool> UpdatePinDisabledAsync(string userNumber, bool isDisabled, string pinTimeDuration)
         {
             using var _context = await _factory.CreateContextAsync();
             try
@@ -260,7 +260,7 @@ namespace BrameNex.Repository
                     user.WebPinDisabled = true;
                     // A blank duration is treated as "12 Hours". Any unrecognised text also gives
                     // 12 hours, yet it is still stored verbatim in WebPinTime.
-                    var duration = string.IsNullOrWhiteSpace(PinTimeDuration) ? "12 Hours" : PinTimeDuration;
+                    var duration = string.IsNullOrWhiteSpace(pinTimeDuration) ? "12 Hours" : pinTimeDuration;
                     // Supported durations: "12 Hours" | "24 Hours" | "7 Days"; anything else falls back to 12h.
                     int hours = duration switch
                     {
