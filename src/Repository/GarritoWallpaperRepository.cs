@@ -75,7 +75,7 @@ public class GarritoWallpaperRepository : IGarritoWallpaperRepository
 
     // ── selectedWallpapers (user's list) ──────────────────────────────────────
 
-    public async Task<bool> SaveSelectedWallpaperAsync(string code, string name, string json)
+    public async Task<bool> SaveSelectedWallpaperAsync(string? code, string? name, string json)
     {
         // Code and name must both be non-empty; json is not checked here.
         if (string.IsNullOrEmpty(code) || string.IsNullOrEmpty(name)) return false;
