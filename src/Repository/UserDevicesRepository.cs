@@ -7,7 +7,7 @@ using BrameNex.Helper;
 
 namespace BrameNex.Repository
 {
-    public partial class UserDevicesRepository: IUserDevicesRepository
+    public class UserDevicesRepository : IUserDevicesRepository
     {
         /// <summary>
         /// Each method opens its own context from this factory and disposes it before returning, so
