@@ -4,8 +4,6 @@ using BrameNex.Helper;
 using BrameNex.Helper.DTO;
 using BrameNex.IRepository;
 using BrameNex.Model;
-using SystemEnvironment = System.Environment;
-using SystemTuple = System.Tuple;
 
 namespace BrameNex.Repository
 {
@@ -139,10 +137,10 @@ namespace BrameNex.Repository
                 // sorts this out. For example, input (a,u1) and (b,u2) also loads an existing
                 // (a,u2), but it is never looked up.
                 var names = settings.Select(s => s.SettingName).Distinct().ToList();
-                var fors = settings.Select(s => s.SettingFor).Distinct().ToList();
+                var owners = settings.Select(s => s.SettingFor).Distinct().ToList();
 
                 var existing = _context.Settings
-                    .Where(s => names.Contains(s.SettingName) && fors.Contains(s.SettingFor));
+                    .Where(s => names.Contains(s.SettingName) && owners.Contains(s.SettingFor));
 
                 // ToDictionaryAsync throws if the database holds two rows with the same name and
                 // owner. Duplicate pairs inside the input list are both inserted, because the map
@@ -167,9 +165,8 @@ namespace BrameNex.Repository
                 await _context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await transaction.RollbackAsync();
                 throw;
             }
@@ -210,7 +207,7 @@ namespace BrameNex.Repository
                 // rows.
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -275,7 +272,7 @@ namespace BrameNex.Repository
                 
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -324,7 +321,7 @@ namespace BrameNex.Repository
                 _context.Settings.Remove(setting);
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }

@@ -25,12 +25,11 @@ namespace BrameNex.Repository
                 // sequence values still list in a stable order.
                 var stickers = await _context.Stickers
                                .AsNoTracking()
-                               .AsQueryable()
                                .OrderBy(s => s.StickerSequence).ThenBy(s => s.StickerName)
                                .ToListAsync();
                 return stickers.Select(MapStickerToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Read failures return an empty list rather than null or an exception. Callers
                 // therefore cannot tell an empty catalogue apart from a failed query.
@@ -48,7 +47,7 @@ namespace BrameNex.Repository
                 var sticker = await _context.Stickers.FindAsync(stickerId);
                 return sticker != null ? MapStickerToDto(sticker) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -64,7 +63,7 @@ namespace BrameNex.Repository
                     .FirstOrDefaultAsync(s => s.StickerCode == stickerCode);
                 return sticker != null ? MapStickerToDto(sticker) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -82,7 +81,7 @@ namespace BrameNex.Repository
 
                 return stickers.Select(MapStickerToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StickerDto> { };
             }
@@ -95,13 +94,12 @@ namespace BrameNex.Repository
             {
                 var stickers = await _context.Stickers
                               .AsNoTracking()
-                              .AsQueryable()
                               .Where(s => s.IsDownloaded)
                               .OrderBy(s => s.StickerSequence)
                               .ToListAsync();
                 return stickers.Select(MapStickerToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StickerDto> { };
             }
@@ -119,14 +117,13 @@ namespace BrameNex.Repository
                 // appear.
                 var stickers = await _context.Stickers
                                    .AsNoTracking()
-                                   .AsQueryable()
                                    .Where(s => s.LastSent != null && s.LastSent != "")
                                    .OrderByDescending(s => s.LastSent)
                                    .Take(limit)
                                    .ToListAsync();
                 return stickers.Select(MapStickerToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StickerDto> { };
             }
@@ -195,7 +192,7 @@ namespace BrameNex.Repository
 
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // The rollback undoes the single SaveChanges. The exception is then rethrown, so
                 // callers must handle it, unlike the bool-returning methods below.
@@ -221,7 +218,7 @@ namespace BrameNex.Repository
                 // not propagated.
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -240,7 +237,7 @@ namespace BrameNex.Repository
                 sticker.LastSent = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -256,7 +253,7 @@ namespace BrameNex.Repository
                 _context.Stickers.Remove(sticker);
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -274,7 +271,7 @@ namespace BrameNex.Repository
                   .Where(s => s.CategoryCode == categoryCode)
                   .ExecuteDeleteAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -285,14 +282,13 @@ namespace BrameNex.Repository
             using var _context = await _factory.CreateContextAsync();
             try
             {
-                var Packs = await _context.StickerPacks
+                var packs = await _context.StickerPacks
                                     .AsNoTracking()
-                                    .AsQueryable()
                                     .OrderBy(p => p.PackSequence).ThenBy(p => p.PackName)
                                     .ToListAsync();
-                return Packs.Select(MapStickerPackToDto).ToList();
+                return packs.Select(MapStickerPackToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StickerPackDto> { };
             }
@@ -303,10 +299,10 @@ namespace BrameNex.Repository
             using var _context = await _factory.CreateContextAsync();
             try
             {
-                var Pack = await _context.StickerPacks.FindAsync(packId);
-                return Pack != null ? MapStickerPackToDto(Pack) : null;
+                var pack = await _context.StickerPacks.FindAsync(packId);
+                return pack != null ? MapStickerPackToDto(pack) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -317,12 +313,12 @@ namespace BrameNex.Repository
             using var _context = await _factory.CreateContextAsync();
             try
             {
-                var Pack = await _context.StickerPacks
+                var pack = await _context.StickerPacks
                     .AsNoTracking()
                     .FirstOrDefaultAsync(p => p.PackCode == packCode);
-                return Pack != null ? MapStickerPackToDto(Pack) : null;
+                return pack != null ? MapStickerPackToDto(pack) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -333,27 +329,27 @@ namespace BrameNex.Repository
             using var _context = await _factory.CreateContextAsync();
             try
             {
-                var Packs = await _context.StickerPacks
+                var packs = await _context.StickerPacks
                     .AsNoTracking()
                                   .Where(s => s.CategoryCode == categoryCode)
                                   .OrderBy(s => s.PackSequence)
                                   .ToListAsync();
 
-                return Packs.Select(MapStickerPackToDto).ToList();
+                return packs.Select(MapStickerPackToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StickerPackDto> { };
             }
         }
 
-        public async Task SaveStickerpackToSQLiteAsync(List<StickerPack> stickerspack)
+        public async Task SaveStickerpackToSQLiteAsync(List<StickerPack> stickerPacks)
         {
             using var _context = await _factory.CreateContextAsync();
 
             // Unlike the sticker save, there is no duplicate-code collapse and no change-tracker
             // clear here.
-            if (stickerspack == null || !stickerspack.Any())
+            if (stickerPacks == null || !stickerPacks.Any())
                 return;
 
             using var transaction = await _context.Database.BeginTransactionAsync();
@@ -361,7 +357,7 @@ namespace BrameNex.Repository
             try
             {
                 // 1. Fetch only codes we actually need first
-                var packCodes = stickerspack.Select(p => p.PackCode).ToList();
+                var packCodes = stickerPacks.Select(p => p.PackCode).ToList();
                 // This query is tracked, so the existing packs are loaded into the context. The
                 // incoming values are then copied onto them, and the incoming objects themselves
                 // are never attached for updates. A new pack code that appears twice in the input is
@@ -371,7 +367,7 @@ namespace BrameNex.Repository
                                        .ToDictionaryAsync(p => p.PackCode);
 
                 // 2. Update existing, add new
-                foreach (var pack in stickerspack)
+                foreach (var pack in stickerPacks)
                 {
                     if (existingMap.TryGetValue(pack.PackCode, out var existing))
                     {
@@ -394,7 +390,7 @@ namespace BrameNex.Repository
 
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 await transaction.RollbackAsync();
                 throw;
@@ -406,12 +402,12 @@ namespace BrameNex.Repository
             using var _context = await _factory.CreateContextAsync();
             try
             {
-                var Pack = await _context.StickerPacks.FindAsync(packId);
-                if (Pack == null) return false;
-                _context.StickerPacks.Remove(Pack);
+                var pack = await _context.StickerPacks.FindAsync(packId);
+                if (pack == null) return false;
+                _context.StickerPacks.Remove(pack);
                 return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -424,17 +420,17 @@ namespace BrameNex.Repository
             {
                 // Packs are loaded and then removed through the change tracker, so the delete goes
                 // through EF's own delete handling. An empty match skips SaveChanges entirely.
-                var PackList = await _context.StickerPacks
+                var packList = await _context.StickerPacks
                                   .Where(p => p.CategoryCode == categoryCode)
                                   .ToListAsync();
 
-                if (PackList.Any())
+                if (packList.Any())
                 {
-                    _context.StickerPacks.RemoveRange(PackList);
+                    _context.StickerPacks.RemoveRange(packList);
                     await _context.SaveChangesAsync();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

@@ -7,7 +7,7 @@ using BrameNex.Helper;
 
 namespace BrameNex.Repository
 {
-    public partial class UserDevicesRepository: IUserDevicesRepository
+    public class UserDevicesRepository : IUserDevicesRepository
     {
         /// <summary>
         /// Each method opens its own context from this factory and disposes it before returning, so
@@ -32,10 +32,9 @@ namespace BrameNex.Repository
 
                 return device != null ? MapToDto(device) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any error yields null, the same result as an empty table.
-                _ = ex;
                 return null;
             }
         }
@@ -51,10 +50,9 @@ namespace BrameNex.Repository
                     .ToListAsync();
                 return devices.Select(MapToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Errors return an empty list, indistinguishable from having no devices.
-                _ = ex;
                 return new List<UserDeviceDto>();
             }
         }
@@ -70,9 +68,8 @@ namespace BrameNex.Repository
                 var device = await _context.UserDevices.FindAsync(id);
                 return device != null ? MapToDto(device) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 throw;
             }
         }
@@ -89,9 +86,8 @@ namespace BrameNex.Repository
                     .FirstOrDefaultAsync(d => d.DeviceUdid == deviceUdid);
                 return device != null ? MapToDto(device) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 throw;
             }
         }
@@ -108,9 +104,8 @@ namespace BrameNex.Repository
                     .ToListAsync();
                 return devices.Select(MapToDto).ToList();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return new List<UserDeviceDto>();
             }
         }
@@ -127,9 +122,8 @@ namespace BrameNex.Repository
                     .FirstOrDefaultAsync(d => d.DeviceFor == deviceFor && d.IsPrimary == true);
                 return device != null ? MapToDto(device) : null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return null;
             }
         }
@@ -182,9 +176,8 @@ namespace BrameNex.Repository
                 await _context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await transaction.RollbackAsync();
                 // Unlike most methods here, batch failures reach the caller after the rollback.
                 throw;
@@ -216,14 +209,12 @@ namespace BrameNex.Repository
                     await _context.UserDevices.AddAsync(device);
                 }
 
-                var result = await _context.SaveChangesAsync();
                 // SaveChanges counts the rows written. An update that changes no value can still
                 // count as one row, because Update marks every property as modified.
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -244,9 +235,8 @@ namespace BrameNex.Repository
                 // failure; callers can't tell the two apart.
                 return await _context.SaveChangesAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return 0;
             }
         }
@@ -269,12 +259,10 @@ namespace BrameNex.Repository
                 // order equals time order, e.g. "2024-01-02 03:04:05".
                 device.DateUpdated = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
 
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -291,12 +279,10 @@ namespace BrameNex.Repository
                 device.LoginTime = loginTime;
                 device.DateUpdated = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
 
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -311,12 +297,10 @@ namespace BrameNex.Repository
                     return false;
 
                 _context.UserDevices.Remove(device);
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -335,12 +319,10 @@ namespace BrameNex.Repository
                     return false;
 
                 _context.UserDevices.Remove(device);
-                var result = await _context.SaveChangesAsync();
-                return result > 0;
+                return await _context.SaveChangesAsync() > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -361,9 +343,8 @@ namespace BrameNex.Repository
                     await _context.SaveChangesAsync();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 // Failures here propagate, unlike the single-device deletes, which return false.
                 throw;
             }

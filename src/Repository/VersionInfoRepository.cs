@@ -5,7 +5,6 @@ using BrameNex.IRepository;
 using BrameNex.Model;
 using BrameNex.Services;
 using Microsoft.EntityFrameworkCore;
-using Color = System.Drawing.Color;
 
 namespace BrameNex.Repository
 {
@@ -72,7 +71,7 @@ namespace BrameNex.Repository
                 // the whole batch.
                 await transaction.CommitAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 await transaction.RollbackAsync();
                 throw;
