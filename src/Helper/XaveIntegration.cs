@@ -203,9 +203,7 @@ public static class XaveIntegration
                 drive = (string?)null, diskXid = (string?)null, xid = want,
                 vaultExists = VaultExists(want) };
         }
-        var (exe2, disks2) = work.Result;
-        var exe = exe2;
-        var disks = disks2;
+        var (exe, disks) = work.Result;
         // FirstOrDefault gives a tuple whose root is null when nothing matches, which is how
         // matches is decided.
         var match = (want.Length > 0 ? disks.FirstOrDefault(d => d.xid == want) : default);
