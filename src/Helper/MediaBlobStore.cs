@@ -296,7 +296,7 @@ namespace BrameNex.Helper
                 using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true)) await fs.WriteAsync(protectedBytes, 0, protectedBytes.Length);
 
                 // This returns the same relative form that TryResolveContainedMediaPath accepts.
-                return $"/{"media"}/{folder}/{safeName}";
+                return $"/media/{folder}/{safeName}";
             }
             catch (Exception)
             {
