@@ -234,8 +234,7 @@ public static class NativeCallSounds
             Log("INFO", "push sound off (Settings → Notification Sound) — toast khamosh");
             return true;
         }
-        var volume = NotificationVolumeFor(level, pushVolume);
-        Play(owner, "notify", "notification", false, volume, 5000, null);
+        Play(owner, "notify", "notification", false, NotificationVolumeFor(level, pushVolume), 5000, null);
         return true;
     }
 
@@ -387,7 +386,7 @@ public static class NativeCallSounds
             output = _output;
         }
         // Old players are released outside the lock, because Release logs and queues disposal.
-        Release(old, $"naye play ne hataya");
+        Release(old, "naye play ne hataya");
         Release(oldPreview, "call ki awaaz shuru");
 
         MediaPlayer? p = null;
@@ -427,7 +426,7 @@ public static class NativeCallSounds
                 old = TakeLocked(channel); // koi aur player isi beech baj gaya ho to uska bhi hisaab
                 _channels[channel] = cur;
             }
-            Release(old, $"naye play ne hataya");
+            Release(old, "naye play ne hataya");
 
             p.Play();
             Log("INFO", $"play {channel}/{resolved}{(isIncoming ? " (incoming)" : "")} loop={loop} vol={vol:0.00} max={maxMs}ms owner={owner} out={output?.Name ?? "Windows default"} {(warm ? "warm" : "COLD (warm player tayyar nahi tha)")}");
