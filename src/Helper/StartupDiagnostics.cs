@@ -136,14 +136,12 @@ internal static class StartupDiagnostics
 
     private static string[] Snapshot()
     {
-        var L = new List<string>();
+        var lines = new List<string>();
 
         try
         {
-            var asm = Assembly.GetExecutingAssembly();
-            var v   = asm.GetName().Version;
-            L.Add($"app       : {v}");
-            L.Add($"os        : {Environment.OSVersion} ({(Environment.Is64BitProcess ? "x64" : "x86")}), cores={Environment.ProcessorCount}");
+            lines.Add($"app       : {Assembly.GetExecutingAssembly().GetName().Version}");
+            lines.Add($"os        : {Environment.OSVersion} ({(Environment.Is64BitProcess ? "x64" : "x86")}), cores={Environment.ProcessorCount}");
         }
         catch { }
 
@@ -154,7 +152,7 @@ internal static class StartupDiagnostics
             foreach (string fn in new[] { "garriTo.sqlite", "garriTo.sqlite-wal", "garriTo.sqlite-shm", "secure.dat", "tokens.dat" })
             {
                 string p = Path.Combine(dir, fn);
-                L.Add(File.Exists(p) ? $"{fn,-18}: {new FileInfo(p).Length:N0} bytes" : $"{fn,-18}: (nahi hai)");
+                lines.Add(File.Exists(p) ? $"{fn,-18}: {new FileInfo(p).Length:N0} bytes" : $"{fn,-18}: (nahi hai)");
             }
 
             // lock test — agar koi doosra process DB khol ke baitha ho
@@ -167,14 +165,14 @@ internal static class StartupDiagnostics
                     // open on the database, including one held by this process.
                     using (File.Open(db, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                     {
-                        L.Add("db lock           : free (koi doosra process hold nahi kiye)");
+                        lines.Add("db lock           : free (koi doosra process hold nahi kiye)");
                     }
                 }
-                catch (IOException) { L.Add("db lock           : ⚠️ LOCKED — koi aur process garriTo.sqlite hold kiye hue hai"); }
-                catch (Exception ex) { L.Add("db lock           : check fail (" + ex.GetType().Name + ")"); }
+                catch (IOException) { lines.Add("db lock           : ⚠️ LOCKED — koi aur process garriTo.sqlite hold kiye hue hai"); }
+                catch (Exception ex) { lines.Add("db lock           : check fail (" + ex.GetType().Name + ")"); }
             }
         }
-        catch (Exception ex) { L.Add("db snapshot fail  : " + ex.Message); }
+        catch (Exception ex) { lines.Add("db snapshot fail  : " + ex.Message); }
 
         // doosri instances
         try
@@ -188,7 +186,7 @@ internal static class StartupDiagnostics
                 // Each Process wraps an OS handle, so it is disposed whether or not it is kept.
                 p.Dispose();
             }
-            L.Add(others.Count == 0 ? "other instances   : koi nahi" : $"other instances   : ⚠️ {others.Count} zinda (PIDs: {string.Join(", ", others)})");
+            lines.Add(others.Count == 0 ? "other instances   : koi nahi" : $"other instances   : ⚠️ {others.Count} zinda (PIDs: {string.Join(", ", others)})");
         }
         catch { }
 
@@ -198,13 +196,13 @@ internal static class StartupDiagnostics
             string wv = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "brameNex", "WebView2Data");
-            L.Add("webview2 folder   : " + (Directory.Exists(wv) ? "mojood" : "NAHI hai"));
+            lines.Add("webview2 folder   : " + (Directory.Exists(wv) ? "mojood" : "NAHI hai"));
             var webViewProcesses = Process.GetProcessesByName("msedgewebview2");
-            L.Add($"msedgewebview2    : {webViewProcesses.Length} process");
+            lines.Add($"msedgewebview2    : {webViewProcesses.Length} process");
             foreach (Process p in webViewProcesses) p.Dispose();
         }
         catch { }
 
-        return L.ToArray();
+        return lines.ToArray();
     }
 }
