@@ -39,10 +39,10 @@ namespace BrameNex.Helper.Others
                     // Also attempt to delete the Explorer icon cache DBs
                     if (System.IO.Directory.Exists(cachePath))
                     {
-                        var thumbnailFiles = System.IO.Directory.GetFiles(cachePath, "iconcache*.db");
-                        foreach (var thumbnailFile in thumbnailFiles)
+                        var iconCacheFiles = System.IO.Directory.GetFiles(cachePath, "iconcache*.db");
+                        foreach (var iconCacheFile in iconCacheFiles)
                         {
-                            TryDeleteFile(thumbnailFile);
+                            TryDeleteFile(iconCacheFile);
                         }
                     }
                 });
