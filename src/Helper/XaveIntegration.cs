@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using BrameNex; // AppDebugLogger
 
 namespace BrameNex.Helper;
 
