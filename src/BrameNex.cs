@@ -60,11 +60,11 @@ namespace BrameNex
                                     // number, counts as not allowed.
                                     bool allowed = dlA.ValueKind == JsonValueKind.True
                                         || (dlA.ValueKind == JsonValueKind.String && string.Equals(dlA.GetString(), "true", StringComparison.OrdinalIgnoreCase));
-                                    await Helper.ServerDebugPermission.Instance.ApplyServerDebugAsync(allowed);
+                                    await Helper.SingleRingKeeper.Instance.ApplyServerDebugAsync(allowed);
                                 }
                                 // The xID is stored whenever it is a string, even when "allowed"
                                 // is absent.
-                                if (dlD.TryGetProperty("xID", out var dlX) && dlX.ValueKind == JsonValueKind.String) { Helper.ServerDebugPermission.ServerXIdFromData = dlX.GetString(); }
+                                if (dlD.TryGetProperty("xID", out var dlX) && dlX.ValueKind == JsonValueKind.String) { Helper.SingleRingKeeper.ServerXIdFromData = dlX.GetString(); }
                             }
                         }
                         catch (Exception ex) { LogError("setDebugLogAllowed", ex); }

@@ -41,7 +41,7 @@ namespace BrameNex.Helper
             @"eyJ[A-Za-z0-9_\-]{6,}\.[A-Za-z0-9_\-]{6,}\.[A-Za-z0-9_\-]+",
             RegexOptions.Compiled);
 
-        public static bool IsEnabled => ServerDebugPermission.Instance.ServerDebugAllowed;
+        public static bool IsEnabled => SingleRingKeeper.Instance.ServerDebugAllowed;
 
         private static string? GetVersionSafe()
         {

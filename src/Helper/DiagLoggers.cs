@@ -51,11 +51,11 @@ namespace BrameNex.Helper
     /// The server's permission for debug logging (setDebugLogAllowed), which AppDebugLogger's on/off
     /// rule reads. Kept in SecureTokenStore, so a sign-out (which clears that store) withdraws it.
     /// </summary>
-    internal sealed class ServerDebugPermission
+    internal sealed class SingleRingKeeper
     {
         private const string StoreName = "serverDebugAllowed";
 
-        internal static ServerDebugPermission Instance { get; } = new();
+        internal static SingleRingKeeper Instance { get; } = new();
 
         /// <summary>The xID the page sent with the last setDebugLogAllowed.</summary>
         internal static string? ServerXIdFromData { get; set; }
