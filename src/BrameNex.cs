@@ -151,9 +151,9 @@ namespace BrameNex
                             // serializes to null.
                             if (ctIsDark.HasValue || !string.IsNullOrWhiteSpace(ctThemeKey))
                             {
-                                string ctign = JsonSerializer.Serialize(ctThemeKey);
+                                string ctKeyLiteral = JsonSerializer.Serialize(ctThemeKey);
                                 string ctDm = ctIsDark.HasValue ? (ctIsDark.Value ? "true" : "false") : "null";
-                                string ctJs = $"window.__garritoChangeCallTheme && window.__garritoChangeCallTheme({ctDm}, {ctign});";
+                                string ctJs = $"window.__garritoChangeCallTheme && window.__garritoChangeCallTheme({ctDm}, {ctKeyLiteral});";
                                 _activeCallWindow?.ExecuteJs(ctJs);
                                 _prewarmedCallWindow?.ExecuteJs(ctJs);
                             }
