@@ -20,13 +20,13 @@ namespace BrameNex
         {
             try
             {
-                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Conts.AppSetting);
+                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Consts.AppSetting);
                 using var doc = JsonDocument.Parse(File.ReadAllText(path));
                 if (doc.RootElement.TryGetProperty("SignalRHubUrl", out var url) && url.ValueKind == JsonValueKind.String
                     && !string.IsNullOrWhiteSpace(url.GetString()))
                     return url.GetString()!;
             }
-            catch (Exception ex) { AppDebugLogger.Write("WARN", "SignalR", $"{Conts.AppSetting} nahi padhi: {ex.Message}"); }
+            catch (Exception ex) { AppDebugLogger.Write("WARN", "SignalR", $"{Consts.AppSetting} nahi padhi: {ex.Message}"); }
             return AppEnvironment.SignalRHubUrl;
         }
 

@@ -21,7 +21,7 @@ namespace BrameNex.Const
 		public const string DisplayName = "brameNex";
 
 		/// <summary>%AppData%\{AppDataFolder}\{Name} holds conversation data + media.</summary>
-	public const string AppDataFolder = "GarriToApp";
+		public const string AppDataFolder = "GarriToApp";
 
 		/// <summary>%LocalAppData%\{LocalDataFolder}\{Name} holds the origin/session store.</summary>
 		public const string LocalDataFolder = "brameNex";

@@ -12,7 +12,7 @@ namespace BrameNex.Helper
     public class CreateDbTables
     {
         public static string DbPath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Conts.GarriToApp, Conts.xPalsqlite);
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Consts.GarriToApp, Consts.xPalsqlite);
 
         private static CreateDbTables? _last;
         private static int _checkpointQueued;

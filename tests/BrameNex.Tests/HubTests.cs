@@ -14,7 +14,7 @@ namespace BrameNex.Tests
     public class HubTests
     {
         private static readonly string RepoRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-        private static readonly string SettingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Conts.AppSetting);
+        private static readonly string SettingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Consts.AppSetting);
         private readonly UserController _users = new(new UserRepository(new AppDbContextFactory(new CreateDbTables())));
 
         [Fact]

@@ -3,7 +3,7 @@ namespace BrameNex.Const
     /// <summary>
     /// Shared filenames / data-folder names used across the app.
     /// </summary>
-    public static class Conts
+    public static class Consts
     {
         /// <summary>Bundled config file name.</summary>
         public const string AppSetting = "appsetting.json";
