@@ -67,7 +67,7 @@ public class InsertActionHandler(
                 await stickers.SaveStickpackToSQLiteAsync(Row<List<StickerPack>>(data, "stickers") ?? []);
                 return true;
             case "SaveConversationToSQLite":
-                await currentUsers.SaveConversationToSQLiteAsync(new currentUserService().ParsecurrentUser(Arg(data, "currentUsers")));
+                await currentUsers.SaveConversationToSQLiteAsync(new CurrentUserService().ParseCurrentUsers(Arg(data, "currentUsers")));
                 return true;
             case "SaveVideos":
                 await messages.SaveVideosAsync(new VideoService().ParseVideos(Arg(data, "videos")));

@@ -266,8 +266,8 @@ namespace BrameNex.Helper.Scan
                     break;
 
                 case "groupnote":
-                    var groupNoteService = new groupNoteService();
-                    var groupNoteList = groupNoteService.ParsegroupNote(arr);
+                    var groupNoteService = new GroupNoteService();
+                    var groupNoteList = groupNoteService.ParseGroupNotes(arr);
                     if (groupNoteList.Count > 0)
                         await _groupNotes.SaveGroupNotesToSQLiteAsync(groupNoteList);
                     break;
@@ -294,7 +294,7 @@ namespace BrameNex.Helper.Scan
                     break;
 
                 case "currentuser":
-                    var currentUserList = new currentUserService().ParsecurrentUser(arr);
+                    var currentUserList = new CurrentUserService().ParseCurrentUsers(arr);
                     if (currentUserList.Count > 0)
                         await _currentUsers.SaveConversationToSQLiteAsync(currentUserList);
                     break;

@@ -8,9 +8,9 @@ namespace BrameNex.Services
     /// Each array element becomes one entry, read from its CurrentUserName property. Any input that
     /// is not an array gives an empty list.
     /// </summary>
-    public class currentUserService
+    public class CurrentUserService
     {
-        public List<CurrentUsers> ParsecurrentUser(JsonElement currentUsersElement)
+        public List<CurrentUsers> ParseCurrentUsers(JsonElement currentUsersElement)
         {
             var list = new List<CurrentUsers>();
             if (currentUsersElement.ValueKind == JsonValueKind.Array)

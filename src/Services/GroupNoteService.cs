@@ -6,13 +6,13 @@ using BrameNex.Model;
 
 namespace BrameNex.Services
 {
-    public class groupNoteService
+    public class GroupNoteService
     {
         /// <summary>
         /// Only an array is read. A single object or any other kind gives an empty list, and
         /// non-object items are skipped.
         /// </summary>
-        public List<GroupNote> ParsegroupNote(JsonElement groupNotesElement)
+        public List<GroupNote> ParseGroupNotes(JsonElement groupNotesElement)
         {
             var groupNotes = new List<GroupNote>();
 
