@@ -9,11 +9,11 @@ namespace BrameNex.Controllers
     /// </summary>
     public class DailyLimitController
     {
-        private IDailyLimitRepository dailyLimitRepos;
+        private IDailyLimitRepository dailyLimitRepo;
 
-        public DailyLimitController(IDailyLimitRepository dailyLimitRepos)
+        public DailyLimitController(IDailyLimitRepository dailyLimitRepo)
         {
-            this.dailyLimitRepos = dailyLimitRepos;
+            this.dailyLimitRepo = dailyLimitRepo;
         }
 
         /// <summary>
@@ -22,12 +22,12 @@ namespace BrameNex.Controllers
         /// </summary>
         public async Task SaveDailyLimitToSQLiteAsync(IEnumerable<DailyLimit> callLogs)
         {
-            await dailyLimitRepos.SaveDailyLimitsToSQLiteAsync(callLogs);
+            await dailyLimitRepo.SaveDailyLimitsToSQLiteAsync(callLogs);
         }
 
         public async Task InsertDailyLimitToSQLiteAsync(IEnumerable<DailyLimit> callLogs)
         {
-            await dailyLimitRepos.InsertDailyLimitsToSQLiteAsync(callLogs);
+            await dailyLimitRepo.InsertDailyLimitsToSQLiteAsync(callLogs);
         }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace BrameNex.Controllers
         /// </summary>
         public async Task<(int? chatCountLimit, int? callCountLimit)> GetDailyLimitAsync(string userNumber, string? limitType = null)
         {
-            return await dailyLimitRepos.GetDailyLimitAsync(userNumber, limitType);
+            return await dailyLimitRepo.GetDailyLimitAsync(userNumber, limitType);
         }
     }
 }

@@ -53,16 +53,16 @@ namespace BrameNex.Controllers
                 if (key.StartsWith("msg:") || key.StartsWith("unread:"))
                     _cache.TryRemove(key, out _);
         }
-        private IMessageRepository messagessRepo;
+        private IMessageRepository messagesRepo;
 
-        public MessageController(IMessageRepository messagessRepo)
+        public MessageController(IMessageRepository messagesRepo)
         {
-            this.messagessRepo = messagessRepo;
+            this.messagesRepo = messagesRepo;
         }
 
         public async Task SaveMessagesToSQLiteAsync(List<Message> messages)
         {
-            await messagessRepo.SaveMessagesToSQLiteAsync(messages);
+            await messagesRepo.SaveMessagesToSQLiteAsync(messages);
             // Runs after the write so a cached read cannot outlive the new data; other writes here
             // do not invalidate.
             InvalidateMessageCache();
@@ -73,29 +73,29 @@ namespace BrameNex.Controllers
         /// it.
         /// </summary>
         public Task<List<MessageDto>> GetMessages()
-            => Dedupe("msg:all", () => messagessRepo.GetMessages());
+            => Dedupe("msg:all", () => messagesRepo.GetMessages());
 
         /// <summary>
         /// Keyed per chat and user; "unread:" prefix means it is cleared after a save.
         /// </summary>
         public Task<UnreadMessagesDto> GetUnreadCount(string chatId, string currentUser)
-            => Dedupe($"unread:{chatId}:{currentUser}", () => messagessRepo.GetUnreadCount(chatId, currentUser));
+            => Dedupe($"unread:{chatId}:{currentUser}", () => messagesRepo.GetUnreadCount(chatId, currentUser));
 
         /// <summary>
         /// The "unreadN:" prefix is not matched by invalidation, so it can lag a save by up to the
         /// one-second TTL.
         /// </summary>
         public Task<int> GetUnreadCounts(string chatId, string currentUser)
-            => Dedupe($"unreadN:{chatId}:{currentUser}", () => messagessRepo.GetUnreadCounts(chatId, currentUser));
+            => Dedupe($"unreadN:{chatId}:{currentUser}", () => messagesRepo.GetUnreadCounts(chatId, currentUser));
 
         public async Task<Dictionary<string, int>> GetAllUnreadCountsAsync(string currentUser)
         {
-            return await messagessRepo.GetAllUnreadCountsAsync(currentUser);
+            return await messagesRepo.GetAllUnreadCountsAsync(currentUser);
         }
 
         public async Task<int> GetMessageCount(string chatId)
         {
-            return await messagessRepo.GetMessageCount(chatId);
+            return await messagesRepo.GetMessageCount(chatId);
         }
 
         /// <summary>
@@ -104,17 +104,17 @@ namespace BrameNex.Controllers
         /// </summary>
         public async Task<int> MarkMessagesAsReadAsync(string chatId , string currentUser)
         {
-           return await messagessRepo.MarkMessagesAsReadAsync(chatId , currentUser);
+           return await messagesRepo.MarkMessagesAsReadAsync(chatId , currentUser);
         }
 
         public async Task<object> HandleSeenFromAppAsync(string conversationId, string created)
         {
-            return await messagessRepo.HandleSeenFromAppAsync(conversationId, created);
+            return await messagesRepo.HandleSeenFromAppAsync(conversationId, created);
         }
 
         public async Task<IEnumerable<MessageDto>> GetMessagesByConversationIdAsync(string conversationId)
         {
-            return await messagessRepo.GetMessagesByConversationIdAsync(conversationId);
+            return await messagesRepo.GetMessagesByConversationIdAsync(conversationId);
         }
 
         /// <summary>
@@ -123,106 +123,106 @@ namespace BrameNex.Controllers
         public async Task<IEnumerable<MessageDto>> getMessagesByConversationIdPaginated(string conversationId, int offset)
         {
             const int limit = 20;
-            return await messagessRepo.GetMessagesByConversationIdAsync(conversationId, limit, offset);
+            return await messagesRepo.GetMessagesByConversationIdAsync(conversationId, limit, offset);
         }
 
         public async Task<MessageDto> GetLastMessageByConversationIdAsync(string chatId)
         {
-            return await messagessRepo.GetLastMessageByConversationIdAsync(chatId);
+            return await messagesRepo.GetLastMessageByConversationIdAsync(chatId);
         }
 
         public async Task DeleteParticipantMessagesFromGroupAsync(string user, string chatId)
         {
-            await messagessRepo.DeleteParticipantMessagesFromGroupAsync(user, chatId);
+            await messagesRepo.DeleteParticipantMessagesFromGroupAsync(user, chatId);
         }
 
         public async Task UpdateMessagesByConversationIdAsync(string conversationId, Message newMessage)
         {
-            await messagessRepo.UpdateMessagesByConversationIdAsync(conversationId, newMessage);
+            await messagesRepo.UpdateMessagesByConversationIdAsync(conversationId, newMessage);
         }
 
         public async Task<Message> UpdateMessageReactionsByIdAsync(string createdId, string type, string messageReactions)
         {
-            return await messagessRepo.UpdateMessageReactionsByIdAsync(createdId, type, messageReactions);
+            return await messagesRepo.UpdateMessageReactionsByIdAsync(createdId, type, messageReactions);
         }
 
         public async Task<MessageDto> UpdateExistingMessageByIdAsync(string createdId, MessageUpdateModel newMsg, string conversationId)
         {
-            return await messagessRepo.UpdateExistingMessageByIdAsync(createdId, newMsg, conversationId);
+            return await messagesRepo.UpdateExistingMessageByIdAsync(createdId, newMsg, conversationId);
         }
 
         public async Task DeleteMessagesByConversationIdsAsync(string conversationId)
         {
-            await messagessRepo.DeleteMessagesByConversationIdsAsync(conversationId);
+            await messagesRepo.DeleteMessagesByConversationIdsAsync(conversationId);
         }
 
         public async Task<IEnumerable<MessageDto>> UpdateDeliveredMessageStatusAndReturnAsync(string chatId, long created)
         {
-            return await messagessRepo.UpdateDeliveredMessageStatusAndReturnAsync(chatId, created);
+            return await messagesRepo.UpdateDeliveredMessageStatusAndReturnAsync(chatId, created);
         }
 
         public async Task<int> UpdateMessageByIdAsync(Message msg)
         {
-            return await messagessRepo.UpdateMessageByIdAsync(msg);
+            return await messagesRepo.UpdateMessageByIdAsync(msg);
         }
 
         public async Task<MessageDto> UpdateMessageDeliveryTimeByIdAsync(string id, string deliveryTime, string conversationId)
         {
-            return await messagessRepo.UpdateMessageDeliveryTimeByIdAsync(id, deliveryTime, conversationId);
+            return await messagesRepo.UpdateMessageDeliveryTimeByIdAsync(id, deliveryTime, conversationId);
         }
 
         public async Task HandleBubbleMessageExpireAsync(string id, string convoId)
         {
-            await messagessRepo.HandleBubbleMessageExpireAsync(id, convoId);
+            await messagesRepo.HandleBubbleMessageExpireAsync(id, convoId);
         }
 
         public async Task<List<global::BrameNex.Helper.DTO.BubbleSweepItemDto>> GetBubbleMessagesForSweepAsync()
         {
-            return await messagessRepo.GetBubbleMessagesForSweepAsync();
+            return await messagesRepo.GetBubbleMessagesForSweepAsync();
         }
 
         /// <summary>
         /// A null deletedBy is passed through unchanged for the repository to interpret.
         /// </summary>
         public async Task<bool> DeleteMessageByIdAsync(string id, string deletedBy = null)
-            => await messagessRepo.DeleteMessageByIdAsync(id, deletedBy);
+            => await messagesRepo.DeleteMessageByIdAsync(id, deletedBy);
 
         public Task<int> DeleteMessagesByTypesAsync(string conversationId, IReadOnlyCollection<string> types)
-            => messagessRepo.DeleteMessagesByTypesAsync(conversationId, types);
+            => messagesRepo.DeleteMessagesByTypesAsync(conversationId, types);
 
         public async Task<int> UpdateFullMessageAsync(Message message)
         {
-            return await messagessRepo.UpdateFullMessageAsync(message);
+            return await messagesRepo.UpdateFullMessageAsync(message);
         }
 
         public async Task<int> UpdateSentMessageStatusAsync(string id)
         {
-            return await messagessRepo.UpdateSentMessageStatusAsync(id);
+            return await messagesRepo.UpdateSentMessageStatusAsync(id);
         }
 
         public async Task<int> HideCallLogsInMessagesAsync(string conversationId, string type)
         {
-            return await messagessRepo.HideCallLogsInMessagesAsync(conversationId, type);
+            return await messagesRepo.HideCallLogsInMessagesAsync(conversationId, type);
         }
 
         public async Task<object> HideCallBannerSingleMessageAsync(string created)
         {
-            return await messagessRepo.HideCallBannerSingleMessageAsync(created);
+            return await messagesRepo.HideCallBannerSingleMessageAsync(created);
         }
 
         public async Task<MessageDto> RemoveMessageByIdAsync(string id)
         {
-            return await messagessRepo.RemoveMessageByIdAsync(id);
+            return await messagesRepo.RemoveMessageByIdAsync(id);
         }
 
         public async Task<MessageDto> MarkMessageAsErasedAsync(string id)
         {
-            return await messagessRepo.MarkMessageAsErasedAsync(id);
+            return await messagesRepo.MarkMessageAsErasedAsync(id);
         }
 
         public async Task<int> RemoveGroupMessageFromHereByIdAsync(string id)
         {
-            return await messagessRepo.RemoveGroupMessageFromHereByIdAsync(id);
+            return await messagesRepo.RemoveGroupMessageFromHereByIdAsync(id);
         }
 
         /// <summary>
@@ -230,54 +230,54 @@ namespace BrameNex.Controllers
         /// </summary>
         public async Task<int> UpdateMessageByIdAsync(string id, string content)
         {
-            return await messagessRepo.UpdateMessageByIdsAsync(id , content);
+            return await messagesRepo.UpdateMessageByIdsAsync(id , content);
         }
 
         public async Task<MessageDto> GetMessageByIdAsync(string id)
         {
-            return await messagessRepo.GetMessageByIdAsync(id);
+            return await messagesRepo.GetMessageByIdAsync(id);
         }
 
         public Task<string> SaveMediaToDownloadsAsync(long messageId, string created, string type, string fileName, Action<int, string, long, long>? onProgress = null, CancellationToken ct = default, string? targetFolder = null)
-            => messagessRepo.SaveMediaToDownloadsAsync(messageId, created, type, fileName, onProgress, ct, targetFolder);
+            => messagesRepo.SaveMediaToDownloadsAsync(messageId, created, type, fileName, onProgress, ct, targetFolder);
 
         public Task<bool> SaveDownloadedVideoAsync(string msgCreated, byte[] video, string mime, string remoteUrl)
-            => messagessRepo.SaveDownloadedVideoAsync(msgCreated, video, mime, remoteUrl);
+            => messagesRepo.SaveDownloadedVideoAsync(msgCreated, video, mime, remoteUrl);
 
         public async Task<string> GetBlobFromMessageStoreAsync(long messageId)
         {
-            return await messagessRepo.GetBlobFromMessageStoreAsync(messageId);
+            return await messagesRepo.GetBlobFromMessageStoreAsync(messageId);
         }
 
         public async Task<string> FetchBlobInternal(long messageId)
         {
-            return await messagessRepo.FetchBlobInternal(messageId);
+            return await messagesRepo.FetchBlobInternal(messageId);
         }
 
         public async Task<bool> StartBubbleMessageTimerAsync(string id, string convoId, string created)
         {
-            return await messagessRepo.StartBubbleMessageTimerAsync(id, convoId, created);
+            return await messagesRepo.StartBubbleMessageTimerAsync(id, convoId, created);
         }
 
         public async Task DeleteMessagesByConversationAndUserAsync(string conversationId, string userId)
         {
-            await messagessRepo.DeleteMessagesByConversationAndUserAsync(conversationId, userId);
+            await messagesRepo.DeleteMessagesByConversationAndUserAsync(conversationId, userId);
         }
 
         public async Task <int>GetMessageCountAsync(string conversationId, string otherUserId)
         {
-            return await messagessRepo.GetMessageCountAsync(conversationId, otherUserId);
+            return await messagesRepo.GetMessageCountAsync(conversationId, otherUserId);
 
         }
 
         public async Task<int> GetMessageCountsAsync(string conversationId, string currentUser)
         {
-            return await messagessRepo.GetMessageCountsAsync(conversationId,currentUser);
+            return await messagesRepo.GetMessageCountsAsync(conversationId,currentUser);
         }
 
         public async Task SaveVideosAsync(IEnumerable<Video> videos)
         {
-            await messagessRepo.SaveVideosAsync(videos);
+            await messagesRepo.SaveVideosAsync(videos);
         }
 
         /// <summary>
@@ -285,42 +285,42 @@ namespace BrameNex.Controllers
         /// </summary>
         public async Task<string> SaveImageToFolderAsync(string base64Image, string fileName, string type)
         {
-            return await messagessRepo.SaveFileToFolderAsync(base64Image, fileName, type);
+            return await messagesRepo.SaveFileToFolderAsync(base64Image, fileName, type);
         }
 
         public async Task<VideoDto?> GetVideoByMsgCreatedAsync(string msgCreated)
         {
-            return await messagessRepo.GetVideoByMsgCreatedAsync(msgCreated);
+            return await messagesRepo.GetVideoByMsgCreatedAsync(msgCreated);
         }
 
         public async Task<string?> GetImageRenderBlobAsync(string messageId)
         {
-            return await messagessRepo.GetImageRenderBlobAsync(messageId);
+            return await messagesRepo.GetImageRenderBlobAsync(messageId);
         }
 
         public Task<(bool ok, string? playbackPath)> ConvertVideoForPlaybackAsync(string msgCreated)
-            => messagessRepo.ConvertVideoForPlaybackAsync(msgCreated);
+            => messagesRepo.ConvertVideoForPlaybackAsync(msgCreated);
 
         public Task<(bool ok, string? thumbPath, string? previewPath)> RegenerateVideoThumbnailAsync(string msgCreated)
-            => messagessRepo.RegenerateVideoThumbnailAsync(msgCreated);
+            => messagesRepo.RegenerateVideoThumbnailAsync(msgCreated);
 
         public async Task<bool> UpdateVideoAsync(string msgCreated, Video updatedData)
         {            
-            return await messagessRepo.UpdateVideoAsync(msgCreated, updatedData);
+            return await messagesRepo.UpdateVideoAsync(msgCreated, updatedData);
         }
 
         public Task<int> ResetMessageForResendAsync(string chatId, string created)
-            => messagessRepo.ResetMessageForResendAsync(chatId, created);
+            => messagesRepo.ResetMessageForResendAsync(chatId, created);
 
         public Task<string> UpdateGroupMessageDeliveryReportAsync(string created, string report)
-            => messagessRepo.UpdateGroupMessageDeliveryReportAsync(created, report);
+            => messagesRepo.UpdateGroupMessageDeliveryReportAsync(created, report);
 
         public Task<bool> MarkViewOnceOpenedAsync(string created, bool byFriend, string[] deletePaths)
-            => messagessRepo.MarkViewOnceOpenedAsync(created, byFriend, deletePaths);
+            => messagesRepo.MarkViewOnceOpenedAsync(created, byFriend, deletePaths);
 
         public async Task<string> UpdateMessageNotDeliveredStatus(string chatId, string created)
         {
-            return await messagessRepo.UpdateMessageNotDeliveredStatus(chatId, created);
+            return await messagesRepo.UpdateMessageNotDeliveredStatus(chatId, created);
         }
     }
 }
