@@ -18,7 +18,7 @@ namespace BrameNex.Services
             // LogId comes from "logId" and CallId from "id"; the two are separate values.
             // The non-nullable strings fall back to "" and the nullable ones may stay null. The
             // call flags stay null when absent, so an unset flag is not read as false.
-            var callLog = new CallLog
+            return new CallLog
             {
                 LogId = JsonHelper.GetInt(item, "logId"),
                 CallContainIDs = JsonHelper.GetString(item, "callContainIDs") ?? string.Empty,
@@ -34,8 +34,6 @@ namespace BrameNex.Services
                 ReceiverName = JsonHelper.GetString(item, "receiverName"),
                 Status = JsonHelper.GetString(item, "status") ?? string.Empty
             };
-
-            return callLog;
         }
     }
 }

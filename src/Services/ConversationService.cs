@@ -16,7 +16,7 @@ namespace BrameNex.Services
 
             // A single object is accepted as a one-item list. Any other kind, such as a string or
             // a number, yields an empty result rather than an error.
-            IEnumerable<JsonElement> enumerable = conversationsElement.ValueKind switch
+            IEnumerable<JsonElement> conversationElements = conversationsElement.ValueKind switch
             {
                 JsonValueKind.Object => new[] { conversationsElement },
                 JsonValueKind.Array => conversationsElement.EnumerateArray(),
@@ -24,7 +24,7 @@ namespace BrameNex.Services
             };
 
             var list = new List<Conversation>();
-            foreach (var item in enumerable)
+            foreach (var item in conversationElements)
             {
                 // Non-object array entries are skipped silently, so the output can be shorter than
                 // the input array.
@@ -86,7 +86,7 @@ namespace BrameNex.Services
             // Every field is filled, whether or not its property exists. Strings become null when
             // absent, except ChatId and IsChatFor, which fall back to empty. Ints become 0 when
             // absent or unparsable, and the nullable ones stay null.
-            var conversation = new Conversation
+            return new Conversation
             {
                 Id = GetInt(item, "id", 0),
                 ChatId = GetString(item, "chatId") ?? GetString(item, "groupId") ?? string.Empty,
@@ -155,8 +155,6 @@ namespace BrameNex.Services
                 SsUnblockRequestFor = GetString(item, "ssUnblockRequestFor"),
                 MessageCount = GetNullableInt(item, "messageCount")
             };
-
-            return conversation;
         }
 
         /// <summary>

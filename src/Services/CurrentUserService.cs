@@ -17,11 +17,10 @@ namespace BrameNex.Services
             {
                 foreach (var item in currentUsersElement.EnumerateArray())
                 {
-                    var setting = new CurrentUsers
+                    list.Add(new CurrentUsers
                     {
                         CurrentUserValue = JsonHelper.GetValue<string>(item, "CurrentUserName")
-                    };
-                    list.Add(setting);
+                    });
                 }
             }
             return list;

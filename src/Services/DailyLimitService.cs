@@ -14,13 +14,10 @@ namespace BrameNex.Services
         {
             // A lone object is a single entry, any other kind gives an empty list, and non-object
             // array elements are skipped.
-            IEnumerable<JsonElement> enumerable = JsonHelper.Rows(dailyLimitsElement);
-
             var list = new List<DailyLimit>();
-            foreach (var item in enumerable)
+            foreach (var item in JsonHelper.Rows(dailyLimitsElement))
             {
-                var dailyLimit = CreateDailyLimitFromJson(item);
-                list.Add(dailyLimit);
+                list.Add(CreateDailyLimitFromJson(item));
             }
 
             return list;
@@ -28,7 +25,7 @@ namespace BrameNex.Services
 
         private DailyLimit CreateDailyLimitFromJson(JsonElement item)
         {
-            var dailyLimit = new DailyLimit
+            return new DailyLimit
             {
                 LimitId = GetInt(item, "limitId", 0),
                 UserNumber = GetString(item, "userNumber"),
@@ -37,8 +34,6 @@ namespace BrameNex.Services
                 MaxLimit = GetNullableInt(item, "maxLimit"),
                 CurrentLimit = GetNullableInt(item, "currentLimit")
             };
-
-            return dailyLimit;
         }
 
         /// <summary>

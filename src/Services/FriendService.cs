@@ -38,8 +38,7 @@ namespace BrameNex.Services
             // A non-object item still produces a Friend, with every field at its default.
             foreach (var item in friendElements)
             {
-                var friend = CreateFriendFromJson(item.ValueKind == JsonValueKind.Object ? item : Helper.Scan.JsonHelper.EmptyObject);
-                friends.Add(friend);
+                friends.Add(CreateFriendFromJson(item.ValueKind == JsonValueKind.Object ? item : Helper.Scan.JsonHelper.EmptyObject));
             }
 
             return friends;

@@ -25,13 +25,12 @@ namespace BrameNex.Services
 
                     // A missing groupId or content becomes an empty string, so callers never see
                     // null for these.
-                    var groupNote = new GroupNote
+                    groupNotes.Add(new GroupNote
                     {
                         Id = JsonHelper.GetValue<int>(item, "id"),
                         GroupId = JsonHelper.GetValue<string>(item, "groupId") ?? string.Empty,
                         Content = JsonHelper.GetValue<string>(item, "content") ?? string.Empty
-                    };
-                    groupNotes.Add(groupNote);
+                    });
                 }
             }
 

@@ -25,8 +25,7 @@ namespace BrameNex.Services
 
             foreach (var item in messageElements)
             {
-                var message = CreateMessageFromJson(item);
-                messages.Add(message);
+                messages.Add(CreateMessageFromJson(item));
             }
 
             return messages;
@@ -271,8 +270,7 @@ namespace BrameNex.Services
                 {
                     // This accepts any JSON value, so a string such as "[1,2]" returns "[1,2]" and
                     // not "{}".
-                    var obj = JsonSerializer.Deserialize<JsonElement>(raw);
-                    return obj.GetRawText();
+                    return JsonSerializer.Deserialize<JsonElement>(raw).GetRawText();
                 }
                 catch { return "{}"; }
             }

@@ -17,7 +17,7 @@ namespace BrameNex.Services
         {
             // Id is identity in the table; it is read only so a payload that carries it keeps it.
             // A settingValue sent as a number, object or array is stored as its raw JSON text.
-            var setting = new Setting
+            return new Setting
             {
                 Id = JsonHelper.GetInt(item, "id"),
                 SettingName = JsonHelper.GetString(item, "settingName"),
@@ -26,8 +26,6 @@ namespace BrameNex.Services
                 SettingValueType = JsonHelper.GetString(item, "settingValueType"),
                 DateAdded = JsonHelper.GetString(item, "dateAdded")
             };
-
-            return setting;
         }
     }
 }

@@ -15,15 +15,13 @@ namespace BrameNex.Services
 
         private StickerCategory CreateStickerCategoryFromJson(JsonElement item)
         {
-            var stickerCategory = new StickerCategory
+            return new StickerCategory
             {
                 CategoryId = JsonHelper.GetInt(item, "categoryId"),
                 CategoryIcon = JsonHelper.GetString(item, "categoryIcon"),
                 CategoryName = JsonHelper.GetString(item, "categoryName"),
                 CategoryCode = JsonHelper.GetString(item, "categoryCode")
             };
-
-            return stickerCategory;
         }
     }
 }

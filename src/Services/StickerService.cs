@@ -17,7 +17,7 @@ namespace BrameNex.Services
         {
             // Strings stay null when absent so the repository merge keeps stored values. The
             // extension is read from "extenshion", spelled like the column.
-            var sticker = new Sticker
+            return new Sticker
             {
                 StickerId = JsonHelper.GetInt(item, "stickerId"),
                 CategoryIcon = JsonHelper.GetString(item, "categoryIcon"),
@@ -41,8 +41,6 @@ namespace BrameNex.Services
                 // A sticker without a pack goes to "default", as in the model.
                 StickerXpack = JsonHelper.GetString(item, "stickerXpack") ?? "default"
             };
-
-            return sticker;
         }
     }
 }

@@ -16,7 +16,7 @@ namespace BrameNex.Services
         private UserDevice CreateUserDeviceFromJson(JsonElement item)
         {
             // The JSON key is "deviceModal", spelled like the column.
-            var userDevice = new UserDevice
+            return new UserDevice
             {
                 Id = JsonHelper.GetInt(item, "id"),
                 DeviceName = JsonHelper.GetString(item, "deviceName"),
@@ -33,8 +33,6 @@ namespace BrameNex.Services
                 DateUpdated = JsonHelper.GetString(item, "dateUpdated"),
                 SharedSecretKey = JsonHelper.GetString(item, "sharedSecretKey")
             };
-
-            return userDevice;
         }
     }
 }

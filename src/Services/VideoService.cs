@@ -68,8 +68,7 @@ namespace BrameNex.Services
 
             foreach (var item in videoElements)
             {
-                var video = CreateVideoFromJson(item);
-                videos.Add(video);
+                videos.Add(CreateVideoFromJson(item));
             }
 
             return videos;

@@ -24,8 +24,7 @@ namespace BrameNex.Services
 
             foreach (var item in wallpaperElements)
             {
-                var wallpaper = CreateWallpaperFromJson(item);
-                wallpapers.Add(wallpaper);
+                wallpapers.Add(CreateWallpaperFromJson(item));
             }
 
             return wallpapers;
