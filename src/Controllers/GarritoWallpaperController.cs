@@ -83,7 +83,6 @@ public class GarritoWallpaperController
 	private static string? Key(JsonElement el, string name)
 	{
 		if (el.ValueKind != JsonValueKind.Object || !el.TryGetProperty(name, out var v)) return null;
-		string? s = v.ValueKind switch { JsonValueKind.String => v.GetString(), JsonValueKind.Number => v.GetRawText(), _ => null };
-		return s;
+		return v.ValueKind switch { JsonValueKind.String => v.GetString(), JsonValueKind.Number => v.GetRawText(), _ => null };
 	}
 }
