@@ -176,7 +176,7 @@ namespace BrameNex.Controllers
             await messagesRepo.HandleBubbleMessageExpireAsync(id, convoId);
         }
 
-        public async Task<List<global::BrameNex.Helper.DTO.BubbleSweepItemDto>> GetBubbleMessagesForSweepAsync()
+        public async Task<List<BubbleSweepItemDto>> GetBubbleMessagesForSweepAsync()
         {
             return await messagesRepo.GetBubbleMessagesForSweepAsync();
         }
@@ -264,7 +264,7 @@ namespace BrameNex.Controllers
             await messagesRepo.DeleteMessagesByConversationAndUserAsync(conversationId, userId);
         }
 
-        public async Task <int>GetMessageCountAsync(string conversationId, string otherUserId)
+        public async Task<int> GetMessageCountAsync(string conversationId, string otherUserId)
         {
             return await messagesRepo.GetMessageCountAsync(conversationId, otherUserId);
 
