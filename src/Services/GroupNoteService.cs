@@ -6,13 +6,13 @@ using BrameNex.Model;
 
 namespace BrameNex.Services
 {
-    public class groupNoteService
+    public class GroupNoteService
     {
         /// <summary>
         /// Only an array is read. A single object or any other kind gives an empty list, and
         /// non-object items are skipped.
         /// </summary>
-        public List<GroupNote> ParsegroupNote(JsonElement groupNotesElement)
+        public List<GroupNote> ParseGroupNotes(JsonElement groupNotesElement)
         {
             var groupNotes = new List<GroupNote>();
 
@@ -25,13 +25,12 @@ namespace BrameNex.Services
 
                     // A missing groupId or content becomes an empty string, so callers never see
                     // null for these.
-                    var groupNote = new GroupNote
+                    groupNotes.Add(new GroupNote
                     {
                         Id = JsonHelper.GetValue<int>(item, "id"),
                         GroupId = JsonHelper.GetValue<string>(item, "groupId") ?? string.Empty,
                         Content = JsonHelper.GetValue<string>(item, "content") ?? string.Empty
-                    };
-                    groupNotes.Add(groupNote);
+                    });
                 }
             }
 

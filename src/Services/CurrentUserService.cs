@@ -8,20 +8,19 @@ namespace BrameNex.Services
     /// Each array element becomes one entry, read from its CurrentUserName property. Any input that
     /// is not an array gives an empty list.
     /// </summary>
-    public class currentUserService
+    public class CurrentUserService
     {
-        public List<CurrentUsers> ParsecurrentUser(JsonElement currentUsersElement)
+        public List<CurrentUsers> ParseCurrentUsers(JsonElement currentUsersElement)
         {
             var list = new List<CurrentUsers>();
             if (currentUsersElement.ValueKind == JsonValueKind.Array)
             {
                 foreach (var item in currentUsersElement.EnumerateArray())
                 {
-                    var setting = new CurrentUsers
+                    list.Add(new CurrentUsers
                     {
                         CurrentUserValue = JsonHelper.GetValue<string>(item, "CurrentUserName")
-                    };
-                    list.Add(setting);
+                    });
                 }
             }
             return list;
