@@ -124,11 +124,11 @@ namespace BrameNex.Repository
 
             // Once a message has been edited, a later payload without the edited flag
             // must not overwrite its content or captions.
-            var isEdit = existing.Edited && !updated.Edited;
+            var keepEdited = existing.Edited && !updated.Edited;
 
             // Empty content is ignored as well as null, so an update without a body keeps the
             // stored text.
-            if (!isEdit && !string.IsNullOrEmpty(updated.Content))
+            if (!keepEdited && !string.IsNullOrEmpty(updated.Content))
                 existing.Content = updated.Content;
 
             existing.BubbleMessageAddedTime = updated.BubbleMessageAddedTime ?? existing.BubbleMessageAddedTime;
@@ -193,7 +193,7 @@ namespace BrameNex.Repository
             existing.FileName = updated.FileName ?? existing.FileName;
 
             // Captions follow the same edit rule as Content above.
-            if (!isEdit)
+            if (!keepEdited)
             {
                 existing.VideoCaption = updated.VideoCaption ?? existing.VideoCaption;
                 existing.ImgCaption = updated.ImgCaption ?? existing.ImgCaption;

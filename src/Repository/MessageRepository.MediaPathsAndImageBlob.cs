@@ -11,7 +11,7 @@ namespace BrameNex.Repository;
 
 public partial class MessageRepository : IMessageRepository
 {
-    private static string azp(string label, string? path, ref pm a)
+    private static string DescribeMediaPath(string label, string? path, ref MediaAudit audit)
     {
         if (string.IsNullOrEmpty(path)) return label + "=<khali>";
         /* agar inline data hai to file nahi bani abhi — woh bhi
@@ -22,7 +22,7 @@ public partial class MessageRepository : IMessageRepository
             return label + "=" + path + " [CONTAINMENT REJECT ❌]";
         // The resolved path is recorded before the existence check, so a missing file still counts
         // as referenced.
-        a.referenced.Add(full);
+        audit.referenced.Add(full);
         if (!File.Exists(full)) return label + "=" + path + " [FILE GAYAB ❌]";
         long sz = 0;
         // A failed size read is swallowed and reported as 0 bytes, so one unreadable file never

@@ -235,7 +235,7 @@ namespace BrameNex.Repository
         /// </summary>
         /// <param name="video">The Video object to be mapped.</param>
         /// <returns>The mapped VideoDto object.</returns>
-        private static Helper.DTO.VideoDto MapToDtos(Video video)
+        private static Helper.DTO.VideoDto MapVideoToDto(Video video)
         {
             // A null video maps to null instead of an empty DTO.
             if (video == null) return null;

@@ -25,8 +25,8 @@ namespace BrameNex.Repository
             _factory = factory ?? throw new ArgumentNullException(nameof(factory));
         }
 
-        /// <summary>Media audit state for azp: the full paths the rows still reference.</summary>
-        private sealed class pm
+        /// <summary>Media audit state for DescribeMediaPath: the full paths the rows still reference.</summary>
+        private sealed class MediaAudit
         {
             public readonly HashSet<string> referenced = new(StringComparer.OrdinalIgnoreCase);
         }

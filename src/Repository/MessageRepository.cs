@@ -352,11 +352,11 @@ namespace BrameNex.Repository
             try
             {
                 // Blank and duplicate types are removed so the SQL IN list stays minimal.
-                var tt = types.Where(t => !string.IsNullOrEmpty(t)).Distinct().ToList();
-                if (tt.Count == 0) return 0;
+                var wantedTypes = types.Where(t => !string.IsNullOrEmpty(t)).Distinct().ToList();
+                if (wantedTypes.Count == 0) return 0;
                 // Unlike the other bulk deletes, this one does not purge media files.
                 return await _context.Messages
-                    .Where(m => m.ConversationId == conversationId && tt.Contains(m.Type))
+                    .Where(m => m.ConversationId == conversationId && wantedTypes.Contains(m.Type))
                     .ExecuteDeleteAsync();
             }
             catch (Exception) { return 0; }
@@ -470,7 +470,7 @@ namespace BrameNex.Repository
                         ? "msgCreated=" + msgCreated + " → row NAHI mili"
                         : $"msgCreated={msgCreated} → React ko gaya: content={MediaDiagLogger.Short(video.Content)} | videoFilePath={MediaDiagLogger.Short(video.VideoFilePath)} | isVideoDownloaded={video.IsVideoDownloaded}");
                 // AsNoTracking is used because the row is only read and mapped.
-                return video != null ? MapToDtos(video) : null;
+                return video != null ? MapVideoToDto(video) : null;
             }
             catch (Exception exV)
             {
@@ -492,12 +492,12 @@ namespace BrameNex.Repository
                 if (loc.HasValue) return loc.Value;
                 var parsed = VideoDataUrlToBytes((v.Content ?? "").Trim());
                 if (parsed.Data != null) return parsed;
-                var mt = v.MimeType ?? "";
+                var storedMime = v.MimeType ?? "";
                 var native = await NativeVideoCacheService.TryGetVideoAsync((v.Content ?? "").Trim(), msgCreated: msgCreated);
                 // When the native cache has no bytes either, a known video type comes back with null
                 // data, so callers must handle a known type without bytes.
-                if (native.Data == null && mt.StartsWith("video/", StringComparison.OrdinalIgnoreCase))
-                    return new(null, mt);
+                if (native.Data == null && storedMime.StartsWith("video/", StringComparison.OrdinalIgnoreCase))
+                    return new(null, storedMime);
                 return native;
             }
             catch (Exception) { return (null, null); }
