@@ -36,7 +36,7 @@ namespace BrameNex.Repository
                 // or as the Created value, and the first match wins.
                 if (row == null)
                 {
-                    var alt = await _db.Messages.AsNoTracking()
+                    row = await _db.Messages.AsNoTracking()
                         .Where(m => m.AudioBlobId == messageIdStr
                                  || m.ImageBlobId == messageIdStr
                                  || m.Created == messageIdStr)
@@ -48,7 +48,6 @@ namespace BrameNex.Repository
                             m.DocBlob
                         })
                         .FirstOrDefaultAsync();
-                    row = alt;
                 }
 
                 if (row == null)

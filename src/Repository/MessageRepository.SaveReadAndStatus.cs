@@ -8,8 +8,6 @@ using BrameNex.Helper.DTO;
 using BrameNex.Helper.Others;
 using BrameNex.IRepository;
 using BrameNex.Model;
-using SystemEnvironment = System.Environment;
-using SystemTuple = System.Tuple;
 
 namespace BrameNex.Repository
 {
@@ -419,7 +417,7 @@ namespace BrameNex.Repository
                 if (!string.IsNullOrWhiteSpace(shellFolder) && Directory.Exists(shellFolder)) return shellFolder;
             }
             catch (Exception) { }
-            return Path.Combine(SystemEnvironment.GetFolderPath(SystemEnvironment.SpecialFolder.UserProfile), "Downloads");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         }
     }
 }

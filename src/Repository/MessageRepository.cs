@@ -533,8 +533,7 @@ namespace BrameNex.Repository
                 return (null, null);
             if (!mime.StartsWith("video/", StringComparison.OrdinalIgnoreCase))
             {
-                var sniffed = NativeVideoDownloader.DetectMime(bytes);
-                mime = sniffed;
+                mime = NativeVideoDownloader.DetectMime(bytes);
             }
             return (bytes, mime);
         }
