@@ -37,7 +37,7 @@ namespace BrameNex.IRepository
 		/// </summary>
 		Task<int> UpdateConversationDisappearingTimerByChatIdAsync(string chatId, int timer);
 		Task UpdateConversationInSQLiteAsync(List<Conversation> conversations);
-		Task<int> UpdateConversationAsync(string ChatId, Conversation conversations);
+		Task<int> UpdateConversationAsync(string chatId, Conversation conversation);
 		Task<int> UpdateIsPinnedAsync(string chatId, bool isPinned);
 		/// <summary>
 		/// Clears the per-chat web background and returns an int from the update.
