@@ -359,31 +359,31 @@ namespace BrameNex.Repository
             }
         }
 
-      /// <summary>
-      /// Stores the given time string as Updated without checking its format; the list queries sort
-      /// on this value as text, so it must sort the same way as the other stored values. Returns
-      /// the saved entity, or null when the chatId is empty or unknown.
-      /// </summary>
-      public async Task<Conversation> UpdateConversationByChatIdAsync(string chatId, string updatedTime)
-    {
-        if (string.IsNullOrEmpty(chatId))
+        /// <summary>
+        /// Stores the given time string as Updated without checking its format; the list queries sort
+        /// on this value as text, so it must sort the same way as the other stored values. Returns
+        /// the saved entity, or null when the chatId is empty or unknown.
+        /// </summary>
+        public async Task<Conversation> UpdateConversationByChatIdAsync(string chatId, string updatedTime)
+        {
+            if (string.IsNullOrEmpty(chatId))
                 return null;
 
             using var _context = await _factory.CreateContextAsync();
             try
             {
-     var conversation = await _context.Conversations.FirstOrDefaultAsync(c => c.ChatId == chatId);
-    if (conversation == null)
-            return null;
+                var conversation = await _context.Conversations.FirstOrDefaultAsync(c => c.ChatId == chatId);
+                if (conversation == null)
+                    return null;
 
-   conversation.Updated = updatedTime;
-               _context.Conversations.Update(conversation);
-     await _context.SaveChangesAsync();
-     return conversation;
+                conversation.Updated = updatedTime;
+                _context.Conversations.Update(conversation);
+                await _context.SaveChangesAsync();
+                return conversation;
             }
-    catch (Exception)
- {
-    throw;
+            catch (Exception)
+            {
+                throw;
             }
         }
 
@@ -392,7 +392,7 @@ namespace BrameNex.Repository
         /// matches, and -1 when the save fails.
         /// </summary>
         public async Task<int> UpdateConversationAsync(string chatId, Conversation conversation)
-       {
+        {
             if (string.IsNullOrEmpty(chatId) || conversation == null)
                 return 0;
 
@@ -473,38 +473,38 @@ namespace BrameNex.Repository
             }
         }
 
-   /// <summary>
-   /// Returns the number of saved rows; 0 covers empty id, unknown chat, cancellation and any other
-   /// failure alike. A null pushId is stored as given and clears the value.
-   /// </summary>
-   public async Task<int> UpdateConversationPushIdAsync(string conversationId, string pushId)
+        /// <summary>
+        /// Returns the number of saved rows; 0 covers empty id, unknown chat, cancellation and any other
+        /// failure alike. A null pushId is stored as given and clears the value.
+        /// </summary>
+        public async Task<int> UpdateConversationPushIdAsync(string conversationId, string pushId)
         {
-     if (string.IsNullOrEmpty(conversationId))
-       return 0;
+            if (string.IsNullOrEmpty(conversationId))
+                return 0;
 
             using var _context = await _factory.CreateContextAsync();
 
- try
+            try
             {
-         var conversation = await _context.Conversations
-        .FirstOrDefaultAsync(c => c.ChatId == conversationId);
+                var conversation = await _context.Conversations
+                    .FirstOrDefaultAsync(c => c.ChatId == conversationId);
 
-      if (conversation == null)
- return 0;
+                if (conversation == null)
+                    return 0;
 
-    conversation.PushId = pushId;
+                conversation.PushId = pushId;
 
-    // EF will detect changes automatically — no explicit Update() call required
-            return await _context.SaveChangesAsync();
-    }
-catch (OperationCanceledException)
-   {
-        return 0;
-  }
-     catch (Exception)
-    {
-    return 0;
-     }
+                // EF will detect changes automatically — no explicit Update() call required
+                return await _context.SaveChangesAsync();
+            }
+            catch (OperationCanceledException)
+            {
+                return 0;
+            }
+            catch (Exception)
+            {
+                return 0;
+            }
         }
 
         /// <summary>
@@ -512,7 +512,7 @@ catch (OperationCanceledException)
         /// </summary>
         public async Task<int> UpdateConversationDisappearingTimerByChatIdAsync(string chatId, int timer)
         {
-      if (string.IsNullOrEmpty(chatId))
+            if (string.IsNullOrEmpty(chatId))
                 return 0;
 
             using var _context = await _factory.CreateContextAsync();
@@ -522,12 +522,12 @@ catch (OperationCanceledException)
                 if (convo == null)
                     return 0;
 
-                convo.BubbleMessageTimer = timer;         
+                convo.BubbleMessageTimer = timer;
                 return await _context.SaveChangesAsync();
             }
             catch (Exception)
             {
-                return 0; 
+                return 0;
             }
         }
 
@@ -681,11 +681,11 @@ catch (OperationCanceledException)
             }
         }
 
-      /// <summary>
-      /// Looks up by primary key, not ChatId, and removes only the conversation row; its messages
-      /// are not deleted here. Ids of 0 or below return null without a query.
-      /// </summary>
-      public async Task<Conversation> DeleteConversationByIdAsync(int id)
+        /// <summary>
+        /// Looks up by primary key, not ChatId, and removes only the conversation row; its messages
+        /// are not deleted here. Ids of 0 or below return null without a query.
+        /// </summary>
+        public async Task<Conversation> DeleteConversationByIdAsync(int id)
         {
             if (id <= 0)
                 return null;
@@ -697,13 +697,13 @@ catch (OperationCanceledException)
                 if (conversation == null)
                     return null;
 
-             _context.Conversations.Remove(conversation);
-    await _context.SaveChangesAsync();
-    return conversation;
- }
-      catch (Exception)
+                _context.Conversations.Remove(conversation);
+                await _context.SaveChangesAsync();
+                return conversation;
+            }
+            catch (Exception)
             {
-        throw;
+                throw;
             }
         }
 
@@ -715,55 +715,55 @@ catch (OperationCanceledException)
         {
             if (c == null) return null;
 
-   return new ConversationDto
+            return new ConversationDto
             {
- chatId = c.ChatId,
-            chatContainIDs = c.ChatContainIDs,
- isChatFor = c.IsChatFor,
-   creator = c.Creator,
-            isDeleted = c.IsDeleted,
-          isFriends = c.IsFriends,
-   isGroup = c.IsGroup,
-      isSpam = c.IsSpam,
-              users = c.Users,
-  created = c.Created,
-      updated = c.Updated,
+                chatId = c.ChatId,
+                chatContainIDs = c.ChatContainIDs,
+                isChatFor = c.IsChatFor,
+                creator = c.Creator,
+                isDeleted = c.IsDeleted,
+                isFriends = c.IsFriends,
+                isGroup = c.IsGroup,
+                isSpam = c.IsSpam,
+                users = c.Users,
+                created = c.Created,
+                updated = c.Updated,
                 updatedCount = c.UpdatedCount,
-               isInFriendsSpam = c.IsInFriendsSpam,
+                isInFriendsSpam = c.IsInFriendsSpam,
                 groupName = c.GroupName,
                 groupDescription = c.GroupDescription,
-   publicKey = c.PublicKey,
-   privateKey = c.PrivateKey,
-    imageUrl = c.ImageUrl,
-        groupImage = c.GroupImage,
+                publicKey = c.PublicKey,
+                privateKey = c.PrivateKey,
+                imageUrl = c.ImageUrl,
+                groupImage = c.GroupImage,
                 sKeyGroupImage = c.SKeyGroupImage,
-         sharedKey = c.SharedKey,
- groupId = c.GroupId,
-          messageId = c.MessageId,
-            rejectedUsers = c.RejectedUsers,
-            admin = c.Admin,
-        admins = c.Admins,
-      leftUsers = c.LeftUsers,
-             bubbleMessageTimer = c.BubbleMessageTimer,
-         mutedAt = c.MutedAt,
-            mutedDuration = c.MutedDuration,
+                sharedKey = c.SharedKey,
+                groupId = c.GroupId,
+                messageId = c.MessageId,
+                rejectedUsers = c.RejectedUsers,
+                admin = c.Admin,
+                admins = c.Admins,
+                leftUsers = c.LeftUsers,
+                bubbleMessageTimer = c.BubbleMessageTimer,
+                mutedAt = c.MutedAt,
+                mutedDuration = c.MutedDuration,
                 isMuted = c.IsMuted,
- isPinned = c.IsPinned,
-          pushId = c.PushId,
-  offlineLocked = c.OfflineLocked ?? false,
-      offlineLockedBy = c.OfflineLockedBy,
+                isPinned = c.IsPinned,
+                pushId = c.PushId,
+                offlineLocked = c.OfflineLocked ?? false,
+                offlineLockedBy = c.OfflineLockedBy,
                 inviteLink = c.InviteLink,
-     pendingRequests = c.PendingRequests,
-    rejectedRequests = c.RejectedRequests,
-             whoCanPost = c.WhoCanPost,
-            invitedAdmins = c.InvitedAdmins,
-        removedRequests = c.RemovedRequests,
-      groupParticipants = c.GroupParticipants,
-   groupThemeKey = c.GroupThemeKey,
-   backgroundWeb = c.BackgroundWeb,
-    isPublicGroup = c.IsPublicGroup,
-       isFavorite = c.IsFavorite,
- chatLockedFor = c.ChatLockedFor,
+                pendingRequests = c.PendingRequests,
+                rejectedRequests = c.RejectedRequests,
+                whoCanPost = c.WhoCanPost,
+                invitedAdmins = c.InvitedAdmins,
+                removedRequests = c.RemovedRequests,
+                groupParticipants = c.GroupParticipants,
+                groupThemeKey = c.GroupThemeKey,
+                backgroundWeb = c.BackgroundWeb,
+                isPublicGroup = c.IsPublicGroup,
+                isFavorite = c.IsFavorite,
+                chatLockedFor = c.ChatLockedFor,
                 enableChatLock = c.EnableChatLock,
 
                 blockUponSsFor = c.BlockUponSsFor,
@@ -779,111 +779,111 @@ catch (OperationCanceledException)
         /// </summary>
         private static void UpdateConversationProperties(Conversation existing, Conversation updated)
         {
-   if (existing == null || updated == null)
-           return;
+            if (existing == null || updated == null)
+                return;
 
-   // Null incoming values keep the stored value, but empty strings are copied over and clear it.
-   // IsChatFor is never touched here, so a merge cannot move a conversation to another user.
-   existing.ChatContainIDs = updated.ChatContainIDs ?? existing.ChatContainIDs;
-          existing.Creator = updated.Creator ?? existing.Creator;
-       existing.IsDeleted = updated.IsDeleted ?? existing.IsDeleted;
-      existing.IsFriends = updated.IsFriends ?? existing.IsFriends;
-          existing.Users = updated.Users ?? existing.Users;
-           existing.Created = updated.Created ?? existing.Created;
-     existing.Updated = updated.Updated ?? existing.Updated;
-   existing.GroupName = updated.GroupName ?? existing.GroupName;
+            // Null incoming values keep the stored value, but empty strings are copied over and clear it.
+            // IsChatFor is never touched here, so a merge cannot move a conversation to another user.
+            existing.ChatContainIDs = updated.ChatContainIDs ?? existing.ChatContainIDs;
+            existing.Creator = updated.Creator ?? existing.Creator;
+            existing.IsDeleted = updated.IsDeleted ?? existing.IsDeleted;
+            existing.IsFriends = updated.IsFriends ?? existing.IsFriends;
+            existing.Users = updated.Users ?? existing.Users;
+            existing.Created = updated.Created ?? existing.Created;
+            existing.Updated = updated.Updated ?? existing.Updated;
+            existing.GroupName = updated.GroupName ?? existing.GroupName;
             existing.GroupDescription = updated.GroupDescription ?? existing.GroupDescription;
-        existing.PublicKey = updated.PublicKey ?? existing.PublicKey;
-     existing.PrivateKey = updated.PrivateKey ?? existing.PrivateKey;
-  existing.ImageUrl = updated.ImageUrl ?? existing.ImageUrl;
+            existing.PublicKey = updated.PublicKey ?? existing.PublicKey;
+            existing.PrivateKey = updated.PrivateKey ?? existing.PrivateKey;
+            existing.ImageUrl = updated.ImageUrl ?? existing.ImageUrl;
             existing.GroupImage = updated.GroupImage ?? existing.GroupImage;
-          existing.SKeyGroupImage = updated.SKeyGroupImage ?? existing.SKeyGroupImage;
-         existing.SharedKey = updated.SharedKey ?? existing.SharedKey;
-                existing.GroupId = updated.GroupId ?? existing.GroupId;
-   existing.MessageId = updated.MessageId ?? existing.MessageId;
-          existing.RejectedUsers = updated.RejectedUsers ?? existing.RejectedUsers;
-     existing.Admin = updated.Admin ?? existing.Admin;
-                existing.Admins = updated.Admins ?? existing.Admins;
+            existing.SKeyGroupImage = updated.SKeyGroupImage ?? existing.SKeyGroupImage;
+            existing.SharedKey = updated.SharedKey ?? existing.SharedKey;
+            existing.GroupId = updated.GroupId ?? existing.GroupId;
+            existing.MessageId = updated.MessageId ?? existing.MessageId;
+            existing.RejectedUsers = updated.RejectedUsers ?? existing.RejectedUsers;
+            existing.Admin = updated.Admin ?? existing.Admin;
+            existing.Admins = updated.Admins ?? existing.Admins;
             existing.LeftUsers = updated.LeftUsers ?? existing.LeftUsers;
-        existing.MutedAt = updated.MutedAt ?? existing.MutedAt;
+            existing.MutedAt = updated.MutedAt ?? existing.MutedAt;
             existing.InviteLink = updated.InviteLink ?? existing.InviteLink;
-             existing.PendingRequests = updated.PendingRequests ?? existing.PendingRequests;
-                existing.GroupParticipants = updated.GroupParticipants ?? existing.GroupParticipants;
-      existing.RejectedRequests = updated.RejectedRequests ?? existing.RejectedRequests;
-                existing.PushId = updated.PushId ?? existing.PushId;
-     existing.OfflineLockedBy = updated.OfflineLockedBy ?? existing.OfflineLockedBy;
-          existing.WhoCanPost = updated.WhoCanPost ?? existing.WhoCanPost;
-  existing.InvitedAdmins = updated.InvitedAdmins ?? existing.InvitedAdmins;
-    existing.RemovedRequests = updated.RemovedRequests ?? existing.RemovedRequests;
-                existing.GroupThemeKey = updated.GroupThemeKey ?? existing.GroupThemeKey;
-          existing.BackgroundWeb = updated.BackgroundWeb ?? existing.BackgroundWeb;
-        existing.ChatLockedFor = updated.ChatLockedFor ?? existing.ChatLockedFor;
-        existing.EnableChatLock = updated.EnableChatLock ?? existing.EnableChatLock;
-     existing.BlockUponSsFor = updated.BlockUponSsFor ?? existing.BlockUponSsFor;
-     existing.SsUnblockRequestFor = updated.SsUnblockRequestFor ?? existing.SsUnblockRequestFor;
-     existing.MessageCount = updated.MessageCount ?? existing.MessageCount;
-      // IsSpam is replaced only by a non-empty value; an empty string keeps the stored one, unlike
-      // the null-coalesced fields where an empty string overwrites.
-      if (!string.IsNullOrEmpty(updated.IsSpam))
-        {
-        existing.IsSpam = updated.IsSpam;
-   }
+            existing.PendingRequests = updated.PendingRequests ?? existing.PendingRequests;
+            existing.GroupParticipants = updated.GroupParticipants ?? existing.GroupParticipants;
+            existing.RejectedRequests = updated.RejectedRequests ?? existing.RejectedRequests;
+            existing.PushId = updated.PushId ?? existing.PushId;
+            existing.OfflineLockedBy = updated.OfflineLockedBy ?? existing.OfflineLockedBy;
+            existing.WhoCanPost = updated.WhoCanPost ?? existing.WhoCanPost;
+            existing.InvitedAdmins = updated.InvitedAdmins ?? existing.InvitedAdmins;
+            existing.RemovedRequests = updated.RemovedRequests ?? existing.RemovedRequests;
+            existing.GroupThemeKey = updated.GroupThemeKey ?? existing.GroupThemeKey;
+            existing.BackgroundWeb = updated.BackgroundWeb ?? existing.BackgroundWeb;
+            existing.ChatLockedFor = updated.ChatLockedFor ?? existing.ChatLockedFor;
+            existing.EnableChatLock = updated.EnableChatLock ?? existing.EnableChatLock;
+            existing.BlockUponSsFor = updated.BlockUponSsFor ?? existing.BlockUponSsFor;
+            existing.SsUnblockRequestFor = updated.SsUnblockRequestFor ?? existing.SsUnblockRequestFor;
+            existing.MessageCount = updated.MessageCount ?? existing.MessageCount;
+            // IsSpam is replaced only by a non-empty value; an empty string keeps the stored one, unlike
+            // the null-coalesced fields where an empty string overwrites.
+            if (!string.IsNullOrEmpty(updated.IsSpam))
+            {
+                existing.IsSpam = updated.IsSpam;
+            }
 
             existing.IsGroup = updated.IsGroup ?? existing.IsGroup;
-     existing.IsInFriendsSpam = updated.IsInFriendsSpam ?? existing.IsInFriendsSpam;
-        existing.UpdatedCount = updated.UpdatedCount ?? existing.UpdatedCount;
-   // Unlike the string fields above, these value fields are overwritten unconditionally, so an
-   // incoming 0 clears an existing timer or duration. The stored duration is kept for the unmute
-   // check below.
-   int mutedDuration = existing.MutedDuration;
-   existing.BubbleMessageTimer = updated.BubbleMessageTimer;
-   existing.MutedDuration = updated.MutedDuration;
+            existing.IsInFriendsSpam = updated.IsInFriendsSpam ?? existing.IsInFriendsSpam;
+            existing.UpdatedCount = updated.UpdatedCount ?? existing.UpdatedCount;
+            // Unlike the string fields above, these value fields are overwritten unconditionally, so an
+            // incoming 0 clears an existing timer or duration. The stored duration is kept for the unmute
+            // check below.
+            int mutedDuration = existing.MutedDuration;
+            existing.BubbleMessageTimer = updated.BubbleMessageTimer;
+            existing.MutedDuration = updated.MutedDuration;
 
- // Only an unmute request is guarded; muting, or keeping an unmuted state, is copied straight from
- // the incoming value.
- if (existing.IsMuted && !updated.IsMuted)
-   {
-  // A missing or unparsable MutedAt leaves the timestamp at 0, which fails the "still muted" test,
-  // so the unmute goes through.
-  long.TryParse(existing.MutedAt, out long mutedAtTimestamp);
-     long currentTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            // Only an unmute request is guarded; muting, or keeping an unmuted state, is copied straight from
+            // the incoming value.
+            if (existing.IsMuted && !updated.IsMuted)
+            {
+                // A missing or unparsable MutedAt leaves the timestamp at 0, which fails the "still muted" test,
+                // so the unmute goes through.
+                long.TryParse(existing.MutedAt, out long mutedAtTimestamp);
+                long currentTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-          // A mute is kept while MutedAt parses to a positive value and the mute is either
-          // open-ended (duration 0) or not yet expired; only otherwise does the incoming unmute
-          // apply. Example: MutedAt 1000000, duration 60000, now 1030000 gives 1060000 > 1030000,
-          // so the conversation stays muted; at now 1070000 the unmute takes effect.
-          if (!(mutedAtTimestamp > 0 && (mutedDuration == 0 || (mutedAtTimestamp + mutedDuration > currentTimestamp))))
-    {
-      existing.IsMuted = updated.IsMuted;
-               }
-          else
-          {
-              existing.MutedDuration = mutedDuration;
-          }
-   }
-   else
-    {
-   existing.IsMuted = updated.IsMuted;
- }
+                // A mute is kept while MutedAt parses to a positive value and the mute is either
+                // open-ended (duration 0) or not yet expired; only otherwise does the incoming unmute
+                // apply. Example: MutedAt 1000000, duration 60000, now 1030000 gives 1060000 > 1030000,
+                // so the conversation stays muted; at now 1070000 the unmute takes effect.
+                if (!(mutedAtTimestamp > 0 && (mutedDuration == 0 || (mutedAtTimestamp + mutedDuration > currentTimestamp))))
+                {
+                    existing.IsMuted = updated.IsMuted;
+                }
+                else
+                {
+                    existing.MutedDuration = mutedDuration;
+                }
+            }
+            else
+            {
+                existing.IsMuted = updated.IsMuted;
+            }
 
             // IsPinned, IsPublicGroup and IsFavorite are always taken from the incoming
             // conversation, so a sender that leaves them at their default resets them.
             existing.IsPinned = updated.IsPinned;
-     // OfflineLocked is nullable, so a null incoming value leaves the stored lock state as it is.
-     if (updated.OfflineLocked != null)
-   {
-   existing.OfflineLocked = updated.OfflineLocked;
-   }
-         existing.IsPublicGroup = updated.IsPublicGroup;
-    existing.IsFavorite = updated.IsFavorite;
-   }
+            // OfflineLocked is nullable, so a null incoming value leaves the stored lock state as it is.
+            if (updated.OfflineLocked != null)
+            {
+                existing.OfflineLocked = updated.OfflineLocked;
+            }
+            existing.IsPublicGroup = updated.IsPublicGroup;
+            existing.IsFavorite = updated.IsFavorite;
+        }
 
-   /// <summary>
-   /// Partial merge used by the update paths: string fields change only when the incoming value is
-   /// non-empty, nullable fields only when non-null, so a sparse update object leaves the rest of
-   /// the row intact.
-   /// </summary>
-   private static void UpdateConversationPropertiesPartial(Conversation existing, Conversation updated)
+        /// <summary>
+        /// Partial merge used by the update paths: string fields change only when the incoming value is
+        /// non-empty, nullable fields only when non-null, so a sparse update object leaves the rest of
+        /// the row intact.
+        /// </summary>
+        private static void UpdateConversationPropertiesPartial(Conversation existing, Conversation updated)
         {
             if (existing == null || updated == null)
                 return;

@@ -135,38 +135,38 @@ namespace BrameNex.Repository
             }
         }
 
-/// <summary>
-/// Looks up the first Videos row whose MsgCreated equals the given string; a null or empty key
-/// returns (null, null) without touching the database.
-/// </summary>
-public async Task<(byte[]? Bytes, string? Mime)> GetVideoMusicBytesAsync(string msgCreated)
-{
-    if (string.IsNullOrEmpty(msgCreated)) return (null, null);
+        /// <summary>
+        /// Looks up the first Videos row whose MsgCreated equals the given string; a null or empty key
+        /// returns (null, null) without touching the database.
+        /// </summary>
+        public async Task<(byte[]? Bytes, string? Mime)> GetVideoMusicBytesAsync(string msgCreated)
+        {
+            if (string.IsNullOrEmpty(msgCreated)) return (null, null);
 
-    string? content, path;
-    // Values are copied out so the context is disposed before the decoding work starts.
-    using (var _db = await _factory.CreateContextAsync())
-    {
-        var row = await _db.Videos.AsNoTracking()
-            .Where(x => x.MsgCreated == msgCreated)
-            .Select(x => new { x.Content, x.VideoFilePath })
-            .FirstOrDefaultAsync();
-        if (row == null) return (null, null);
-        content = row.Content;
-        path    = row.VideoFilePath;
-    }
+            string? content, path;
+            // Values are copied out so the context is disposed before the decoding work starts.
+            using (var _db = await _factory.CreateContextAsync())
+            {
+                var row = await _db.Videos.AsNoTracking()
+                    .Where(x => x.MsgCreated == msgCreated)
+                    .Select(x => new { x.Content, x.VideoFilePath })
+                    .FirstOrDefaultAsync();
+                if (row == null) return (null, null);
+                content = row.Content;
+                path    = row.VideoFilePath;
+            }
 
-    var (bytes, mime) = VideoDataUrlToBytes(content);       // base64-url route
-    // If the stored content is not a base64 data URL, decrypting the content is tried first and
-    // the file path second. The MIME type is then sniffed from the bytes.
-    if (bytes == null)
-    {
-        bytes = DecryptMediaToBytes(content) ?? DecryptMediaToBytes(path);
-        mime  = NativeVideoDownloader.DetectMime(bytes);
-    }
-    // Drops the reference to the possibly large content string before returning.
-    content = null;
-    return (bytes, mime);
-}
+            var (bytes, mime) = VideoDataUrlToBytes(content);       // base64-url route
+            // If the stored content is not a base64 data URL, decrypting the content is tried first and
+            // the file path second. The MIME type is then sniffed from the bytes.
+            if (bytes == null)
+            {
+                bytes = DecryptMediaToBytes(content) ?? DecryptMediaToBytes(path);
+                mime  = NativeVideoDownloader.DetectMime(bytes);
+            }
+            // Drops the reference to the possibly large content string before returning.
+            content = null;
+            return (bytes, mime);
+        }
     }
 }
