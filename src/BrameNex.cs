@@ -356,7 +356,7 @@ namespace BrameNex
                     case "saveDocumentToFolder":
                     case "openDocument":
                         // These actions are logged and ignored. Nothing is saved or opened.
-                        Helper.AppDebugLogger.Write("WARN", "Bridge", $"{action} BLOCKED — ye action hata diya gaya hai (D25)");
+                        Helper.AppDebugLogger.Write("WARN", "Bridge", $"{action} BLOCKED — ye action hata diya gaya hai");
                         break;
 
                     case "secureGet":

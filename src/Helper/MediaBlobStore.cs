@@ -38,7 +38,7 @@ namespace BrameNex.Helper
                 }
                 catch (Exception ex)
                 {
-                    AppDebugLogger.Write("WARN", "MediaD5", "legacy media safai ruk gayi (agli dafa phir): " + ex.GetType().Name + ": " + ex.Message);
+                    AppDebugLogger.Write("WARN", "Media", "legacy media safai ruk gayi (agli dafa phir): " + ex.GetType().Name + ": " + ex.Message);
                 }
             });
         }
@@ -80,7 +80,7 @@ namespace BrameNex.Helper
                         // Without entropy no file can be upgraded, so the sweep returns before
                         // writing the log summary or the marker, and a later run retries.
                         case SecureConfigService.MediaUpgradeResult.NoEntropy:
-                            AppDebugLogger.Write("WARN", "MediaD5", "safai ruki — secure config abhi nahi khuli (agli dafa)");
+                            AppDebugLogger.Write("WARN", "Media", "safai ruki — secure config abhi nahi khuli (agli dafa)");
                             return;
                         default: failed++; break;
                     }
@@ -89,7 +89,7 @@ namespace BrameNex.Helper
                     await Task.Delay(15);
                 }
             }
-            AppDebugLogger.Write("INFO", "MediaD5",
+            AppDebugLogger.Write("INFO", "Media",
                 $"legacy media safai: kul {total} | dobara likhi {upgraded} | pehle se nayi {current} | " +
                 $"ghair {notOurs} | fail {failed} | bari (parhte waqt) {big}");
             // The marker is written only after a pass with no failures that was not stopped, so
@@ -217,7 +217,7 @@ namespace BrameNex.Helper
                 if (!File.Exists(fullPath)) return true;
                 if (!IsGarritoOwnedMediaFile(fullPath))
                 {
-                    MediaDiagLogger.Write("DELETE", "SKIP — not garriTo media (L3) path=" + relativePath);
+                    MediaDiagLogger.Write("DELETE", "SKIP — not garriTo media path=" + relativePath);
                     return false;
                 }
                 try

@@ -288,7 +288,7 @@ namespace BrameNex.Repository
                     user.WebPinTime = "";
                 }
 
-                AppDebugLogger.Write("INFO", "D10",
+                AppDebugLogger.Write("INFO", "SecurityFlags",
                     $"Don't-ask-PIN SET by this PC's toggle | xID={userNumber} | disabled={isDisabled} | " +
                     $"duration='{user.WebPinTime}' | until={user.WebPinDisabledTime?.ToString() ?? "-"}");
 
@@ -413,7 +413,7 @@ namespace BrameNex.Repository
                     .FirstOrDefaultAsync();
                 if (user == null)
                 {
-                    AppDebugLogger.Write("WARN", "D10",
+                    AppDebugLogger.Write("WARN", "SecurityFlags",
                         $"setSecurityFlags FAILED | xID={userNumber} | no user row — nothing written");
                     return false;
                 }
@@ -432,7 +432,7 @@ namespace BrameNex.Repository
                 // already equal.
                 await _context.SaveChangesAsync();
 
-                AppDebugLogger.Write("INFO", "D10",
+                AppDebugLogger.Write("INFO", "SecurityFlags",
                     $"setSecurityFlags SAVED (this PC's decision) | xID={userNumber}" +
                     $" | stealthWipeout={stealthWipeout?.ToString() ?? "-"}" +
                     $" | isReversePinEnabled={isReversePinEnabled?.ToString() ?? "-"}" +
@@ -441,7 +441,7 @@ namespace BrameNex.Repository
             }
             catch (Exception ex)
             {
-                AppDebugLogger.Write("ERROR", "D10",
+                AppDebugLogger.Write("ERROR", "SecurityFlags",
                     $"setSecurityFlags FAILED | xID={userNumber} | {ex.GetType().Name}: {ex.Message}");
                 return false;
             }

@@ -52,7 +52,7 @@ namespace BrameNex.Helper.Security
                 // below.
                 try
                 {
-                    AppDebugLogger.Write("WARN", "D10",
+                    AppDebugLogger.Write("WARN", "SecurityFlags",
                         $"BLOCKED Don't-ask-PIN change | via={source} | xID={existing.UserNumber} | " +
                         $"got disabled={existing.WebPinDisabled} until={existing.WebPinDisabledTime?.ToString() ?? "-"} time='{existing.WebPinTime}' | " +
                         $"kept disabled={before.WebPinDisabled} until={before.WebPinDisabledTime?.ToString() ?? "-"} time='{before.WebPinTime}'");
@@ -84,7 +84,7 @@ namespace BrameNex.Helper.Security
             {
                 try
                 {
-                    AppDebugLogger.Write("WARN", "D10",
+                    AppDebugLogger.Write("WARN", "SecurityFlags",
                         $"BLOCKED ON->OFF | flag={name} | via={source} | xID={xid} | kept ON (OFF is written only by setSecurityFlags)");
                 }
                 catch { }
@@ -104,7 +104,7 @@ namespace BrameNex.Helper.Security
             {
                 try
                 {
-                    AppDebugLogger.Write("WARN", "D10",
+                    AppDebugLogger.Write("WARN", "SecurityFlags",
                         $"CLEARED Don't-ask-PIN on new user row | xID={user.UserNumber} | " +
                         $"got disabled={user.WebPinDisabled} until={user.WebPinDisabledTime?.ToString() ?? "-"}");
                 }
